@@ -1,0 +1,16 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using PribeVo.App.Services;
+using PribeVo.Core.Versioning;
+using PribeVo.Data.Services;
+
+namespace PribeVo.App.ViewModels;
+
+/// <summary>
+/// Database size arrives as display text, not a number.
+/// </summary>
+internal sealed record DatabaseHealthResult(
+    string DatabaseSizeMb,
+    long CoreRecordCount,
+    bool LatestBackupVerified,
+    string LatestBackupName);

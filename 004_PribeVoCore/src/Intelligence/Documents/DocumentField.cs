@@ -1,0 +1,21 @@
+namespace PribeVo.Core.Intelligence.Documents;
+
+/// <summary>
+/// Members have no explicit values, so inserting or reordering one renumbers every later member.
+/// </summary>
+public enum DocumentField
+{
+    FullName,
+    BirthDate,
+    BirthPlace,
+    NationalIdNumber,
+    Address,
+    Wilaya,
+    Commune,
+    DocumentNumber,
+    Nationality,
+    Sex,
+    IssueDate,
+    ExpiryDate,
+    IssuingAuthority,
+}
