@@ -483,7 +483,7 @@ public static partial class SmartImportSheetClassifier
 
         SmartImportColumnSuggestion[] suggestions = CandidateImportIntelligence
             .SuggestMappings(new SmartImportTable(sheetName, headerRowNumber, headers, rows))
-            .Where(suggestion => suggestion.Field != SmartImportField.None && suggestion.Confidence >= 0.50d)
+            .Where(suggestion => suggestion.Field != SmartImportField.Ignore && suggestion.Confidence >= 0.50d)
             .GroupBy(suggestion => suggestion.Field)
             .Select(group => group.OrderByDescending(suggestion => suggestion.Confidence).First())
             .ToArray();

@@ -8,4 +8,4 @@ namespace PribeVo.Core.Services;
 public sealed record AuthResult(
     bool Succeeded,
     User? User,
-    string? ErrorKey);
+    string? ErrorKey = null);

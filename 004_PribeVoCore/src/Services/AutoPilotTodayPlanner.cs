@@ -144,7 +144,7 @@ public static class AutoPilotTodayPlanner
                 action: CandidateAction(student.Id, eligibility, "payment-reminder")),
             "failed_exam" => Recommendation(
                 operationalDate,
-                AutoPilotRecommendationKind.FailedExamFollowUp,
+                AutoPilotRecommendationKind.FailedExam,
                 priority,
                 "failed_exam",
                 studentId: student.Id,
@@ -494,7 +494,7 @@ public static class AutoPilotTodayPlanner
                 int secondLessonId = Math.Max(first.Id, second.Id);
                 var recommendation = Recommendation(
                     operationalDate,
-                    AutoPilotRecommendationKind.LessonScheduleConflict,
+                    AutoPilotRecommendationKind.LessonConflict,
                     AutoPilotPriority.Urgent,
                     "schedule_lesson_conflict",
                     studentId: second.StudentId,
@@ -607,7 +607,7 @@ public static class AutoPilotTodayPlanner
                 int secondExamId = Math.Max(previous.Id, current.Id);
                 var recommendation = Recommendation(
                     operationalDate,
-                    AutoPilotRecommendationKind.ExamScheduleConflict,
+                    AutoPilotRecommendationKind.ExamConflict,
                     AutoPilotPriority.Urgent,
                     "schedule_exam_conflict",
                     studentId: current.StudentId,

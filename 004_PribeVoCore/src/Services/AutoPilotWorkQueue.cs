@@ -36,6 +36,7 @@ public enum AutoPilotRecommendationKind
     TomorrowExamReminder,
     TomorrowExamMissingDocuments,
     CandidateUnavailable,
+    ExamCandidateUnavailable,
     InvalidLessonDuration,
     InstructorUnavailable,
     InstructorCategoryMismatch,

@@ -155,13 +155,6 @@ public static class MobileAccessLifecyclePolicy
     private static string Normalize(string? value) => (value ?? string.Empty).Trim();
 }
 
-public enum MobileAccessRevocationDecisionKind
-{
-    NoActiveGrant,
-    Revoke,
-    Conflict
-}
-
 /// <summary>
 /// MemberId is set only for Revoke and Reason only for Conflict; otherwise both are empty.
 /// </summary>

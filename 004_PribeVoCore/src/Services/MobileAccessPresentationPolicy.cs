@@ -1,24 +1,5 @@
 namespace PribeVo.Core.Services;
 
-public enum MobileAccessDeviceLifecycle
-{
-    Active,
-    Expired,
-    Revoked
-}
-
-public sealed record MobileAccessStatusSummary(
-    bool MemberIsActive,
-    int TotalDeviceCount,
-    int ActiveDeviceCount,
-    int ReadOnlyDeviceCount,
-    DateTime? LastSeenAtUtc)
-{
-    public static MobileAccessStatusSummary Empty { get; } =
-        new(MemberIsActive: false, TotalDeviceCount: 0, ActiveDeviceCount: 0,
-            ReadOnlyDeviceCount: 0, LastSeenAtUtc: null);
-}
-
 public static class MobileAccessPresentationPolicy
 {
     private const int ShortReferenceLength = 8;

@@ -13,7 +13,7 @@ public sealed class CandidateRiskPolicyTests
         var student = new Student
         {
             Id = 1,
-            Name = "Actif",
+            FullName = "Actif",
             LicenseCategory = "B",
             Status = "Actif",
             RegistrationDate = today.AddDays(-14),
@@ -58,7 +58,7 @@ public sealed class CandidateRiskPolicyTests
         var student = new Student
         {
             Id = 1,
-            Name = "Pret",
+            FullName = "Pret",
             LicenseCategory = "B",
             Status = "Actif",
             RegistrationDate = today.AddDays(-20),
