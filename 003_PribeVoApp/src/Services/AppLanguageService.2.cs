@@ -6,12 +6,9 @@ namespace PribeVo.App.Services;
 
 public sealed partial class AppLanguageService : ILanguageService, INotifyPropertyChanged
 {
-    /// <summary>
-    /// The outer key is the culture code ("fr" or "ar") and the inner key is the resource name. The
-    /// methods below only write into inner dictionaries that already exist and never create them.
-    /// </summary>
-    private readonly Dictionary<string, Dictionary<string, string>> _resources;
-
+    // The outer key of _resources is the culture code ("fr" or "ar") and the inner key is the
+    // resource name. The methods below only write into inner dictionaries that already exist and
+    // never create them.
     private void AddPermitEditorResources()
     {
         // Each row carries a key with both of its translations, so neither language can receive a

@@ -1,5 +1,4 @@
 using PribeVo.Core.Services;
-using PribeVo.Core.Settings;
 using System.ComponentModel;
 using System.Windows;
 

@@ -29,7 +29,7 @@ public static class AppPermissionService
     /// <summary>
     /// Requires an active account and ignores license state.
     /// </summary>
-    public static bool IsAdmin => currentUser is { IsActive: true, Role: PribeVo.Core.Models.Role.ADMIN };
+    public static bool IsAdmin => currentUser is { IsActive: true, Role: PribeVo.Core.Models.Role.Admin };
 
     /// <summary>
     /// Vrai quand l'utilisateur courant est en mode consultation seule.

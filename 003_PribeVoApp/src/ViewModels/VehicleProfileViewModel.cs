@@ -159,7 +159,7 @@ public sealed partial class VehicleProfileViewModel : ObservableObject
         // Every lesson figure below is counted within the newest 150 lessons loaded.
         TotalLessons = lessons.Count;
         TotalLessonHours = lessons.Sum(x => x.DurationMinutes) / 60.0;
-        var localNow = AppTime.NowAsDateTime;
+        var localNow = AlgeriaBusinessTime.LocalNow;
         // A lesson counts as upcoming only when its status is planned and it starts now or later
         // in local time.
         UpcomingLessons = lessons.Count(x => PlanningStatusPolicy.IsLessonPlanned(x.Status) && x.StartsAt >= localNow);

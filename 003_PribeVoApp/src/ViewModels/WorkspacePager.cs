@@ -12,7 +12,7 @@ public sealed class WorkspacePager<T> : ObservableObject
 {
     private IReadOnlyList<T> _source = [];
     private ObservableCollection<T> _visibleItems = [];
-    private ObservableCollection<WorkspacePageOption> _pageOptions = [];
+    private ObservableCollection<CandidatePageOption> _pageOptions = [];
     private int _currentPage = 1;
     private int _pageSize = 10;
 
@@ -37,7 +37,7 @@ public sealed class WorkspacePager<T> : ObservableObject
         private set => SetProperty(ref _visibleItems, value);
     }
 
-    public ObservableCollection<WorkspacePageOption> PageOptions
+    public ObservableCollection<CandidatePageOption> PageOptions
     {
         get => _pageOptions;
         private set => SetProperty(ref _pageOptions, value);
@@ -133,9 +133,9 @@ public sealed class WorkspacePager<T> : ObservableObject
             // shows 1–5, and page 10 shows 6–10. With 3 pages it shows 1–3.
             var first = Math.Max(1, Math.Min(_currentPage - 2, Math.Max(1, totalPages - 4)));
             var last = Math.Min(totalPages, first + 4);
-            PageOptions = new ObservableCollection<WorkspacePageOption>(Enumerable
+            PageOptions = new ObservableCollection<CandidatePageOption>(Enumerable
                 .Range(first, last - first + 1)
-                .Select(page => new WorkspacePageOption(page, page == _currentPage)));
+                .Select(page => new CandidatePageOption(page, page == _currentPage)));
         }
 
         // The fields are also written directly elsewhere, so every dependent property and command
