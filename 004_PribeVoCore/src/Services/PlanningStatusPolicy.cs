@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text;
 using PribeVo.Core.Models;
 
 namespace PribeVo.Core.Services;
@@ -180,5 +182,6 @@ public static class PlanningStatusPolicy
     /// explicit "" case.
     /// </summary>
     private static string Fold(string? value)
-        => (value ?? string.Empty).Trim().ToLowerInvariant();
+        => new((value ?? string.Empty).Trim().ToLowerInvariant().Normalize(NormalizationForm.FormD)
+            .Where(ch => CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark).ToArray());
 }
