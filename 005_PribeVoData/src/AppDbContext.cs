@@ -588,11 +588,11 @@ public sealed class AppDbContext : DbContext
             _licenseAccessState,
             new PersistedUserAccessState(currentUser));
 
-        // One demand covers the whole batch: any added entry requires CreateRecords, otherwise
-        // ModifyRecords. A batch that mixes adds and edits is checked only for CreateRecords here.
+        // One demand covers the whole batch: any added entry requires Create, otherwise Edit. A
+        // batch that mixes adds and edits is checked only for Create here.
         gate.Demand(writes.Any(entry => entry.State == EntityState.Added)
-            ? AppOperation.CreateRecords
-            : AppOperation.ModifyRecords);
+            ? AppOperation.Create
+            : AppOperation.Edit);
 
         // Changing prices or paid amounts on a Student counts as payment management, the same as
         // writing a Payment or a proof record.
@@ -609,16 +609,16 @@ public sealed class AppDbContext : DbContext
 
         if (writes.Any(entry => entry.State == EntityState.Deleted))
         {
-            gate.Demand(AppOperation.DeleteRecords);
+            gate.Demand(AppOperation.Delete);
         }
 
         // Changing one's own password through a User row is exempt; any other User write,
-        // including one's own name or role, needs ManageAdministrativeData.
+        // including one's own name or role, needs ManageAdministration.
         if (writes.Any(entry => entry.Entity is Instructor or Vehicle or PermitType
             or VehicleMileageEntry or VehicleMaintenanceRecord or VehicleFuelEntry or VehicleDocument or VehicleIncident
             || entry.Entity is User && !IsOwnPasswordWrite(entry, currentUserId)))
         {
-            gate.Demand(AppOperation.ManageAdministrativeData);
+            gate.Demand(AppOperation.ManageAdministration);
         }
     }
 

@@ -47,7 +47,7 @@ public sealed class CurrentUserAccessRefreshService
         // permissions.
         userAccessState.Apply(currentUser);
         return changed
-            ? CurrentUserAccessRefreshResult.AccessUpdated
+            ? CurrentUserAccessRefreshResult.Changed
             : CurrentUserAccessRefreshResult.Unchanged;
     }
 

@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using PribeVo.Core.Entities;
-using PribeVo.Data.Services;
 
 namespace PribeVo.Data;
 

@@ -18,7 +18,8 @@ public sealed record MobileActivitySnapshot(
     DateTime HappenedOnUtc);
 
 /// <summary>
-/// Finance defaults to null and may be omitted; every other part must be passed in order.
+/// Finance and Counts default to null and may be omitted; every other part must be passed in order.
+/// Counts says, per entity type, how many rows were sent and whether the cap cut rows off.
 /// </summary>
 public sealed record MobileOperationalSnapshotProjection(
     MobileSchoolSnapshot School,
@@ -30,4 +31,5 @@ public sealed record MobileOperationalSnapshotProjection(
     IReadOnlyList<MobileVehicleSnapshot> Vehicles,
     IReadOnlyList<MobileCandidateRiskSnapshot> Risks,
     IReadOnlyList<MobileActivitySnapshot> Activities,
-    MobileFinanceSnapshot? Finance = null);
+    MobileFinanceSnapshot? Finance = null,
+    IReadOnlyList<MobileProjectedEntityCount>? Counts = null);

@@ -28,7 +28,7 @@ public static class MobileDocumentCaptureApplicationReceiptStore
             .ToListAsync(cancellationToken).ConfigureAwait(false);
         // Classification compares stored parts (batch, index, count, hash) against the incoming
         // batch.
-        return MobileDocumentCaptureApplicationReceiptSet.Classify(batch, receipts);
+        return MobileDocumentCaptureApplicationPolicy.Evaluate(batch, receipts);
     }
 
     public static async Task StageReceiptsAsync(
@@ -45,7 +45,7 @@ public static class MobileDocumentCaptureApplicationReceiptStore
         // Reading state and adding rows are separate steps; the caller owns SaveChanges and any
         // transaction around them.
         var state = await GetStateAsync(db, batch, cancellationToken).ConfigureAwait(false);
-        if (state == MobileDocumentCaptureApplicationState.AlreadyApplied)
+        if (state == MobileDocumentCaptureApplicationState.Applied)
         {
             // Already applied batches are skipped silently so a retried apply adds no duplicate
             // receipts.

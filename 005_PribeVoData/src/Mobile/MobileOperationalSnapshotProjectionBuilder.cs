@@ -146,22 +146,13 @@ public static class MobileOperationalSnapshotProjectionBuilder
             var receiptsQuery = db.Payments.AsNoTracking()
                 .Where(x => x.PaidAt.Date >= receiptWindowStart);
 
-            // The nullable cast makes an empty Students table sum to null and then 0, rather than
-            // fail. Overpaid students lower this total, unlike the per-candidate balance, which is
-            // floored at zero.
-            var remainingDue = await db.Students.AsNoTracking()
-                .SumAsync(x => (decimal?)(x.FinalPrice - x.PaidAmount), cancellationToken)
-                .ConfigureAwait(false) ?? 0m;
-
             var recentReceipts = await receiptsQuery
                 .Select(x => new { x.PaidAt, x.Amount, x.Method })
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
 
             finance = new MobileFinanceSnapshot(
-                school.SchoolId,
-                includeFinance,
-                remainingDue,
+                recentReceipts.Sum(x => x.Amount),
                 recentReceipts
                     .GroupBy(x => new
                     {
@@ -178,11 +169,8 @@ public static class MobileOperationalSnapshotProjectionBuilder
         }
         else
         {
-            // Without finance access, the totals are zero and empty, but the school Id and the
-            // flag are still sent.
+            // Without finance access, the totals are zero and empty.
             finance = new MobileFinanceSnapshot(
-                school.SchoolId,
-                includeFinance,
                 0m,
                 Array.Empty<MobileFinanceReceiptSnapshot>());
         }
@@ -315,8 +303,8 @@ public static class MobileOperationalSnapshotProjectionBuilder
             .ConfigureAwait(false);
         var riskLessons = await (from lesson in db.Lessons.AsNoTracking()
                                  where riskCandidateIds.Contains(lesson.StudentId)
-                                       && lesson.Status != "Annulée"
-                                       && (lesson.Status != "Planifiée" || lesson.StartsAt >= localNow)
+                                       && lesson.Status != PlanningStatusPolicy.LessonCancelled
+                                       && (lesson.Status != PlanningStatusPolicy.LessonPlanned || lesson.StartsAt >= localNow)
                                  select lesson)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -331,10 +319,10 @@ public static class MobileOperationalSnapshotProjectionBuilder
         var riskLessonsByCandidate = riskLessons.ToLookup(item => item.StudentId);
         var riskExamsByCandidate = riskExams.ToLookup(item => item.StudentId);
 
-        var activities = await db.UserActivityLogs.AsNoTracking()
+        var activities = await db.AuditLogs.AsNoTracking()
             .OrderByDescending(x => x.CreatedAt)
             .ThenByDescending(x => x.Id)
-            .Take(MaximumActivities)
+            .Take(MaximumActivities + 1)
             .Select(x => new
             {
                 x.Id,
@@ -489,21 +477,23 @@ public static class MobileOperationalSnapshotProjectionBuilder
                     riskExamsByCandidate[candidate.Id],
                     localNow.Date);
 
+                // One candidate can raise several signals, so the risk id pairs the candidate id
+                // with the signal type.
+                var candidateId = encodeId("candidate", candidate.Id);
                 return signals
                     .Where(signal => includeFinance || signal.Type != "balance_due")
                     .Select(signal => new MobileCandidateRiskSnapshot(
-                    encodeId("candidate", candidate.Id),
-                    Clean(candidate.FullName, 160),
-                    Clean(candidate.Phone, 40),
+                    $"{candidateId}:{signal.Type}",
+                    candidateId,
                     signal.Type,
                     signal.Severity,
-                    signal.Reason,
-                    Clean(signal.DetailedReason, 512),
-                    Clean(signal.ActionLabel, 64),
                     signal.WaitingDays,
-                    signal.AmountDue,
-                    UtcReference: null,
-                    SequenceValue: null));
+                    signal.MissingDocumentCount,
+                    signal.Amount,
+                    signal.Amount is null ? null : "DZD",
+                    signal.ExamType,
+                    signal.AttemptCount,
+                    signal.LastActivityAt is { } lastActivity ? ToUtc(lastActivity) : null));
             })
             .OrderByDescending(item => SeverityRank(item.Severity))
             .ThenByDescending(item => item.WaitingDays)
@@ -512,7 +502,7 @@ public static class MobileOperationalSnapshotProjectionBuilder
             .Take(MaximumRisks)
             .ToArray();
 
-        var activitySnapshots = activities
+        var activitySnapshots = activities.Take(MaximumActivities)
             .Select(item => new MobileActivitySnapshot(
                 encodeId("activity", item.Id),
                 Clean(item.UserDisplayName, 120),
