@@ -181,7 +181,7 @@ public static class MobileOperationalSnapshotProjectionBuilder
         var lessons = (await db.Lessons.AsNoTracking()
                 .Where(x => candidateIds.Contains(x.StudentId)
                     && x.StartsAt < lessonWindowEnd
-                    && x.StartsAt.AddMinutes(Math.Clamp(x.DurationMinutes, 1, 1440)) > lessonWindowStart)
+                    && x.StartsAt.AddMinutes(Math.Min(Math.Max(x.DurationMinutes, 1), 1440)) > lessonWindowStart)
                 .Select(x => new
                 {
                     x.Id,
