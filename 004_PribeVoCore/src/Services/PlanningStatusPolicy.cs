@@ -175,9 +175,8 @@ public static class PlanningStatusPolicy
         => IsExamPending(exam) && exam.ScheduledAt < AlgeriaBusinessTime.NormalizeLocal(localNow);
 
     /// <summary>
-    /// Matching happens after trimming and invariant lower-casing, so "  Annulee " and "ANNULEE"
-    /// both match. Accented spellings such as "annulée" are not folded and fall through to the
-    /// trimmed original value. Null becomes the empty string here. The normalizers then map blank
+    /// Matching happens after trimming, invariant lower-casing and removing accents, so
+    /// "  Annulee ", "ANNULEE" and "annulée" all match. Null becomes the empty string here. The normalizers then map blank
     /// input to their default status, and the result normalizer maps it to pending through its
     /// explicit "" case.
     /// </summary>
