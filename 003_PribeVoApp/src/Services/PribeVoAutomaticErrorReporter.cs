@@ -77,7 +77,7 @@ public sealed partial class PribeVoAutomaticErrorReporter
         try
         {
             string? key = await _licenseService.ReadInstalledActivationKeyAsync(cancellationToken);
-            string? session = await _licenseService.GetDeviceSessionTokenAsync(reportIssue: false, cancellationToken);
+            string? session = await _licenseService.GetDeviceSessionTokenAsync(false, cancellationToken);
             // Without both a key and a device session, nothing is sent and the queue is kept.
             if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(session)) return;
 
