@@ -130,6 +130,8 @@ public sealed record WellaliaActivationWindowOptions
             "ActivationMethodTitle" => rtl ? "طريقة التفعيل" : "Methode d'activation",
             "ActivationOfflineMode" => rtl ? "تفعيل بدون اتصال" : "Activation hors ligne",
             "ActivationOnlineMode" => rtl ? "تفعيل عبر الانترنت" : "Activation en ligne",
+            "ActivationOfflineHint" => rtl ? "فعّل البرنامج بمفتاح أو بملف رخصة موقّع، دون اتصال بالانترنت." : "Activez le logiciel avec une cle ou un fichier de licence signe, sans connexion internet.",
+            "ActivationOnlineHint" => rtl ? "فعّل مفتاحك مباشرة لدى خادم الرخص عبر الانترنت." : "Activez votre cle directement aupres du serveur de licences en ligne.",
             "ActivationSignedFileHint" => rtl ? "ادخل مفتاح التفعيل الصادر من مدير الرخص." : "Saisissez la cle fournie par le gestionnaire de licences.",
             "ActivationReadyHint" => rtl ? "بعد التفعيل يمكن فتح البرنامج مباشرة." : "Apres activation, le logiciel peut s'ouvrir directement.",
             "ActivationAutoRestartHint" => rtl ? "بعد التفعيل يمكن فتح البرنامج مباشرة." : "Apres activation, le logiciel peut s'ouvrir directement.",
