@@ -7,7 +7,7 @@ namespace PribeVo.App.Services;
 
 public static class PribeVoActivationWindowFactory
 {
-    public static WellaliaAccountActivationWindow Create(
+    public static WellaliaActivationWindow Create(
         WellaliaLocalLicenseService licenseService,
         ILanguageService languageService,
         Window? owner = null,
@@ -40,7 +40,7 @@ public static class PribeVoActivationWindowFactory
             SwitchCulture = languageService.SwitchTo
         };
 
-        var window = new WellaliaAccountActivationWindow(licenseService, options);
+        var window = new WellaliaActivationWindow(licenseService, options);
         // Without an owner the window opens with no parent.
         if (owner is not null)
         {

@@ -6,6 +6,7 @@ using Wellalia.Licensing;
 
 namespace PribeVo.Tests.Licensing;
 
+[Collection(nameof(LicenceServerFixture))]
 public sealed class WellaliaLocalLicenseServiceTests(LicenceServerFixture server) : IClassFixture<LicenceServerFixture>
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
