@@ -75,8 +75,7 @@ public sealed partial class ArchivesViewModel : ObservableObject, IWorkspacePage
         {
             await using var db = _dbContextFactory.CreateDbContext();
             // An empty or whitespace search matches every archived candidate. The most recently
-            // updated come first, and the registration date stands in when UpdatedAt was never
-            // set.
+            // registered come first.
             var archivedRows = await (from candidate in db.Students.AsNoTracking()
                                       where candidate.Status == "Archive" &&
                                             (string.IsNullOrWhiteSpace(SearchText) ||
@@ -85,7 +84,7 @@ public sealed partial class ArchivesViewModel : ObservableObject, IWorkspacePage
                                              candidate.Phone.Contains(SearchText) ||
                                              candidate.Wilaya.Contains(SearchText) ||
                                              candidate.Commune.Contains(SearchText))
-                                      orderby candidate.UpdatedAt == default ? candidate.RegistrationDate : candidate.UpdatedAt descending
+                                      orderby candidate.RegistrationDate descending
                                       select new
                                       {
                                           candidate.Id,
@@ -101,13 +100,13 @@ public sealed partial class ArchivesViewModel : ObservableObject, IWorkspacePage
             // Counts come from one grouped query per table over the loaded ids. Candidates with no
             // rows are absent from the dictionaries, and GetValueOrDefault turns that into 0.
             var ids = archivedRows.Select(candidate => candidate.Id).ToArray();
-            var lessonCounts = await db.LessonBookings
+            var lessonCounts = await db.Lessons
                 .AsNoTracking()
                 .Where(lesson => ids.Contains(lesson.StudentId))
                 .GroupBy(lesson => lesson.StudentId)
                 .Select(group => new { StudentId = group.Key, Count = group.Count() })
                 .ToDictionaryAsync(item => item.StudentId, item => item.Count);
-            var examCounts = await db.ExamBookings
+            var examCounts = await db.Exams
                 .AsNoTracking()
                 .Where(exam => ids.Contains(exam.StudentId))
                 .GroupBy(exam => exam.StudentId)
@@ -115,7 +114,7 @@ public sealed partial class ArchivesViewModel : ObservableObject, IWorkspacePage
                 .ToDictionaryAsync(item => item.StudentId, item => item.Count);
             // Without financial read permission the payments query is skipped and PaymentCount is
             // null rather than 0, so "hidden" stays distinct from "none".
-            var mayShowPayments = AppPermissionService.CanReadFinancialData;
+            var mayShowPayments = AppPermissionService.CanManagePayments;
             var paymentCounts = mayShowPayments
                 ? await db.Payments
                     .AsNoTracking()

@@ -101,21 +101,20 @@ public sealed record AutoPilotRecommendationCard(
 
     private static PackIconKind IconFor(AutoPilotRecommendationKind kind) => kind switch
     {
-        AutoPilotRecommendationKind.CloseToPass or AutoPilotRecommendationKind.StrongTheoreticalAverage => PackIconKind.Trophy,
-        AutoPilotRecommendationKind.ReadyForNextStep => PackIconKind.CalendarArrowRight,
-        AutoPilotRecommendationKind.RelatedLessonWeak or AutoPilotRecommendationKind.ExamAttemptWeak => PackIconKind.WeatherCloudy,
-        AutoPilotRecommendationKind.RepeatedMistakePattern or AutoPilotRecommendationKind.ElementMisunderstood
-            or AutoPilotRecommendationKind.StressSignals or AutoPilotRecommendationKind.AbsencePattern => PackIconKind.AlertCircleOutline,
-        AutoPilotRecommendationKind.MonthlyPaymentRiskMonth or AutoPilotRecommendationKind.RetentionRisk => PackIconKind.CashClock,
-        AutoPilotRecommendationKind.SilentStudent => PackIconKind.MessageReplyTextOutline,
+        AutoPilotRecommendationKind.ExamReady => PackIconKind.CalendarArrowRight,
+        AutoPilotRecommendationKind.FailedExam => PackIconKind.WeatherCloudy,
+        AutoPilotRecommendationKind.LessonConflict or AutoPilotRecommendationKind.ExamConflict
+            or AutoPilotRecommendationKind.CandidateUnavailable or AutoPilotRecommendationKind.ExamCandidateUnavailable => PackIconKind.AlertCircleOutline,
+        AutoPilotRecommendationKind.BalanceDue => PackIconKind.CashClock,
+        AutoPilotRecommendationKind.InactiveCandidate => PackIconKind.MessageReplyTextOutline,
         _ => PackIconKind.LightbulbOnOutline
     };
 
     private static string ActionLabelFor(AutoPilotDraftActionKind kind, ILanguageService language) => kind switch
     {
-        AutoPilotDraftActionKind.PrepareCandidateMessage => language["AutoPilotPrepareMessage"],
+        AutoPilotDraftActionKind.PrepareMessage => language["AutoPilotPrepareMessage"],
         AutoPilotDraftActionKind.ReviewLesson => language["AutoPilotReviewLesson"],
-        AutoPilotDraftActionKind.ReviewExamErrors => language["AutoPilotReviewExam"],
+        AutoPilotDraftActionKind.ReviewExam => language["AutoPilotReviewExam"],
         AutoPilotDraftActionKind.ScheduleExam => language["AutoPilotScheduleExam"],
         _ => language["ActionOpenCandidate"]
     };

@@ -93,11 +93,11 @@ public sealed partial class CandidateActionCenterViewModel : ObservableObject
 
     public AutoPilotTodayPlan? LatestPlan { get; private set; }
 
-    public int PlanVerifyCount => LatestPlan?.Recommendations.Count(item => item.Priority is AutoPilotPriority.Essential or AutoPilotPriority.Critical) ?? 0;
+    public int PlanVerifyCount => LatestPlan?.Recommendations.Count(item => item.Priority is AutoPilotPriority.Blocker or AutoPilotPriority.Urgent) ?? 0;
 
-    public int PlanDocumentCount => LatestPlan?.Recommendations.Count(item => item.Kind is AutoPilotRecommendationKind.DocumentAttention or AutoPilotRecommendationKind.MissingDocuments) ?? 0;
+    public int PlanDocumentCount => LatestPlan?.Recommendations.Count(item => item.Kind is AutoPilotRecommendationKind.TomorrowExamMissingDocuments or AutoPilotRecommendationKind.MissingDocuments) ?? 0;
 
-    public int PlanPaymentCount => LatestPlan?.Recommendations.Count(item => item.Kind == AutoPilotRecommendationKind.PaymentAttention) ?? 0;
+    public int PlanPaymentCount => LatestPlan?.Recommendations.Count(item => item.Kind == AutoPilotRecommendationKind.BalanceDue) ?? 0;
 
     public int PlanOpportunityCount => LatestPlan?.OpportunityCount ?? 0;
 
@@ -193,8 +193,8 @@ public sealed partial class CandidateActionCenterViewModel : ObservableObject
                 includeFinance);
         }
 
-        var planner = new AutoPilotPlanner();
-        var plan = planner.CreateTodayPlan(students, payments, lessons, exams, instructors, vehicles, callLogs, AlgeriaBusinessTime.Today);
+        var plan = AutoPilotTodayPlanner.Build(new AutoPilotTodaySnapshot(
+            AlgeriaBusinessTime.Today, students, payments, lessons, exams, instructors, vehicles, callLogs, includeFinance));
         LatestPlan = plan;
         RebuildRecommendations(plan, students);
 
@@ -499,10 +499,10 @@ public sealed partial class CandidateActionCenterViewModel : ObservableObject
         {
             // Payment recommendations are removed from the stored plan too, so PlanPaymentCount
             // drops to zero.
-            LatestPlan = LatestPlan.Value with
+            LatestPlan = LatestPlan with
             {
-                Recommendations = LatestPlan.Value.Recommendations
-                    .Where(item => item.Kind != AutoPilotRecommendationKind.PaymentAttention)
+                Recommendations = LatestPlan.Recommendations
+                    .Where(item => item.Kind != AutoPilotRecommendationKind.BalanceDue)
                     .ToArray()
             };
         }

@@ -1,11 +1,7 @@
 using System.Security;
 using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
-using PribeVo.App.Models;
-using PribeVo.Core.Finance;
 using PribeVo.Core.Models;
-using PribeVo.Core.Operations;
-using PribeVo.Data.Repositories;
 namespace PribeVo.App.ViewModels;
 
 public sealed record CandidateActionItem(

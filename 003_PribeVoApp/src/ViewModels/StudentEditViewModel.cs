@@ -724,7 +724,7 @@ public sealed partial class StudentEditViewModel : ObservableObject
     public string FullNameOcrConfidence => FormatOcrConfidence(DocumentField.FullName);
     public string BirthDateOcrConfidence => FormatOcrConfidence(DocumentField.BirthDate);
     public string BirthPlaceOcrConfidence => FormatOcrConfidence(DocumentField.BirthPlace);
-    public string NationalIdOcrConfidence => FormatOcrConfidence(DocumentField.NationalId);
+    public string NationalIdOcrConfidence => FormatOcrConfidence(DocumentField.NationalIdNumber);
     public string AddressOcrConfidence => FormatOcrConfidence(DocumentField.Address);
     public string WilayaOcrConfidence => FormatOcrConfidence(DocumentField.Wilaya);
     public string CommuneOcrConfidence => FormatOcrConfidence(DocumentField.Commune);
@@ -1142,7 +1142,7 @@ public sealed partial class StudentEditViewModel : ObservableObject
                 DocumentField.BirthDate => current.BirthDate == requestBaseline.BirthDate,
                 DocumentField.BirthPlace => string.Equals(
                     current.BirthPlace, requestBaseline.BirthPlace, StringComparison.Ordinal),
-                DocumentField.NationalId => string.Equals(
+                DocumentField.NationalIdNumber => string.Equals(
                     current.NationalIdNumber, requestBaseline.NationalIdNumber, StringComparison.Ordinal),
                 DocumentField.Address => string.Equals(
                     current.Address, requestBaseline.Address, StringComparison.Ordinal),
@@ -1262,7 +1262,7 @@ public sealed partial class StudentEditViewModel : ObservableObject
         {
             BirthPlace = birthPlace;
         }
-        if (values.TryGetValue(DocumentField.NationalId, out var nationalId))
+        if (values.TryGetValue(DocumentField.NationalIdNumber, out var nationalId))
         {
             NationalIdNumber = nationalId;
         }
@@ -1290,7 +1290,7 @@ public sealed partial class StudentEditViewModel : ObservableObject
             case DocumentKind.BirthCertificate:
                 BirthCertificateReceived = true;
                 break;
-            case DocumentKind.ProofOfResidence:
+            case DocumentKind.ResidenceCertificate:
                 ResidenceCertificateReceived = true;
                 break;
             case DocumentKind.MedicalCertificate:
@@ -1405,7 +1405,7 @@ public sealed partial class StudentEditViewModel : ObservableObject
         DocumentField.FullName => Language["FullName"],
         DocumentField.BirthDate => Language["BirthDate"],
         DocumentField.BirthPlace => Language["BirthPlace"],
-        DocumentField.NationalId => Language["NationalId"],
+        DocumentField.NationalIdNumber => Language["NationalId"],
         DocumentField.Address => Language["Address"],
         DocumentField.Wilaya => Language["Wilaya"],
         DocumentField.Commune => Language["Commune"],

@@ -1,6 +1,4 @@
-using PribeVo.Data.Models;
 using PribeVo.App.Services;
-using PribeVo.Core.Calculations;
 using MaterialDesignThemes.Wpf;
 
 namespace PribeVo.App.ViewModels;

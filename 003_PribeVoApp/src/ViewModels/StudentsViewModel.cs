@@ -416,7 +416,7 @@ public sealed partial class StudentsViewModel : ObservableObject
             DrivingStatus = "Non commence"
         };
         vm.InitializeAutoDossier();
-        vm.ApplyPermitDefaults(usePersonalizedDefaults: true);
+        vm.ApplyPermitDefaults(applyDefaultPrice: true);
         vm.DuplicateWarningProvider = FindDuplicateWarningAsync;
         return vm;
     }
@@ -424,7 +424,7 @@ public sealed partial class StudentsViewModel : ObservableObject
     private StudentEditViewModel CreateEditViewModel(Student candidate)
     {
         var vm = StudentEditViewModel.FromEntity(candidate, _language, PermitTypeProvider, () => AppPermissionService.CanManagePayments);
-        vm.ApplyPermitDefaults(usePersonalizedDefaults: false);
+        vm.ApplyPermitDefaults(applyDefaultPrice: false);
         vm.DuplicateWarningProvider = FindDuplicateWarningAsync;
         return vm;
     }
@@ -516,12 +516,12 @@ public sealed partial class StudentsViewModel : ObservableObject
                         receiptTransaction = await db.Database.BeginTransactionAsync();
 
                     var receiptState = applicationBatch is null
-                        ? MobileDocumentCaptureApplicationState.New
+                        ? MobileDocumentCaptureApplicationState.NotApplied
                         : await MobileDocumentCaptureApplicationReceiptStore.GetStateAsync(db, applicationBatch);
                     // A batch that was already applied rolls back and stops without writing. The
                     // screen still reloads and reports success, but no audit entry is written and
                     // StudentsChanged is not raised.
-                    if (receiptState == MobileDocumentCaptureApplicationState.AlreadyApplied)
+                    if (receiptState == MobileDocumentCaptureApplicationState.Applied)
                     {
                         alreadyApplied = true;
                         if (receiptTransaction is not null)

@@ -259,7 +259,7 @@ public partial class StudentEditDialog : Window
     {
         if (DataContext is StudentEditViewModel viewModel)
         {
-            viewModel.ApplyPermitDefaults(savedOnly: false);
+            viewModel.ApplyPermitDefaults(applyDefaultPrice: false);
             viewModel.CommandDockMessage = viewModel.Language["CandidatePermitSettingsApplied"];
         }
     }
@@ -274,7 +274,7 @@ public partial class StudentEditDialog : Window
             return;
         }
 
-        viewModel.ApplyPermitDefaults(savedOnly: true);
+        viewModel.ApplyPermitDefaults(applyDefaultPrice: true);
         viewModel.CommandDockMessage = viewModel.Language["CandidateTariffApplied"];
     }
 
