@@ -378,16 +378,16 @@ public partial class MainWindow : Window
             communicationContext.Student,
             shell.Language,
             communicationContext.TemplateEligibility.UpcomingExam,
-            openCatalog: () => shell.DemandOperation(Core.Security.AppOperation.ManageStudents),
-            communicationCatalog: catalog,
+            demandContactOperation: () => shell.DemandOperation(Core.Security.AppOperation.ManageStudents),
+            catalog: catalog,
             templateEligibility: communicationContext.TemplateEligibility,
-            hasPaymentAccess: () => shell.CanManagePayments,
-            openStudentPaymentEditor: () => shell.DemandOperation(Core.Security.AppOperation.ManagePayments),
-            openTemplateCatalog: () => shell.DemandOperation(Core.Security.AppOperation.ManageSettings),
+            canManagePayments: () => shell.CanManagePayments,
+            demandPaymentOperation: () => shell.DemandOperation(Core.Security.AppOperation.ManagePayments),
+            demandExportOperation: () => shell.DemandOperation(Core.Security.AppOperation.ManageSettings),
             mobileCompanionService: shell.MobileCompanionService,
             mobileTeamAccessService: shell.MobileTeamAccessService,
-            currentUser: shell.CurrentUser,
-            preferredTemplateCode: preferredTemplateCode)
+            localUser: shell.CurrentUser,
+            preferredTemplateKey: preferredTemplateCode)
         {
             Owner = this
         };

@@ -305,7 +305,7 @@ public partial class CandidateCallDialog : Window
 
                 targetsForPicker = discovery.Targets;
                 _phoneUnavailableDetail = targetsForPicker.Count == 0
-                    ? CandidatePhonePresencePresentation.UnavailableHint(_language.IsRightToLeft, linked: false)
+                    ? CandidatePhonePresencePresentation.UnavailableHint(_language.IsRightToLeft, paired: false)
                     : string.Empty;
             }
             if (_lifetimeCts.IsCancellationRequested)
@@ -1111,11 +1111,11 @@ public partial class CandidateCallDialog : Window
             PhoneDestinationTitle.Text = _selectedPhoneTarget?.DeviceLabel ?? "PribeVo Mobile";
             PhoneDestinationDetail.Text = CandidatePhonePresencePresentation.UnavailableDetail(
                 _language.IsRightToLeft,
-                linked: _selectedPhoneTarget is not null);
+                paired: _selectedPhoneTarget is not null);
             PhoneDestinationDetail.ToolTip = string.IsNullOrWhiteSpace(_phoneUnavailableDetail)
                 ? CandidatePhonePresencePresentation.UnavailableHint(
                     _language.IsRightToLeft,
-                    linked: _selectedPhoneTarget is not null)
+                    paired: _selectedPhoneTarget is not null)
                 : _phoneUnavailableDetail;
         }
         else
