@@ -25,6 +25,16 @@ internal sealed record MobilePhonePresence(
         DeliveryMode == MobilePhoneDeliveryMode.Notification;
 }
 
+/// <summary>
+/// How the phone receives a queued request: while the app is open, or through a system
+/// notification it answers in the background.
+/// </summary>
+internal enum MobilePhoneDeliveryMode
+{
+    Foreground,
+    Notification,
+}
+
 internal sealed class MobileCompanionException(string code, string message) : Exception(message)
 {
     /// <summary>
