@@ -892,7 +892,7 @@ public partial class CandidateCallDialog : Window
     private async void Sms_Click(object sender, RoutedEventArgs e)
         => await BeginCommunicationAsync(
             CandidateCommunicationIntent.Message,
-            route => route == CandidateCommunicationRoute.PribeVoMobileSms);
+            route => route == CandidateCommunicationRoute.PhoneSms);
 
     private async void Call_Click(object sender, RoutedEventArgs e)
         => await BeginCommunicationAsync(
@@ -933,8 +933,8 @@ public partial class CandidateCallDialog : Window
     }
 
     private static bool IsWhatsAppMessageRoute(CandidateCommunicationRoute route)
-        => route is CandidateCommunicationRoute.WhatsAppDesktopMessage or
-                    CandidateCommunicationRoute.PribeVoMobileWhatsApp;
+        => route is CandidateCommunicationRoute.WindowsWhatsAppMessage or
+                    CandidateCommunicationRoute.PhoneWhatsAppMessage;
 
     private CandidateCommunicationRoute? PreferredRouteForSelectedDestination(
         IReadOnlyList<CandidateCommunicationRoute> routes)
@@ -1001,26 +1001,26 @@ public partial class CandidateCallDialog : Window
             HideRouteChoices(keepProgress: true);
             switch (route)
             {
-                case CandidateCommunicationRoute.PribeVoMobileCall:
+                case CandidateCommunicationRoute.PhoneCall:
                     await LaunchOnConnectedPhoneAsync("call", string.Empty);
                     break;
-                case CandidateCommunicationRoute.PribeVoMobileSms:
+                case CandidateCommunicationRoute.PhoneSms:
                     await LaunchOnConnectedPhoneAsync("sms", SelectedWhatsAppMessage);
                     break;
-                case CandidateCommunicationRoute.PribeVoMobileWhatsApp:
+                case CandidateCommunicationRoute.PhoneWhatsAppMessage:
                     await LaunchOnConnectedPhoneAsync("whatsapp", SelectedWhatsAppMessage);
                     break;
-                case CandidateCommunicationRoute.PribeVoMobileWhatsAppCall:
+                case CandidateCommunicationRoute.PhoneWhatsAppCall:
                     await LaunchOnConnectedPhoneAsync("whatsapp_call", string.Empty);
                     break;
-                case CandidateCommunicationRoute.WhatsAppDesktopMessage:
+                case CandidateCommunicationRoute.WindowsWhatsAppMessage:
                     EnsureWindowsWhatsAppAvailable();
                     OpenExternal(BuildWhatsAppDesktopUrl(true));
                     MessageWasSent = true;
-                    LocallyLaunchedMessageChannel = CandidateCommunicationChannel.DesktopWhatsApp;
+                    LocallyLaunchedMessageChannel = CandidateCommunicationChannel.WhatsApp;
                     DialogResult = true;
                     break;
-                case CandidateCommunicationRoute.WhatsAppDesktopCall:
+                case CandidateCommunicationRoute.WindowsWhatsAppCall:
                     EnsureWindowsWhatsAppAvailable();
                     // Opens the candidate's contact in WhatsApp Desktop; the call itself is started there.
                     OpenExternal(BuildWhatsAppDesktopUrl(false));
@@ -1297,7 +1297,7 @@ public partial class CandidateCallDialog : Window
             : [];
 
         var messageRoutes = templates.Where(IsWhatsAppMessageRoute).ToArray();
-        var smsAvailable = templates.Contains(CandidateCommunicationRoute.PribeVoMobileSms);
+        var smsAvailable = templates.Contains(CandidateCommunicationRoute.PhoneSms);
         var selectedPhoneUnavailable = PhoneDestinationRadio.IsChecked == true && _phoneSelection.ContactDenied;
         CallButton.IsEnabled = !_destinationBusy && !selectedPhoneUnavailable && callRoutes.Count > 0;
         SmsButton.IsEnabled = !_destinationBusy && !selectedPhoneUnavailable && smsAvailable;
@@ -1385,19 +1385,19 @@ public partial class CandidateCallDialog : Window
     }
 
     private static bool IsPhoneRoute(CandidateCommunicationRoute route)
-        => route is CandidateCommunicationRoute.PribeVoMobileCall or
-           CandidateCommunicationRoute.PribeVoMobileSms or
-           CandidateCommunicationRoute.PribeVoMobileWhatsApp or
-           CandidateCommunicationRoute.PribeVoMobileWhatsAppCall;
+        => route is CandidateCommunicationRoute.PhoneCall or
+           CandidateCommunicationRoute.PhoneSms or
+           CandidateCommunicationRoute.PhoneWhatsAppMessage or
+           CandidateCommunicationRoute.PhoneWhatsAppCall;
 
     /// <summary>
     /// Call routes map to Call and every other route maps to Message. This mapping must stay
     /// aligned with the routes listed in IsPhoneRoute.
     /// </summary>
     private static CandidateCommunicationIntent IntentForRoute(CandidateCommunicationRoute route)
-        => route is CandidateCommunicationRoute.PribeVoMobileCall or
-           CandidateCommunicationRoute.PribeVoMobileWhatsAppCall or
-           CandidateCommunicationRoute.WhatsAppDesktopCall
+        => route is CandidateCommunicationRoute.PhoneCall or
+           CandidateCommunicationRoute.PhoneWhatsAppCall or
+           CandidateCommunicationRoute.WindowsWhatsAppCall
             ? CandidateCommunicationIntent.Call
             : CandidateCommunicationIntent.Message;
 
