@@ -60,4 +60,15 @@ public sealed class CommunicationTests
         Assert.Contains("13/06/2025 à 09:00, au centre Centre Es Senia, Oran.\nLocalisation Google Maps : https://www.google.com/maps/search/?api=1&query=Centre+Es+Senia%2C+Oran",
             WhatsAppMessageTemplateSettings.Render(CandidateWhatsAppMessageTemplates.ExamAppointmentFrench, Candidate(), new(), false, eligibility.UpcomingExam, true));
     }
+
+    [Fact]
+    public async Task Without_a_licence_only_the_free_general_template_is_offered()
+    {
+        using var _ = new TestDatabase();
+
+        var catalog = await new PribeVoCommunicationTemplateService(PribeVoLicenseServiceFactory.Create()).GetCatalogAsync();
+
+        Assert.Equal([GeneralContact], catalog.Templates.Select(template => template.Code));
+        Assert.True(catalog is { PremiumEnabled: false, IsOffline: true, IsResolved: false });
+    }
 }
