@@ -133,9 +133,9 @@ public static class AlgeriaGeoData
         }
 
         var folded = string.Join(' ', builder.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries));
-        foreach (var label in labels)
+        foreach (var label in labels.Select(label => Fold(label, [])))
         {
-            if (folded.Length > label.Length && folded.StartsWith(label + " ", StringComparison.Ordinal))
+            if (folded.StartsWith(label + " ", StringComparison.Ordinal))
                 return folded[(label.Length + 1)..];
         }
         return folded;
