@@ -26,8 +26,8 @@ public sealed class PaymentProofCommitService
         if (!AppPermissionService.CanManagePayments)
         {
             return new PaymentProofCommitResult(
-                Success: false,
-                AlreadyExists: false,
+                Created: false,
+                DuplicateDetected: false,
                 PaymentId: null,
                 Message: _language["PermissionDenied"]);
         }
@@ -35,8 +35,8 @@ public sealed class PaymentProofCommitService
         if (request.StudentId <= 0 || request.Amount <= 0 || editDialogHost is null)
         {
             return new PaymentProofCommitResult(
-                Success: false,
-                AlreadyExists: false,
+                Created: false,
+                DuplicateDetected: false,
                 PaymentId: null,
                 Message: _language["Save"]);
         }

@@ -19,21 +19,21 @@ internal static class CloudOcrRecoveryPolicy
         if (analysis.Fields.Count == 0 || analysis.Fields.Average(item => item.Confidence) < 0.72)
             return true;
 
-        // For NationalId, && binds tighter than ||: the cloud is tried when Name is missing, or
-        // when Nin, OfficeCode and OfficeCenter are all missing.
+        // For NationalIdentityCard, && binds tighter than ||: the cloud is tried when FullName is
+        // missing, or when NationalIdNumber, OfficeCode and OfficeCenter are all missing.
         return analysis.Kind switch
         {
             DocumentKind.Passport or DocumentKind.ResidencePermit =>
-                Missing(analysis, DocumentField.Name) ||
-                Missing(analysis, DocumentField.DateOfBirth) ||
+                Missing(analysis, DocumentField.FullName) ||
+                Missing(analysis, DocumentField.BirthDate) ||
                 (Missing(analysis, DocumentField.DocumentNumber) && Missing(analysis, DocumentField.ExpiryDate)),
 
             DocumentKind.DriversLicense =>
-                Missing(analysis, DocumentField.Name) || Missing(analysis, DocumentField.DateOfBirth),
+                Missing(analysis, DocumentField.FullName) || Missing(analysis, DocumentField.BirthDate),
 
-            DocumentKind.NationalId =>
-                Missing(analysis, DocumentField.Name) ||
-                Missing(analysis, DocumentField.Nin) &&
+            DocumentKind.NationalIdentityCard =>
+                Missing(analysis, DocumentField.FullName) ||
+                Missing(analysis, DocumentField.NationalIdNumber) &&
                 Missing(analysis, DocumentField.OfficeCode) &&
                 Missing(analysis, DocumentField.OfficeCenter),
 

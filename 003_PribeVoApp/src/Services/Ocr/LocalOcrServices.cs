@@ -20,7 +20,11 @@ internal readonly record struct NormalizedOcrRegion(double Left, double Top, dou
 /// </summary>
 internal sealed record CivilFocusedOcrPlan(
     NormalizedOcrRegion? AdministrativeRegion,
-    NormalizedOcrRegion? IdentityRegion);
+    NormalizedOcrRegion? IdentityRegion)
+{
+    /// <summary>True when at least one band is to be read again.</summary>
+    public bool HasRegions => AdministrativeRegion is not null || IdentityRegion is not null;
+}
 
 internal static class CivilDocumentFocusedOcrPolicy
 {
@@ -36,7 +40,7 @@ internal static class CivilDocumentFocusedOcrPolicy
         ArgumentNullException.ThrowIfNull(analysis);
 
         // Other document kinds get an empty plan, so no region is read again.
-        if (analysis.Kind is not (DocumentKind.DriversLicense or DocumentKind.NationalId))
+        if (analysis.Kind is not (DocumentKind.DriversLicense or DocumentKind.NationalIdentityCard))
             return new CivilFocusedOcrPlan(null, null);
 
         // Only whether a field is present counts here; its value and confidence are ignored.
@@ -44,13 +48,13 @@ internal static class CivilDocumentFocusedOcrPolicy
         bool officeMissing =
             !presentFields.Contains(DocumentField.OfficeCode) ||
             !presentFields.Contains(DocumentField.OfficeCenter);
-        // The number field checked depends on the kind: LicenseNumber for licences, Nin for ID
-        // cards.
+        // The number field checked depends on the kind: DocumentNumber for licences,
+        // NationalIdNumber for ID cards.
         bool identityMissing =
-            !presentFields.Contains(DocumentField.Name) ||
-            !presentFields.Contains(DocumentField.DateOfBirth) ||
-            (analysis.Kind == DocumentKind.DriversLicense && !presentFields.Contains(DocumentField.LicenseNumber)) ||
-            (analysis.Kind == DocumentKind.NationalId && !presentFields.Contains(DocumentField.Nin));
+            !presentFields.Contains(DocumentField.FullName) ||
+            !presentFields.Contains(DocumentField.BirthDate) ||
+            (analysis.Kind == DocumentKind.DriversLicense && !presentFields.Contains(DocumentField.DocumentNumber)) ||
+            (analysis.Kind == DocumentKind.NationalIdentityCard && !presentFields.Contains(DocumentField.NationalIdNumber));
 
         return new CivilFocusedOcrPlan(
             officeMissing ? AdministrativeBand : null,

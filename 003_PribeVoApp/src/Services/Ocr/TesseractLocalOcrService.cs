@@ -7,6 +7,7 @@ using TesseractOCR;
 using TesseractOCR.Enums;
 using TesseractOCR.Exceptions;
 using TesseractOCR.Pix;
+using Pix = TesseractOCR.Pix;
 using ZXing;
 using ZXing.Common;
 using ZXing.Windows.Compatibility;
@@ -290,7 +291,7 @@ public sealed class TesseractLocalOcrService : ILocalOcrService, IDisposable
             // A decoded barcode is given full confidence because its payload is not OCR-estimated.
             return new OcrPass(payload, 1d);
         }
-        catch (Exception exception) when (exception is IOException or NotSupportedException or InvalidOperationException or ArgumentException or FormatException)
+        catch (Exception exception) when (exception is IOException or NotSupportedException or InvalidOperationException or ArgumentException or System.FormatException)
         {
             return OcrPass.Empty;
         }

@@ -18,4 +18,6 @@ public enum DocumentField
     IssueDate,
     ExpiryDate,
     IssuingAuthority,
+    OfficeCode,
+    OfficeCenter,
 }

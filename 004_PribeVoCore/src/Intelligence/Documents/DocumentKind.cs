@@ -13,4 +13,6 @@ public enum DocumentKind
     BloodTypeCard,
     PaymentProof,
     Passport,
+    DriversLicense,
+    ResidencePermit,
 }
