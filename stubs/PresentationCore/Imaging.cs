@@ -11,7 +11,7 @@ namespace System.Windows.Media
     {
         internal PixelFormat(int bitsPerPixel) => BitsPerPixel = bitsPerPixel;
 
-        public int BitsPerPixel { get; }
+        internal int BitsPerPixel { get; }
 
         public bool Equals(PixelFormat other) => BitsPerPixel == other.BitsPerPixel;
 
@@ -39,13 +39,10 @@ namespace System.Windows.Media.Imaging
         PreservePixelFormat = 1,
         DelayCreation = 2,
         IgnoreColorProfile = 4,
-        IgnoreImageCache = 8,
     }
 
     public enum BitmapCacheOption
     {
-        Default = 0,
-        OnDemand = 0,
         OnLoad = 1,
         None = 2,
     }

@@ -8,8 +8,6 @@ using PribeVo.Data;
 
 namespace PribeVo.App.ViewModels;
 
-public sealed record ChoiceOption(string Value, string Label);
-
 public sealed class ContactRecordItem
 {
     public required CandidateCallLog Log { get; init; }

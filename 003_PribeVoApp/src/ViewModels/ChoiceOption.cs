@@ -1,0 +1,3 @@
+namespace PribeVo.App.ViewModels;
+
+public sealed record ChoiceOption(string Value, string Label);
