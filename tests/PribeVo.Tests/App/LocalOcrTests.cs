@@ -47,14 +47,14 @@ public sealed class LocalOcrTests : IDisposable
             "Nom : BENALI",
             "Prénom : Amina",
             "Né le : 15/04/1999",
-            "Commune : ADRAR");
+            "Commune : BAB EZZOUAR");
         var result = await ReadAsync(image);
 
         var analysis = new AlgerianOcrGeoResolver().Enrich(Analyze(result), result.Text);
 
         Assert.Equal(DocumentKind.BirthCertificate, analysis.Kind);
-        Assert.Equal("Adrar", analysis.Find(DocumentField.Wilaya)?.Value);
-        Assert.Equal("Adrar", analysis.Find(DocumentField.Commune)?.Value);
+        Assert.Equal("Alger", analysis.Find(DocumentField.Wilaya)?.Value);
+        Assert.Equal("Bab Ezzouar", analysis.Find(DocumentField.Commune)?.Value);
     }
 
     [Fact]

@@ -1,3 +1,0 @@
-namespace PribeVo.App.ViewModels;
-
-public sealed record ChoiceOption(string Value, string Label);
