@@ -112,6 +112,7 @@ public sealed class LocalOcrTests : IDisposable
         Assert.Equal(LocalOcrReadStatus.Unavailable, (await ocr.ReadAsync(image)).Status);
     }
 
+    // Statuses by name: xunit discovers no case of a theory whose inline data holds an App enum.
     [Theory]
     [InlineData("scan.pdf", "%PDF-1.7", nameof(LocalOcrReadStatus.UnsupportedFormat))]
     [InlineData("scan.png", "not an image", nameof(LocalOcrReadStatus.InvalidImage))]
