@@ -45,14 +45,15 @@ public sealed class LicenceServerFixture : IDisposable
     public string Downloads { get; }
 
     /// <summary>
-    /// The service as the App builds it: its product, its trust roots, the stand-in's endpoint.
+    /// The service as the App builds it: its product, its trust roots, the stand-in's endpoint
+    /// (or the one given).
     /// </summary>
-    public WellaliaLocalLicenseService CreateService() => new(new WellaliaLicenseServiceOptions
+    public WellaliaLocalLicenseService CreateService(Uri? endpoint = null) => new(new WellaliaLicenseServiceOptions
     {
         ProductCode = "PRIBEVO",
         ProductName = "PribeVo",
         AppVersion = "1.2.0",
-        Endpoint = Endpoint,
+        Endpoint = endpoint ?? Endpoint,
         LicenseKeyId = PribeVoTrustRoots.GetLicenseSigningKeyId(),
         LicensePublicKeyPem = PribeVoTrustRoots.GetLicensePublicKeyPem(),
         ReleaseKeyId = PribeVoTrustRoots.GetReleaseSigningKeyId(),
