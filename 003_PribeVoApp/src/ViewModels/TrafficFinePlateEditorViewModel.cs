@@ -2,8 +2,6 @@ using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using PribeVo.Core.DTOs;
-using PribeVo.Core.Services.Interfaces;
 using PribeVo.Data;
 
 namespace PribeVo.App.ViewModels;

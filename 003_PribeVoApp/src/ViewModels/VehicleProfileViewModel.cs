@@ -122,18 +122,19 @@ public sealed partial class VehicleProfileViewModel : ObservableObject
             .Where(x => x.VehicleId == Vehicle.Id).OrderByDescending(x => x.AddedOn).ToListAsync());
         Replace(Incidents, await db.VehicleIncidents.AsNoTracking()
             .Where(x => x.VehicleId == Vehicle.Id).OrderByDescending(x => x.IncidentOn).ToListAsync());
-        var lessons = await db.Lessons.AsNoTracking().Include(x => x.Student).Include(x => x.Instructor)
-            .Where(x => x.VehicleId == Vehicle.Id || x.Instructor!.VehicleId == Vehicle.Id)
-            .OrderByDescending(x => x.ScheduledStart).Take(150)
+        var unknownStudent = Language["UnknownStudent"];
+        var lessons = await db.Lessons.AsNoTracking()
+            .Where(x => x.VehicleId == Vehicle.Id)
+            .OrderByDescending(x => x.StartsAt).Take(150)
             .Select(x => new VehicleScheduleItem(
-                x.ScheduledStart,
-                x.ScheduledStart + x.Duration,
-                x.Student != null ? $"{x.Student.FirstName} {x.Student.LastName}" : Language["UnknownStudent"],
-                x.Instructor!.FullName,
-                x.VehicleId == Vehicle.Id ? Language["VehicleHasAssignment"] : Language["VehicleViaInstructor"],
-                ((PribeVo.Core.Models.LessonType)x.Type).GetDescription(),
-                ((PribeVo.Core.Models.LessonStatus)x.Status).GetDescription(),
-                x.DurationMinutes)).ToListAsync();
+                x.Id,
+                x.StartsAt,
+                x.DurationMinutes,
+                x.Status,
+                x.LessonType,
+                db.Students.Where(s => s.Id == x.StudentId).Select(s => s.FullName).FirstOrDefault() ?? unknownStudent,
+                db.Instructors.Where(i => i.Id == x.InstructorId).Select(i => i.FullName).FirstOrDefault() ?? string.Empty))
+            .ToListAsync();
 
         Replace(Schedule, lessons);
         // The order matters: metrics read the refreshed collections, the timeline reads Schedule,
@@ -186,9 +187,9 @@ public sealed partial class VehicleProfileViewModel : ObservableObject
             : null;
 
         // This query is not limited to the 150 lessons loaded for the schedule, so revenue covers
-        // every completed lesson on this vehicle or on its instructor's assigned vehicle.
+        // every completed lesson on this vehicle.
         var lessonRows = await db.Lessons.AsNoTracking()
-            .Where(x => (x.VehicleId == Vehicle.Id || x.Instructor!.VehicleId == Vehicle.Id) && x.Status == (int)LessonStatus.Completed)
+            .Where(x => x.VehicleId == Vehicle.Id && x.Status == PlanningStatusPolicy.LessonCompleted)
             .Select(x => new { x.StudentId })
             .ToListAsync();
         var candidateIds = lessonRows.Select(x => x.StudentId).Distinct().ToArray();
@@ -196,7 +197,7 @@ public sealed partial class VehicleProfileViewModel : ObservableObject
             .Select(x => new { x.Id, x.FinalPrice })
             .ToListAsync();
         var allCounts = await db.Lessons.AsNoTracking()
-            .Where(x => candidateIds.Contains(x.StudentId) && x.Status != (int)LessonStatus.Cancelled)
+            .Where(x => candidateIds.Contains(x.StudentId) && x.Status != PlanningStatusPolicy.LessonCancelled)
             .GroupBy(x => x.StudentId)
             .Select(g => new { StudentId = g.Key, Count = g.Count() })
             .ToDictionaryAsync(x => x.StudentId, x => x.Count);
@@ -497,7 +498,7 @@ public sealed partial class VehicleProfileViewModel : ObservableObject
             }
             // Both demands must pass before a record is written.
             DemandOperation(AppOperation.Edit);
-            DemandOperation(AppOperation.ManageBackups);
+            DemandOperation(AppOperation.Backup);
             return true;
         }
         catch (UnauthorizedAccessException)
