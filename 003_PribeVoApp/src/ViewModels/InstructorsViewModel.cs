@@ -281,6 +281,39 @@ public sealed partial class InstructorsViewModel : ObservableObject, IWorkspaceP
         }
     }
 
+    /// <summary>
+    /// The bulk form of Delete: one confirmation, then each instructor is deleted, or only
+    /// deactivated when lessons refer to it.
+    /// </summary>
+    public async Task DeleteManyAsync(IReadOnlyList<Instructor> items)
+    {
+        if (items.Count == 0 || !AppPermissionService.CanDeleteRecords || !EnsureCanRead()
+            || PribeVoMessageBox.Show(string.Format(Language["ContextSelectionSummary"], items.Count), Language["Delete"],
+                MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+            return;
+
+        var ids = items.Select(item => item.Id).ToArray();
+        await using (var db = _dbContextFactory.CreateDbContext())
+        {
+            var referenced = await db.Lessons.Where(item => ids.Contains(item.InstructorId)).Select(item => item.InstructorId).Distinct().ToListAsync();
+            foreach (var instructor in await db.Instructors.Where(item => ids.Contains(item.Id)).ToListAsync())
+            {
+                if (referenced.Contains(instructor.Id))
+                    instructor.IsActive = false;
+                else
+                    db.Instructors.Remove(instructor);
+            }
+
+            await db.SaveChangesAsync();
+            foreach (var item in items)
+                await AuditLogService.RecordAsync(_dbContextFactory, referenced.Contains(item.Id) ? "instructor_deactivated" : "instructor_deleted", "instructors", item.FullName, item.Id);
+        }
+
+        SelectedInstructor = null;
+        StatusMessage = Language["Delete"];
+        await LoadAsync();
+    }
+
     private bool EnsureCanRead()
     {
         if (AppPermissionService.IsAdmin)

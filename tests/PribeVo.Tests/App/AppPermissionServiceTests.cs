@@ -3,6 +3,10 @@ using PribeVo.Core.Models;
 
 namespace PribeVo.Tests.App;
 
+/// <summary>
+/// The signed-in user is process-wide, so this runs apart from the tests that sign one in.
+/// </summary>
+[Collection("Data")]
 public sealed class AppPermissionServiceTests
 {
     public static TheoryData<User, bool, bool[]> Cases => new()
