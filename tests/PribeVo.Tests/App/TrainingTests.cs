@@ -234,9 +234,9 @@ public sealed class TrainingTests : IDisposable
     }
 
     [Fact]
-    public async Task A_permit_type_tariff_is_edited_and_audited()
+    public async Task A_permit_type_tariff_is_edited_then_priced_into_a_new_candidate()
     {
-        _data.Add(new PermitType { Category = "B", DisplayName = "Permis B", BasePrice = 30000m, CodeHoursRequired = 20, DrivingHoursRequired = 25 });
+        _data.Add(new PermitType { Category = "B", DisplayName = "Permis B", BasePrice = 30000m, TrainingPeriodMonths = 4, CodeHoursRequired = 20, DrivingHoursRequired = 25 });
         var permits = new PermitTypesViewModel(_data.Factory, _language)
         {
             EditDialogHost = editor =>
@@ -248,11 +248,24 @@ public sealed class TrainingTests : IDisposable
         };
         await permits.LoadAsync();
         permits.SelectedPermitType = permits.PermitTypes[0];
-
         await permits.EditCommand.ExecuteAsync(null);
 
-        Assert.Equal((34000m, "رخصة ب", 45), (permits.PermitTypes[0].BasePrice, permits.PermitTypes[0].DisplayNameAr, permits.TotalRequiredHours));
+        // The candidate list reads the permit types the permits module holds, as the shell wires it.
+        var students = new StudentsViewModel(_data.Factory, _language)
+        {
+            PermitTypeProvider = () => permits.PermitTypes,
+            EditDialogHost = editor =>
+            {
+                editor.FullName = "Lina Kaci";
+                return Task.FromResult(true);
+            }
+        };
+        await students.NewCommand.ExecuteAsync(null);
+
         await using var db = _data.Factory.CreateDbContext();
+        var lina = await db.Students.SingleAsync(student => student.FullName == "Lina Kaci");
+        Assert.Equal(("B", 34000m, 34000m), (lina.LicenseCategory, lina.BasePrice, lina.FinalPrice));
+        Assert.Equal(("رخصة ب", 45), (permits.PermitTypes[0].DisplayNameAr, permits.TotalRequiredHours));
         Assert.True(await db.AuditLogs.AnyAsync(log => log.ActionKey == "permit_type_updated" && log.EntityId == permits.PermitTypes[0].Id));
     }
 
