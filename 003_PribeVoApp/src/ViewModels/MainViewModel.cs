@@ -158,4 +158,3 @@ public sealed record LocalLoginUserOption(string UserName, string DisplayName, R
         };
     }
 }
-public sealed record LookupOption(int Id, string Label);

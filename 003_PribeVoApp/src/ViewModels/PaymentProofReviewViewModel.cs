@@ -288,12 +288,12 @@ public sealed partial class PaymentProofReviewViewModel : ObservableObject
         return string.Join(" · ", match.Signals
             .Select(signal => signal.Signal switch
             {
-                PaymentProofMatchSignal.RegistrationNumber => Text("رقم الملف مطابق", "Dossier identique"),
-                PaymentProofMatchSignal.Phone => Text("الهاتف مطابق", "Téléphone identique"),
-                PaymentProofMatchSignal.ExactName => Text("الاسم مطابق", "Nom très proche"),
-                PaymentProofMatchSignal.TokenTwoOfThree => Text("الاسم متشابه", "Nom similaire"),
-                PaymentProofMatchSignal.RemainingBalance => Text("الباقي مطابق", "Solde exact"),
-                PaymentProofMatchSignal.AmountRange => Text("المبلغ محتمل", "Montant plausible"),
+                PaymentProofMatchSignal.ExactRegistrationNumber => Text("رقم الملف مطابق", "Dossier identique"),
+                PaymentProofMatchSignal.ExactPhone => Text("الهاتف مطابق", "Téléphone identique"),
+                PaymentProofMatchSignal.StrongName => Text("الاسم مطابق", "Nom très proche"),
+                PaymentProofMatchSignal.SimilarName => Text("الاسم متشابه", "Nom similaire"),
+                PaymentProofMatchSignal.ExactRemainingAmount => Text("الباقي مطابق", "Solde exact"),
+                PaymentProofMatchSignal.PlausibleAmount => Text("المبلغ محتمل", "Montant plausible"),
                 _ => string.Empty
             })
             .Where(value => value.Length > 0));
@@ -303,7 +303,7 @@ public sealed partial class PaymentProofReviewViewModel : ObservableObject
     {
         switch (assessment.Kind)
         {
-            case PaymentProofDuplicateKind.SameFile:
+            case PaymentProofDuplicateKind.ExactFile:
                 DuplicateTitle = Text("إثبات مستخدم سابقا", "Justificatif déjà utilisé");
                 DuplicateText = Text(
                     "نفس بصمة الملف موجودة ضمن دفعة مقبولة. لا يمكن التأكيد.",
@@ -312,7 +312,7 @@ public sealed partial class PaymentProofReviewViewModel : ObservableObject
                 DuplicateBorderBrush = "#FCA5A5";
                 DuplicateForeground = "#B91C1C";
                 break;
-            case PaymentProofDuplicateKind.SameOperation:
+            case PaymentProofDuplicateKind.SameTransaction:
                 DuplicateTitle = Text("عملية مستخدمة سابقا", "Opération déjà rapprochée");
                 DuplicateText = Text(
                     "مرجع العملية والمبلغ أو التاريخ يطابق إثباتا مقبولا. لا يمكن التأكيد.",
@@ -321,7 +321,7 @@ public sealed partial class PaymentProofReviewViewModel : ObservableObject
                 DuplicateBorderBrush = "#FCA5A5";
                 DuplicateForeground = "#B91C1C";
                 break;
-            case PaymentProofDuplicateKind.SameReferenceConflict:
+            case PaymentProofDuplicateKind.ReferenceCollision:
                 DuplicateTitle = Text("مرجع يحتاج التحقق", "Référence à vérifier");
                 DuplicateText = Text(
                     "هذا المرجع موجود لكن بياناته مختلفة. قارن الإثبات قبل المتابعة.",
@@ -336,12 +336,12 @@ public sealed partial class PaymentProofReviewViewModel : ObservableObject
     {
         switch (result.Recommendation)
         {
-            case PaymentProofMatchRecommendation.ManualReview:
+            case PaymentProofMatchRecommendation.NeedsReview:
                 MatchRecommendationText = Text("تحتاج مراجعة", "À vérifier");
                 MatchRecommendationBackground = "#FFF7ED";
                 MatchRecommendationForeground = "#B45309";
                 break;
-            case PaymentProofMatchRecommendation.ConfirmCandidate:
+            case PaymentProofMatchRecommendation.LikelyMatch:
                 MatchRecommendationText = Text("مطابقة مرجحة", "Correspondance probable");
                 MatchRecommendationBackground = "#ECFDF5";
                 MatchRecommendationForeground = "#047857";

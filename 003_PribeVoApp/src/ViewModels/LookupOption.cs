@@ -1,0 +1,3 @@
+namespace PribeVo.App.ViewModels;
+
+public sealed record LookupOption(int Id, string Label);
