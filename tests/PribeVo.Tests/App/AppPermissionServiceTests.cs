@@ -3,6 +3,7 @@ using PribeVo.Core.Models;
 
 namespace PribeVo.Tests.App;
 
+[Collection("Data")]
 public sealed class AppPermissionServiceTests
 {
     public static TheoryData<User, bool, bool[]> Cases => new()
