@@ -3,14 +3,16 @@ using Microsoft.EntityFrameworkCore;
 using PribeVo.App.Services;
 using PribeVo.App.ViewModels;
 using PribeVo.Core.Models;
+using PribeVo.Core.PaymentIntelligence;
 using PribeVo.Core.Services;
+using PribeVo.Data;
 using PribeVo.Tests.Data;
 
 namespace PribeVo.Tests.App;
 
 /// <summary>
-/// Payments and expenses from their module view models down to the database, signed in as the
-/// administrator. The edit hosts play the user filling in and confirming the form.
+/// Payments, expenses and the payment-proof review from their view models down to the database,
+/// signed in as the administrator. The edit hosts play the user filling in and confirming the form.
 /// </summary>
 [Collection("Data")]
 public sealed class FinanceTests : IDisposable
@@ -105,5 +107,34 @@ public sealed class FinanceTests : IDisposable
         await using var db = _data.Factory.CreateDbContext();
         Assert.Equal(saved, await db.Expenses.CountAsync(item => item.Category == "Carburant" && item.Method == "Especes" && item.PaidAt == AlgeriaBusinessTime.Today));
         Assert.Equal(saved, await db.AuditLogs.CountAsync(log => log.ActionKey == "expense_created"));
+    }
+
+    [Fact]
+    public async Task Reviewed_proof_becomes_one_payment_and_its_file_is_refused_the_second_time()
+    {
+        var student = _data.Add(new Student { RegistrationNumber = "AB-2024-X12", FullName = "Amina Benali", FinalPrice = 40000m })[0];
+        var facts = new PaymentProofParser().Parse("Reçu de versement BaridiMob\nDossier : AB-2024-X12\nMontant : 15 000 DA\nDate : 12/03/2025\nRéférence : TX98765432", new string('a', 64));
+        PaymentCandidateProfile[] profiles = [new(student.Id, student.RegistrationNumber, student.FullName, student.Phone, student.RemainingAmount, true)];
+        var commit = new PaymentProofCommitService(_data.Factory, _language);
+        async Task<PaymentProofReviewViewModel> ReviewAsync() => new(_language, "recu.png", facts, new PaymentProofCandidateMatcher().Match(facts, profiles),
+            await new PaymentProofDuplicateLookupService(_data.Factory).AssessAsync(facts), profiles);
+
+        var first = await ReviewAsync();
+        Assert.Equal(student.Id, first.SelectedStudentId);
+        Assert.True(first.TryCreateConfirmedResult(out var confirmed));
+        // As the main window does: the confirmed values go on to the payment form, accepted as shown.
+        var request = new PaymentProofCommitRequest(confirmed.StudentId, confirmed.Amount, confirmed.PaidAt, confirmed.Method, confirmed.Reference,
+            confirmed.MatchScore, confirmed.FileSha256, facts.Amount, facts.PaidAt, facts.PaymentMethod);
+        Assert.True((await commit.ReviewAndCommitAsync(request, _ => Task.FromResult(true))).Created);
+
+        var second = await ReviewAsync();
+        Assert.False(second.TryCreateConfirmedResult(out _));
+        Assert.NotEmpty(second.ConfirmBlockedReason);
+        // The commit checks the file again, whatever the review let through.
+        Assert.True((await commit.ReviewAndCommitAsync(request, _ => Task.FromResult(true))).DuplicateDetected);
+        await using var db = _data.Factory.CreateDbContext();
+        var payment = await db.Payments.SingleAsync();
+        Assert.Equal((15000m, new DateTime(2025, 3, 12), "CCP", "TX98765432"), (payment.Amount, payment.PaidAt.Date, payment.Method, payment.Reference));
+        Assert.Equal(15000m, (await db.Students.SingleAsync()).PaidAmount);
     }
 }
