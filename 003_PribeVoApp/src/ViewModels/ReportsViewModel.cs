@@ -614,9 +614,10 @@ public sealed partial class ReportsViewModel : ObservableObject
             .Select(lesson => new
             {
                 Date = lesson.StartsAt,
-                Title = lesson.Student != null ? $"{lesson.Student.LastName} {lesson.Student.FirstName}" : "-",
+                // Lessons hold only the ids, so the names are read by id.
+                Title = db.Students.Where(student => student.Id == lesson.StudentId).Select(student => student.FullName).FirstOrDefault() ?? "-",
                 Subtitle = lesson.LessonType,
-                Meta = lesson.Instructor.FullName
+                Meta = db.Instructors.Where(instructor => instructor.Id == lesson.InstructorId).Select(instructor => instructor.FullName).FirstOrDefault()
             })
             .ToListAsync();
 
@@ -628,8 +629,8 @@ public sealed partial class ReportsViewModel : ObservableObject
             .Select(exam => new
             {
                 Date = exam.ScheduledAt,
-                Title = exam.Student != null ? $"{exam.Student.LastName} {exam.Student.FirstName}" : "-",
-                Subtitle = exam.ExamType,
+                Title = db.Students.Where(student => student.Id == exam.StudentId).Select(student => student.FullName).FirstOrDefault() ?? "-",
+                Subtitle = exam.Type,
                 Meta = exam.Center
             })
             .ToListAsync();

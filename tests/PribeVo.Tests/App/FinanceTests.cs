@@ -1,6 +1,7 @@
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using PribeVo.App.Services;
+using PribeVo.App.Services.Pdf;
 using PribeVo.App.ViewModels;
 using PribeVo.Core.Models;
 using PribeVo.Core.PaymentIntelligence;
@@ -11,7 +12,7 @@ using PribeVo.Tests.Data;
 namespace PribeVo.Tests.App;
 
 /// <summary>
-/// Payments, expenses and the payment-proof review from their view models down to the database,
+/// Payments, expenses, the financial report and the payment-proof review from their view models down to the database,
 /// signed in as the administrator. The edit hosts play the user filling in and confirming the form.
 /// </summary>
 [Collection("Data")]
@@ -136,5 +137,35 @@ public sealed class FinanceTests : IDisposable
         var payment = await db.Payments.SingleAsync();
         Assert.Equal((15000m, new DateTime(2025, 3, 12), "CCP", "TX98765432"), (payment.Amount, payment.PaidAt.Date, payment.Method, payment.Reference));
         Assert.Equal(15000m, (await db.Students.SingleAsync()).PaidAmount);
+    }
+
+    [Fact]
+    public async Task Monthly_report_leaves_out_cancelled_payments_earlier_months_and_archived_candidates()
+    {
+        var today = AlgeriaBusinessTime.Today;
+        var lastMonth = new DateTime(today.Year, today.Month, 1).AddDays(-1);
+        var karim = _data.Add(new Student { RegistrationNumber = "R1", FullName = "Karim Benali", FinalPrice = 40000m, PaidAmount = 25000m })[0];
+        _data.Add(new Student { RegistrationNumber = "R2", FullName = "Ancien", FinalPrice = 30000m, Status = "Archive" });
+        _data.Add(new Payment { StudentId = karim.Id, Amount = 15000m, PaidAt = today },
+            new Payment { StudentId = karim.Id, Amount = 5000m, PaidAt = today, IsCancelled = true, CancellationReason = "Erreur" },
+            new Payment { StudentId = karim.Id, Amount = 10000m, PaidAt = lastMonth });
+        _data.Add(new Expense { Category = "Carburant", Description = "Plein", Amount = 6500m, PaidAt = today },
+            new Expense { Category = "Loyer", Description = "Loyer", Amount = 30000m, PaidAt = lastMonth });
+        var instructor = _data.Add(new Instructor { FullName = "Yacine Haddad" })[0];
+        _data.Add(new Lesson { StudentId = karim.Id, InstructorId = instructor.Id, StartsAt = today.AddDays(1).AddHours(10) });
+        FinancialReportSnapshot? exported = null;
+        var reports = new ReportsViewModel(_data.Factory, _language, new PribeVoCommunicationTemplateService(PribeVoLicenseServiceFactory.Create()))
+        {
+            ExportPdfCallback = snapshot => Task.FromResult(exported = snapshot)
+        };
+
+        await reports.ExportPdfCommand.ExecuteAsync(null);
+
+        Assert.NotNull(exported);
+        Assert.Equal((25000m, 15000m, 6500m, 8500m, 15000m), (exported.TotalRevenue, exported.CurrentMonthRevenue, exported.CurrentMonthExpenses, exported.CurrentMonthNet, exported.PendingBalances));
+        Assert.Equal("Carburant", Assert.Single(exported.ExpenseBreakdown).Title);
+        Assert.Equal("Karim Benali", Assert.Single(exported.PaymentAgingCandidates).FullName);
+        var lesson = Assert.Single(exported.UpcomingItems);
+        Assert.Equal(("Karim Benali", true), (lesson.Title, lesson.Subtitle.EndsWith("Yacine Haddad")));
     }
 }
