@@ -47,14 +47,14 @@ public sealed class LocalOcrTests : IDisposable
             "Nom : BENALI",
             "Prénom : Amina",
             "Né le : 15/04/1999",
-            "Commune : ADRAR");
+            "Commune : BAB EZZOUAR");
         var result = await ReadAsync(image);
 
         var analysis = new AlgerianOcrGeoResolver().Enrich(Analyze(result), result.Text);
 
         Assert.Equal(DocumentKind.BirthCertificate, analysis.Kind);
-        Assert.Equal("Adrar", analysis.Find(DocumentField.Wilaya)?.Value);
-        Assert.Equal("Adrar", analysis.Find(DocumentField.Commune)?.Value);
+        Assert.Equal("Alger", analysis.Find(DocumentField.Wilaya)?.Value);
+        Assert.Equal("Bab Ezzouar", analysis.Find(DocumentField.Commune)?.Value);
     }
 
     [Fact]
@@ -112,6 +112,7 @@ public sealed class LocalOcrTests : IDisposable
         Assert.Equal(LocalOcrReadStatus.Unavailable, (await ocr.ReadAsync(image)).Status);
     }
 
+    // Statuses by name: xunit discovers no case of a theory whose inline data holds an App enum.
     [Theory]
     [InlineData("scan.pdf", "%PDF-1.7", nameof(LocalOcrReadStatus.UnsupportedFormat))]
     [InlineData("scan.png", "not an image", nameof(LocalOcrReadStatus.InvalidImage))]
