@@ -1,6 +1,3 @@
-using PribeVo.App.ViewModels.DocumentCapture;
-using PribeVo.Core.Abstractions;
-
 namespace PribeVo.App.Services;
 
 internal sealed record MobileDocumentCaptureAwaiting(

@@ -1,5 +1,56 @@
 namespace PribeVo.App.Services;
 
+/// <summary>
+/// Where one phone transfer stands, from the desktop request to the reading of its document. The
+/// tracker relies on the order: Uploading and Downloading are next to each other (this computer
+/// moving bytes), and Failed, Expired and Cancelled close the list (finished without success).
+/// </summary>
+internal enum MobileDocumentTransferStage
+{
+    Requesting,
+    WaitingForPhone,
+    PhoneUploading,
+    Queued,
+    ReadyToDownload,
+    Uploading,
+    Downloading,
+    Validating,
+    Verifying,
+    Received,
+    ReceiptPending,
+    Uploaded,
+    Completed,
+    Applied,
+    Imported,
+    ExistingIgnored,
+    Retrying,
+    Failed,
+    Expired,
+    Cancelled,
+}
+
+/// <summary>
+/// One row of the transfer panel. Id is the capture id, or "request:member:session:count" for a
+/// request the phone has not answered yet; TotalBytes is null while the size is unknown.
+/// </summary>
+internal sealed record MobileDocumentTransferStatus(
+    string Id,
+    string DeviceLabel,
+    string? BatchId,
+    int ItemIndex,
+    int ItemCount,
+    MobileDocumentTransferStage Stage,
+    long BytesTransferred,
+    long? TotalBytes,
+    string ErrorCode,
+    DateTime UpdatedOnUtc)
+{
+    /// <summary>
+    /// The capture this row is about; empty for a request row.
+    /// </summary>
+    public string DocumentId => Id.StartsWith("request:", StringComparison.Ordinal) ? string.Empty : Id;
+}
+
 internal sealed record MobileDocumentTransferChangedEventArgs(
     MobileDocumentTransferStatus Transfer,
     string? ReplacesId = null);

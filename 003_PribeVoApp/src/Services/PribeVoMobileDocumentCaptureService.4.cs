@@ -75,7 +75,6 @@ internal sealed partial class PribeVoMobileDocumentCaptureService : IDisposable
     sealed record MobileDocumentCaptureBatchAcknowledgementDto(IReadOnlyList<MobileDocumentCaptureBatchAcknowledgementItemDto> Items);
     sealed record MobileDocumentCaptureBatchAcknowledgementItemDto(string Id, string Receipt);
     sealed record DocumentCaptureProcessingDto(string State);
-    sealed partial record DesktopDocumentCaptureBatchAcknowledgementDto(IReadOnlyList<DesktopDocumentCaptureBatchAcknowledgementItemDto> Items);
     /// <summary>
     /// Status codes outside this list, such as 5xx, 408 or 429, are not treated as definitive.
     /// </summary>

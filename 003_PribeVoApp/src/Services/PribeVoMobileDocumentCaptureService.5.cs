@@ -84,6 +84,10 @@ internal sealed partial class PribeVoMobileDocumentCaptureService
         public int ItemIndex { get; init; }
         public int ItemCount { get; init; }
         public string? MemberId { get; init; }
+        /// <summary>
+        /// The member the capture is destined for; see MobileDocumentRouteSelectionPolicy.
+        /// </summary>
+        public string? DestinationMemberId { get; init; }
         public string Origin { get; init; } = "desktop";
         public string MobileSessionId { get; init; } = string.Empty;
         public string? OriginPrincipalType { get; init; }

@@ -4,10 +4,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using PribeVo.App.Native;
 using PribeVo.Core.Models;
 using PribeVo.Core.Services;
-using PribeVo.Data.Security.SecureDatabase;
 
 namespace PribeVo.App.Services;
 
@@ -141,10 +139,10 @@ internal sealed partial class PribeVoMobileDocumentCaptureService : IDisposable
                             dto.MobileSessionId,
                             target.MemberId,
                             target.MobileSessionId))
-                    .Select(dto => dto.ToModel(now))
+                    .Select(dto => dto.ToModel(target.MemberId, target.MobileSessionId))
                     .Where(item =>
                         item is not null &&
-                        item.DestinationMemberId == target.MemberId &&
+                        item.MemberId == target.MemberId &&
                         item.MobileSessionId == target.MobileSessionId)
                     .Cast<MobileDocumentCaptureItem>());
                 // When a page returns no cursor, the previous cursor for that route is kept, and
@@ -270,7 +268,7 @@ internal sealed partial class PribeVoMobileDocumentCaptureService : IDisposable
                     MobileDocumentTransferStage.ReadyToDownload,
                     0,
                     string.Empty,
-                    persist: true);
+                    serverObservation: true);
             }
 
             // Transfers that are already Applied or Failed are never moved to Expired.
@@ -285,7 +283,7 @@ internal sealed partial class PribeVoMobileDocumentCaptureService : IDisposable
                     Stage = MobileDocumentTransferStage.Expired,
                     ErrorCode = "expired",
                     UpdatedOnUtc = DateTime.UtcNow
-                }, persist: true);
+                }, serverObservation: true);
             }
 
             observedChange |= await ReconcileDurablyAppliedBatchesAsync(cancellationToken)

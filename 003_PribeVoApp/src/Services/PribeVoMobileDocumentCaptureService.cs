@@ -361,7 +361,7 @@ class PribeVoMobileDocumentCaptureService : IDisposable
         ReportTransfer(new MobileDocumentTransferStatus(
                 item.Id, item.DeviceLabel ?? target.DeviceLabel, string.Empty, 1, 1,
                 MobileDocumentTransferStage.WaitingForPhone, 0L, null, string.Empty, DateTime.UtcNow),
-            requestId: RequestTransferId(target, 1));
+            replacesId: RequestTransferId(target, 1));
         return new MobileDocumentCaptureRequest(
             item.Id, item.Status, item.CreatedOnUtc, item.ExpiresOnUtc,
             item.DeviceLabel ?? target.DeviceLabel);

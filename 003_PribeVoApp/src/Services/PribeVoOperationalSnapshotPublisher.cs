@@ -8,6 +8,21 @@ using Wellalia.Licensing;
 
 namespace PribeVo.App.Services;
 
+/// <summary>
+/// Where the upload of the school's read-only snapshot to the phones stands.
+/// </summary>
+public enum MobileOperationalSyncState
+{
+    Disabled,
+    Waiting,
+    Syncing,
+    Synchronized,
+    NotConnected,
+    Unavailable,
+    PayloadTooLarge,
+    Rejected,
+}
+
 public sealed class PribeVoOperationalSnapshotPublisher : IDisposable
 {
     internal const int CurrentSchemaVersion = 4;
@@ -112,6 +127,27 @@ public sealed class PribeVoOperationalSnapshotPublisher : IDisposable
 
         // Fire-and-forget: RunScheduledAsync handles its own exceptions.
         _ = RunScheduledAsync(scheduled, delay ?? OperationalChangeDebounce);
+    }
+
+    /// <summary>
+    /// Publishes now instead of after the debounce; a scheduled run that has not started is
+    /// dropped. Completes when this upload has ended (or was folded into one already running);
+    /// its outcome is reported through the status callback.
+    /// </summary>
+    public Task RequestPublishAsync()
+    {
+        if (_disposed || !_enabled)
+        {
+            return Task.CompletedTask;
+        }
+
+        lock (_scheduleLock)
+        {
+            _scheduled?.Cancel();
+            _scheduled = null;
+        }
+
+        return UploadAsync(_lifetime.Token);
     }
 
     private async Task RunScheduledAsync(CancellationTokenSource scheduled, TimeSpan delay)

@@ -173,8 +173,44 @@ public sealed partial class MobileTransferActivityViewModel : ObservableObject, 
             IsExpanded = true;
         NotifyPresentation();
     }
+    /// <summary>
+    /// Shows the upload of school data to the phones as one outbound row. Waiting and Disabled
+    /// leave no row. A finished upload goes after 4 seconds and an interrupted one after 8, as
+    /// for documents; an interruption opens the panel with its reason and a retry.
+    /// </summary>
     internal void UpdateSync(MobileOperationalSyncState state)
     {
+        if (state is MobileOperationalSyncState.Waiting or MobileOperationalSyncState.Disabled)
+        {
+            _rows.RemoveAll(row => row.Id == OutboundSyncId);
+            _dismissAt.Remove(OutboundSyncId);
+            RefreshAvailability();
+            return;
+        }
+        var sending = state == MobileOperationalSyncState.Syncing;
+        var done = state == MobileOperationalSyncState.Synchronized;
+        var detail = state switch
+        {
+            MobileOperationalSyncState.Syncing => "TransferSyncSendingHint",
+            MobileOperationalSyncState.Synchronized => "TransferSyncAvailableHint",
+            MobileOperationalSyncState.NotConnected => "TransferSyncReconnectHint",
+            MobileOperationalSyncState.PayloadTooLarge => "TransferSyncTooLargeHint",
+            MobileOperationalSyncState.Rejected => "TransferSyncRejectedHint",
+            _ => "TransferSyncInterruptedHint"
+        };
+        var previous = _rows.FirstOrDefault(row => row.Id == OutboundSyncId);
+        var row = new TransferRow(OutboundSyncId, null, string.Empty, 1, 1, true,
+            sending ? "TransferSyncSending" : done ? "TransferSyncAvailable" : "TransferSyncInterrupted",
+            detail, sending, sending, !sending && !done, done, false, !sending && !done, 0, null, null);
+        Put(row);
+        if (sending) _dismissAt.Remove(OutboundSyncId);
+        else _dismissAt[OutboundSyncId] = _now().AddSeconds(done ? 4 : 8);
+        if (row.IsError && previous?.DetailKey != row.DetailKey && _reading.Count == 0)
+        {
+            _selectedId = OutboundSyncId;
+            IsExpanded = true;
+        }
+        NotifyPresentation();
     }
     /// <summary>
     /// Only ids that already have a row are changed. The last one becomes selected, and a failed

@@ -28,19 +28,19 @@ public sealed class PhoneDashboardDeviceItem
         FirstPairedAtUtc = device.EffectiveFirstPairedAtUtc;
         LastSeenAtUtc = device.LastSeenAtUtc;
         Lifecycle = MobileAccessPresentationPolicy.ResolveLifecycle(device);
-        IsActive = Lifecycle == MobileAccessDeviceLifecycle.Authorized;
+        IsActive = Lifecycle == MobileAccessDeviceLifecycle.Active;
         // Only an authorized device can be shown as preferred.
         IsPreferred = isPreferred && IsActive;
-        RequiresAttention = Lifecycle == MobileAccessDeviceLifecycle.TimeExpired;
+        RequiresAttention = Lifecycle == MobileAccessDeviceLifecycle.Expired;
         Reference = device.EffectiveReference;
         DeviceReferenceText = string.Format(
             language["PhoneDeviceReference"],
             MobileAccessPresentationPolicy.ShortReference(device));
         // A previously linked device never counts as relinked, so its marker takes precedence
         // below.
-        IsRelinked = Lifecycle != MobileAccessDeviceLifecycle.PreviouslyLinked
+        IsRelinked = Lifecycle != MobileAccessDeviceLifecycle.Revoked
             && device.EffectiveLinkSequence > 1;
-        IsPreviouslyLinked = Lifecycle == MobileAccessDeviceLifecycle.PreviouslyLinked;
+        IsPreviouslyLinked = Lifecycle == MobileAccessDeviceLifecycle.Revoked;
         HistoryMarkerText = IsPreviouslyLinked
             ? language["PhoneDevicePreviouslyLinked"]
             : IsRelinked
@@ -64,8 +64,8 @@ public sealed class PhoneDashboardDeviceItem
         // the revoked text.
         StatusText = Lifecycle switch
         {
-            MobileAccessDeviceLifecycle.Authorized => language["PhoneDeviceAuthorized"],
-            MobileAccessDeviceLifecycle.TimeExpired => language["PhoneDeviceExpired"],
+            MobileAccessDeviceLifecycle.Active => language["PhoneDeviceAuthorized"],
+            MobileAccessDeviceLifecycle.Expired => language["PhoneDeviceExpired"],
             _ => language["PhoneDeviceRevoked"],
         };
         PreferredText = language["PhoneDevicePreferred"];
@@ -74,7 +74,7 @@ public sealed class PhoneDashboardDeviceItem
         // scopes.
         PermissionSummaryText = MobileDevicePermissionPolicy.DetectPreset(effectiveScopes, member.Scopes) switch
         {
-            MobileDevicePermissionPreset.FullField => language["PhoneDeviceAccessFull"],
+            MobileDevicePermissionPreset.Full => language["PhoneDeviceAccessFull"],
             MobileDevicePermissionPreset.Communications => language["PhoneDeviceAccessCommunications"],
             MobileDevicePermissionPreset.Scanner => language["PhoneDeviceAccessScanner"],
             _ => language["PhoneDeviceAccessCustom"],

@@ -22,6 +22,8 @@ public enum MobileDocumentCaptureApplicationState
     NotApplied = 0,
     Applied = 1,
     Conflict = 2,
+    /// <summary>No batch to look up, such as loose captures outside a batch.</summary>
+    Unavailable = 3,
 }
 
 /// <summary>Describes a complete deterministic mobile application batch.</summary>

@@ -28,6 +28,11 @@ public static class MobileDocumentCaptureClockPolicy
                 : offset;
     }
 
+    /// <summary>
+    /// Expiry is inclusive: at exactly expiresOnUtc the item counts as expired.
+    /// </summary>
+    public static bool IsExpired(DateTime expiresOnUtc, DateTime nowUtc) => expiresOnUtc <= nowUtc;
+
     public static DateTime Adjust(DateTime localUtc, TimeSpan offset)
     {
         var normalizedLocalUtc = localUtc.Kind == DateTimeKind.Utc
