@@ -1307,9 +1307,9 @@ public partial class MobileAccessWindow : Window
 
         return MobileDevicePermissionPolicy.DetectPreset(normalizedScopes, ceiling) switch
         {
-            MobileDevicePermissionPreset.FullAccount => IsArabic ? "وصول كامل لهذا الحساب" : "Accès complet de ce compte",
+            MobileDevicePermissionPreset.Full => IsArabic ? "وصول كامل لهذا الحساب" : "Accès complet de ce compte",
             MobileDevicePermissionPreset.Communications => IsArabic ? "المترشحون والاتصال والرسائل" : "Candidats, appels et messages",
-            MobileDevicePermissionPreset.ScannerOnly => IsArabic ? "مسح الوثائق فقط" : "Scanner de documents uniquement",
+            MobileDevicePermissionPreset.Scanner => IsArabic ? "مسح الوثائق فقط" : "Scanner de documents uniquement",
             _ => IsArabic ? "صلاحيات مخصصة" : "Droits personnalisés"
         };
     }
@@ -1479,9 +1479,9 @@ public partial class MobileAccessWindow : Window
             var preset = MobileDevicePermissionPolicy.DetectPreset(Scopes, ceiling);
             PermissionSummaryText = preset switch
             {
-                MobileDevicePermissionPreset.FullAccount => isArabic ? "وصول كامل للحساب" : "Accès complet du compte",
+                MobileDevicePermissionPreset.Full => isArabic ? "وصول كامل للحساب" : "Accès complet du compte",
                 MobileDevicePermissionPreset.Communications => isArabic ? "اتصالات ورسائل" : "Communications",
-                MobileDevicePermissionPreset.ScannerOnly => isArabic ? "مسح الوثائق فقط" : "Scanner uniquement",
+                MobileDevicePermissionPreset.Scanner => isArabic ? "مسح الوثائق فقط" : "Scanner uniquement",
                 _ => CustomPermissionSummary(Scopes, isArabic)
             };
             PermissionSummaryToolTip = PermissionSummaryText;

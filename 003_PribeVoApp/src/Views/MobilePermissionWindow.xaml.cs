@@ -52,7 +52,7 @@ public partial class MobilePermissionWindow : Window
         // normalized against it.
         SelectedScopes = requested is { Length: > 0 }
             ? MobileDevicePermissionPolicy.Normalize(requested, _ceiling)
-            : MobileDevicePermissionPolicy.ForPreset(MobileDevicePermissionPreset.FullAccess, _ceiling, null);
+            : MobileDevicePermissionPolicy.ForPreset(MobileDevicePermissionPreset.Full, _ceiling, null);
         // The preset is worked out from the resulting scopes, so a stored list that matches a
         // preset opens on that preset rather than on Custom.
         _preset = MobileDevicePermissionPolicy.DetectPreset(SelectedScopes, _ceiling);
@@ -71,13 +71,13 @@ public partial class MobilePermissionWindow : Window
     internal MobileDevicePermissionPreset SelectedPreset => _preset;
 
     private void FullPreset_Click(object sender, RoutedEventArgs e) =>
-        SelectPreset(MobileDevicePermissionPreset.FullAccess);
+        SelectPreset(MobileDevicePermissionPreset.Full);
 
     private void CommunicationPreset_Click(object sender, RoutedEventArgs e) =>
-        SelectPreset(MobileDevicePermissionPreset.CommunicationsOnly);
+        SelectPreset(MobileDevicePermissionPreset.Communications);
 
     private void ScannerPreset_Click(object sender, RoutedEventArgs e) =>
-        SelectPreset(MobileDevicePermissionPreset.ScannerOnly);
+        SelectPreset(MobileDevicePermissionPreset.Scanner);
 
     /// <summary>
     /// Keeps whatever boxes are already ticked and rebuilds the selection from them, so switching
@@ -218,9 +218,9 @@ public partial class MobilePermissionWindow : Window
 
     private void ApplyPresetVisuals()
     {
-        SetPresetVisual(FullPresetButton, FullPresetCheck, _preset == MobileDevicePermissionPreset.FullAccess);
-        SetPresetVisual(CommunicationPresetButton, CommunicationPresetCheck, _preset == MobileDevicePermissionPreset.CommunicationsOnly);
-        SetPresetVisual(ScannerPresetButton, ScannerPresetCheck, _preset == MobileDevicePermissionPreset.ScannerOnly);
+        SetPresetVisual(FullPresetButton, FullPresetCheck, _preset == MobileDevicePermissionPreset.Full);
+        SetPresetVisual(CommunicationPresetButton, CommunicationPresetCheck, _preset == MobileDevicePermissionPreset.Communications);
+        SetPresetVisual(ScannerPresetButton, ScannerPresetCheck, _preset == MobileDevicePermissionPreset.Scanner);
         SetPresetVisual(CustomPresetButton, CustomPresetCheck, _preset == MobileDevicePermissionPreset.Custom);
         // The custom panel and the summary are never visible together.
         CustomPanel.Visibility = _preset == MobileDevicePermissionPreset.Custom ? Visibility.Visible : Visibility.Collapsed;
@@ -268,9 +268,9 @@ public partial class MobilePermissionWindow : Window
 
     private string ProfileName(MobileDevicePermissionPreset preset) => preset switch
     {
-        MobileDevicePermissionPreset.FullAccess => _isArabic ? "وصول كامل" : "Accès complet",
-        MobileDevicePermissionPreset.CommunicationsOnly => _isArabic ? "الاتصالات" : "Communications",
-        MobileDevicePermissionPreset.ScannerOnly => _isArabic ? "الماسح فقط" : "Scanner uniquement",
+        MobileDevicePermissionPreset.Full => _isArabic ? "وصول كامل" : "Accès complet",
+        MobileDevicePermissionPreset.Communications => _isArabic ? "الاتصالات" : "Communications",
+        MobileDevicePermissionPreset.Scanner => _isArabic ? "الماسح فقط" : "Scanner uniquement",
         _ => _isArabic ? "مخصص" : "Personnalisé"
     };
 
