@@ -1,7 +1,6 @@
 using System.CodeDom.Compiler;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PribeVo.Core.Candidates;
 using PribeVo.Core.Intelligence.Documents;
 
 namespace PribeVo.App.ViewModels;

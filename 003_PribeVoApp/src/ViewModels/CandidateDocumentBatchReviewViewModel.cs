@@ -282,7 +282,7 @@ public sealed partial class CandidateDocumentBatchReviewViewModel : ObservableOb
 
         // Only agreed values feed the duplicate check. Conflicting fields play no part in it.
         var values = batch.ConsensusFields.ToDictionary(item => item.Key, item => item.Value.Value);
-        var duplicateResult = CandidateFileDuplicateDetector.Assess(values, candidates: _candidates);
+        var duplicateResult = CandidateFileDuplicateDetector.Assess(values, phone: null, candidates: _candidates);
         DuplicateWarning = duplicateResult.Matches.Count == 0
             ? string.Empty
             : T(
@@ -327,10 +327,10 @@ public sealed partial class CandidateDocumentBatchReviewViewModel : ObservableOb
         DocumentKind.BirthCertificate => T("شهادة الميلاد", "Acte de naissance"),
         DocumentKind.ResidenceCertificate => T("شهادة الإقامة", "Certificat de résidence"),
         DocumentKind.MedicalCertificate => T("الشهادة الطبية", "Certificat médical"),
-        DocumentKind.BloodGroupCard => T("بطاقة فصيلة الدم", "Carte de groupe sanguin"),
+        DocumentKind.BloodTypeCard => T("بطاقة فصيلة الدم", "Carte de groupe sanguin"),
         DocumentKind.NationalIdentityCard => T("بطاقة التعريف الوطنية", "Carte nationale d’identité"),
         DocumentKind.Passport => T("جواز السفر البيومتري", "Passeport biométrique"),
-        DocumentKind.PaymentReceipt => T("إثبات الدفع", "Justificatif de paiement"),
+        DocumentKind.PaymentProof => T("إثبات الدفع", "Justificatif de paiement"),
         _ => T("وثيقة أخرى / نص حر", "Autre document / texte libre"),
     };
 
@@ -339,7 +339,7 @@ public sealed partial class CandidateDocumentBatchReviewViewModel : ObservableOb
         DocumentField.FullName => T("الاسم واللقب", "Nom et prénom"),
         DocumentField.BirthDate => T("تاريخ الميلاد", "Date de naissance"),
         DocumentField.BirthPlace => T("مكان الميلاد", "Lieu de naissance"),
-        DocumentField.Nin => T("رقم التعريف الوطني", "NIN"),
+        DocumentField.NationalIdNumber => T("رقم التعريف الوطني", "NIN"),
         DocumentField.Address => T("العنوان", "Adresse"),
         DocumentField.Wilaya => T("الولاية", "Wilaya"),
         DocumentField.Commune => T("البلدية", "Commune"),

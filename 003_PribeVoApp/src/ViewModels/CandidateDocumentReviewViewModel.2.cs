@@ -375,6 +375,37 @@ public sealed partial class CandidateDocumentReviewViewModel : ObservableObject
         OnPropertyChanged(nameof(HasDocumentOnlyFacts));
     }
 
+    /// <summary>
+    /// Adds an empty, unticked row for each field this kind may fill that the OCR did not read, so
+    /// the operator can type it; reference-only kinds get none.
+    /// </summary>
+    private void BuildFallbackRows(DocumentKind kind)
+    {
+        if (!IsCandidateInsertionAllowed)
+        {
+            return;
+        }
+
+        foreach (var field in CandidateDocumentFieldPolicy.MappableFieldsFor(kind)
+            .Where(field => CandidateFields.All(row => row.Field != field))
+            .Order())
+        {
+            var row = new CandidateDocumentFieldReviewViewModel
+            {
+                Field = field,
+                FieldLabel = FieldLabel(field),
+                Confidence = 0,
+                OriginalProposedValue = string.Empty,
+                SourceEvidence = "Manual entry",
+                ConfidenceText = FormatConfidence(0),
+                ConfidenceBand = DocumentReviewConfidenceBand.Low,
+                Evidence = EvidenceLabel(field, "Manual entry")
+            };
+            row.PropertyChanged += Field_PropertyChanged;
+            CandidateFields.Add(row);
+        }
+    }
+
     private void ApplyLanguage()
     {
         WindowTitle = IsReferenceOnly
@@ -552,7 +583,7 @@ public sealed partial class CandidateDocumentReviewViewModel : ObservableObject
         DocumentField.BirthDate => T("تاريخ الميلاد", "Date de naissance"),
         DocumentField.BirthPlace => T("مكان الميلاد", "Lieu de naissance"),
         DocumentField.NationalIdNumber => T("رقم التعريف الوطني", "Numéro d’identification national"),
-        DocumentField.AddressLine => T("العنوان", "Adresse"),
+        DocumentField.Address => T("العنوان", "Adresse"),
         DocumentField.Wilaya => T("الولاية", "Wilaya"),
         DocumentField.Commune => T("البلدية", "Commune"),
         DocumentField.DocumentNumber => Analysis.Kind == DocumentKind.Passport
@@ -562,18 +593,18 @@ public sealed partial class CandidateDocumentReviewViewModel : ObservableObject
         DocumentField.Sex => T("الجنس", "Sexe"),
         DocumentField.IssueDate => T("تاريخ الإصدار", "Date de délivrance"),
         DocumentField.ExpiryDate => T("تاريخ انتهاء الصلاحية", "Date d’expiration"),
-        DocumentField.AuthorityIssued => T("سلطة الإصدار", "Autorité de délivrance"),
+        DocumentField.IssuingAuthority => T("سلطة الإصدار", "Autorité de délivrance"),
         _ => field.ToString()
     };
 
     private string DocumentKindLabelFor(DocumentKind kind) => kind switch
     {
-        DocumentKind.NationalIdCard => T("بطاقة التعريف الوطنية", "Carte nationale d’identité"),
+        DocumentKind.NationalIdentityCard => T("بطاقة التعريف الوطنية", "Carte nationale d’identité"),
         DocumentKind.BirthCertificate => T("شهادة الميلاد", "Acte de naissance"),
         DocumentKind.ResidenceCertificate => T("بطاقة / شهادة الإقامة", "Carte / certificat de résidence"),
         DocumentKind.MedicalCertificate => T("الشهادة الطبية", "Certificat médical"),
-        DocumentKind.BloodGroupCard => T("بطاقة فصيلة الدم", "Carte de groupe sanguin"),
-        DocumentKind.PaymentReceipt => T("إثبات الدفع", "Justificatif de paiement"),
+        DocumentKind.BloodTypeCard => T("بطاقة فصيلة الدم", "Carte de groupe sanguin"),
+        DocumentKind.PaymentProof => T("إثبات الدفع", "Justificatif de paiement"),
         DocumentKind.Passport => T("جواز السفر البيومتري", "Passeport biométrique"),
         _ => T("وثيقة أخرى / نص حر", "Autre document / texte libre")
     };
@@ -614,7 +645,7 @@ public sealed partial class CandidateDocumentReviewViewModel : ObservableObject
             DocumentField.BirthDate => T("تسمية تاريخ الميلاد", "Libellé date de naissance"),
             DocumentField.BirthPlace => T("تسمية مكان الميلاد", "Libellé lieu de naissance"),
             DocumentField.NationalIdNumber => T("تسمية رقم التعريف الوطني", "Libellé NIN / identification nationale"),
-            DocumentField.AddressLine => T("تسمية العنوان", "Libellé adresse"),
+            DocumentField.Address => T("تسمية العنوان", "Libellé adresse"),
             DocumentField.Wilaya => T("تسمية الولاية", "Libellé wilaya"),
             DocumentField.Commune => T("تسمية البلدية", "Libellé commune"),
             DocumentField.DocumentNumber => T("تسمية رقم المستند", "Libellé numéro du document"),
@@ -622,7 +653,7 @@ public sealed partial class CandidateDocumentReviewViewModel : ObservableObject
             DocumentField.Sex => T("تسمية الجنس", "Libellé sexe"),
             DocumentField.IssueDate => T("تسمية تاريخ الإصدار", "Libellé date de délivrance"),
             DocumentField.ExpiryDate => T("تسمية تاريخ الانتهاء", "Libellé date d’expiration"),
-            DocumentField.AuthorityIssued => T("تسمية سلطة الإصدار", "Libellé autorité de délivrance"),
+            DocumentField.IssuingAuthority => T("تسمية سلطة الإصدار", "Libellé autorité de délivrance"),
             _ => rawEvidence.Trim()
         };
     }
@@ -695,99 +726,6 @@ public sealed partial class CandidateDocumentReviewViewModel : ObservableObject
             _ => "•••• " + digits[^4..]
         };
     }
-}
-
-public sealed class CandidateDocumentChoiceViewModel
-{
-    /// <summary>
-    /// The value 0 stands for the "new candidate" entry.
-    /// </summary>
-    public int CandidateId { get; init; }
-
-    public required string DisplayName { get; init; }
-
-    public string? Detail { get; init; }
-
-    public bool IsRecommended { get; init; }
-}
-
-public sealed class CandidateDocumentFieldReviewViewModel : ObservableObject
-{
-    private string proposedValue = string.Empty;
-    /// <summary>
-    /// BuildFieldRows always sets this explicitly, so this default only applies to rows created
-    /// elsewhere.
-    /// </summary>
-    private bool isSelected = true;
-    private bool isManualEntry;
-    private string evidence = string.Empty;
-    private string confidenceText = string.Empty;
-    private DocumentReviewConfidenceBand confidenceBand = DocumentReviewConfidenceBand.Low;
-
-    public required DocumentField Field { get; init; }
-
-    public string FieldLabel { get; set; } = string.Empty;
-
-    public string ProposedValue
-    {
-        get => proposedValue;
-        set => SetProperty(ref proposedValue, value);
-    }
-
-    public bool IsSelected
-    {
-        get => isSelected;
-        set => SetProperty(ref isSelected, value);
-    }
-
-    public bool IsManualEntry
-    {
-        get => isManualEntry;
-        set => SetProperty(ref isManualEntry, value);
-    }
-
-    public string Evidence
-    {
-        get => evidence;
-        set => SetProperty(ref evidence, value);
-    }
-
-    public string ConfidenceText
-    {
-        get => confidenceText;
-        set => SetProperty(ref confidenceText, value);
-    }
-
-    public DocumentReviewConfidenceBand ConfidenceBand
-    {
-        get => confidenceBand;
-        set => SetProperty(ref confidenceBand, value);
-    }
-
-    /// <summary>
-    /// The field's own confidence is preserved while the display text can temporarily switch to
-    /// “Manual” when the operator corrects it.
-    /// </summary>
-    public double Confidence { get; set; }
-
-    /// <summary>
-    /// Holds the trimmed OCR value. Any difference from the trimmed ProposedValue marks the row as
-    /// manual.
-    /// </summary>
-    public string OriginalProposedValue { get; set; } = string.Empty;
-
-    public string? SourceEvidence { get; set; }
-}
-
-public sealed class CandidateDocumentDetectedFactViewModel
-{
-    public required DocumentField Field { get; init; }
-
-    public string FieldLabel { get; set; } = string.Empty;
-
-    public required string Value { get; init; }
-
-    public required string ConfidenceText { get; init; }
 }
 
 public enum CandidateDocumentImageSource

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using PribeVo.App.Services.Ocr;
 using PribeVo.Core.Intelligence.Documents;
-using PribeVo.Data.Repositories;
 using System.IO;
 using System.Collections.ObjectModel;
 using System.Security;
