@@ -360,7 +360,7 @@ public sealed partial class PribeVoCloudBackupService
     /// The user must be active and not view-only, and be either an administrator or allowed to
     /// manage backups.
     /// </summary>
-    private static bool CanAuthorizeRestore(User user) => user.IsActive && !user.IsViewOnly && (user.Role == Role.Administrator || user.CanManageBackups);
+    private static bool CanAuthorizeRestore(User user) => user.IsActive && !user.IsViewOnly && (user.Role == Role.Admin || user.CanManageBackups);
     /// <summary>
     /// Keeps letters and digits only, in upper case. For example, "ab-12 cd" becomes "AB12CD".
     /// </summary>

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using BCrypt.Net;
-using PribeVo.App.Models;
 using PribeVo.Core;
 
 namespace PribeVo.App.Services;

@@ -357,11 +357,10 @@ public sealed class SmartImportCommitService
     private void DemandCommitAuthority(bool importsOpeningBalances)
     {
         _demandFreshAdministratorAccess();
-        _authorizationGate.Demand(AppOperation.ManageSettings);
-        _authorizationGate.Demand(AppOperation.ManageSecurity);
-        _authorizationGate.Demand(AppOperation.ImportExportData);
+        _authorizationGate.Demand(AppOperation.ManageAdministration);
+        _authorizationGate.Demand(AppOperation.Export);
         if (importsOpeningBalances)
-            _authorizationGate.Demand(AppOperation.CollectPayments);
+            _authorizationGate.Demand(AppOperation.ManagePayments);
     }
 
     private string CreateSafetyBackup()
@@ -497,8 +496,8 @@ public sealed class SmartImportCommitService
         }
 
         var reduction = draft.ReductionAmount
-            ?? (draft.BasePrice is { } basePrice && draft.FinalPrice is { } finalPrice
-                ? Math.Max(0m, basePrice - finalPrice)
+            ?? (draft.BasePrice is { } basePrice && draft.FinalPrice is { } listedFinalPrice
+                ? Math.Max(0m, basePrice - listedFinalPrice)
                 : 0m);
         var resolvedBasePrice = draft.BasePrice
             ?? (draft.FinalPrice is { } targetPrice ? targetPrice + reduction : configuredBasePrice);

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PribeVo.App.Services;
-using PribeVo.Core.Versioning;
-using PribeVo.Data.Services;
 
 namespace PribeVo.App.ViewModels;
 

@@ -1,10 +1,6 @@
 using System;
 using System.Windows;
-using PribeVo.App.Dialogs;
 using QRCoder;
-using ZXing;
-using PribeVo.Core.Domain;
-using PribeVo.Core.Interfaces;
 using PribeVo.Core.Services;
 using Microsoft.EntityFrameworkCore;
 

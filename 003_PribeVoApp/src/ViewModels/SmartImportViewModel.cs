@@ -2,9 +2,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PribeVo.App.Services.Importing;
-using PribeVo.Core.Common;
 using PribeVo.Core.Importing;
-using PribeVo.Data.Services;
 
 namespace PribeVo.App.ViewModels;
 
@@ -43,8 +41,8 @@ public sealed class SmartImportMappingItem : ObservableObject
         _selectedField = suggestion.Field;
         _availableFields = availableFields;
         _confidenceLabel = confidenceLabel;
-        // Initially a column needs review when it is unmapped or scored below 0.74.
-        _needsReview = suggestion.Field == SmartImportField.Unmapped || suggestion.Confidence < 0.74;
+        // Initially a column needs review when it is ignored or scored below 0.74.
+        _needsReview = suggestion.Field == SmartImportField.Ignore || suggestion.Confidence < 0.74;
         _changed = changed;
     }
 
@@ -62,9 +60,9 @@ public sealed class SmartImportMappingItem : ObservableObject
             // An unchanged value returns here, so it neither resets the review flag nor fires the
             // callback.
             if (!SetProperty(ref _selectedField, value)) return;
-            // Once the user picks a field, confidence no longer matters; only Unmapped keeps the
+            // Once the user picks a field, confidence no longer matters; only Ignore keeps the
             // flag.
-            NeedsReview = value == SmartImportField.Unmapped;
+            NeedsReview = value == SmartImportField.Ignore;
             if (!_suppressChange)
             {
                 _changed(this);

@@ -8,6 +8,34 @@ using ExcelDataReader;
 namespace PribeVo.App.Services.Importing;
 
 /// <summary>
+/// The three file families the reader accepts, chosen by extension and checked against the file's
+/// signature.
+/// </summary>
+public enum SmartImportFileKind
+{
+    DelimitedText,
+    ExcelBinary,
+    ExcelOpenXml
+}
+
+/// <summary>
+/// Why a file could not be read; each value carries its own message in SmartImportReadException.
+/// </summary>
+public enum SmartImportReadError
+{
+    FileNotFound,
+    EmptyFile,
+    FileTooLarge,
+    UnsupportedExtension,
+    ExtensionSignatureMismatch,
+    InvalidWorkbook,
+    InvalidDelimitedText,
+    InvalidTextEncoding,
+    TooManyRows,
+    TooManyColumns
+}
+
+/// <summary>
 /// Derives from IOException so plain IOException handlers still catch read failures; Error carries
 /// the typed cause.
 /// </summary>

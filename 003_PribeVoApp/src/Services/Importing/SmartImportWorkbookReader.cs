@@ -180,7 +180,7 @@ public sealed class SmartImportWorkbookReader
             }
             while (reader.NextResult());
 
-            return new SmartImportRawWorkbook(fileName, kind, sheets, Sha256: sourceSha256);
+            return new SmartImportRawWorkbook(fileName, kind, sheets, SourceSha256: sourceSha256);
         }
         catch (SmartImportReadException)
         {
