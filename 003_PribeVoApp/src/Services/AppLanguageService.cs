@@ -43,6 +43,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
         AddTransferActivityResources();
         AddFormDisplayScaleResources();
         AddCandidateJourneyResources();
+        AddAdministrationResources();
         RepairMojibakeResources();
 
         try
