@@ -115,6 +115,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
             ("SmartImportIssueInvalidAmount", "{0} illisible : « {1} »", "{0} غير مقروء: «{1}»"),
             ("SmartImportIssueInvalidDate", "{0} ignorée : « {1} »", "تم تجاهل {0}: «{1}»"),
             ("SmartImportIssuePhoneFormat", "Téléphone inhabituel : « {1} »", "رقم هاتف غير معتاد: «{1}»"),
+            ("SmartImportReadUnavailable", "Le fichier ne peut pas être ouvert ; fermez-le dans Excel puis réessayez. ({0})", "تعذر فتح الملف؛ أغلقه في Excel ثم أعد المحاولة. ({0})"),
             ("SmartImportReadFileNotFound", "Le fichier n’existe plus.", "الملف لم يعد موجوداً."),
             ("SmartImportReadEmptyFile", "Le fichier est vide.", "الملف فارغ."),
             ("SmartImportReadFileTooLarge", "Le fichier dépasse 25 Mo.", "حجم الملف يتجاوز 25 ميغابايت."),

@@ -169,7 +169,7 @@ public sealed partial class SmartImportViewModel : ObservableObject
     private IReadOnlyList<string> _permitCategories = [];
     private HashSet<int> _rememberedColumns = [];
     /// <summary>
-    /// Raised for every preview rebuild, so a slower earlier rebuild cannot overwrite a newer one.
+    /// Incremented by every preview rebuild, so a slower earlier rebuild cannot overwrite a newer one.
     /// </summary>
     private int _previewVersion;
     private bool _isSelectingSheet;
@@ -205,11 +205,6 @@ public sealed partial class SmartImportViewModel : ObservableObject
     public ObservableCollection<SmartImportPreviewRow> PreviewRows { get; } = [];
 
     public IReadOnlyList<SmartImportFieldOption> FieldOptions { get; private set; }
-
-    /// <summary>
-    /// The drafts of the analysed sheet, as the import would commit them.
-    /// </summary>
-    public IReadOnlyList<CandidateImportDraft> Drafts => _drafts;
 
     [ObservableProperty]
     private SmartImportSheetOption? selectedSheet;
@@ -289,7 +284,7 @@ public sealed partial class SmartImportViewModel : ObservableObject
 
     private bool CanBrowse() => !IsBusy;
 
-    public async Task AnalyzeFileAsync(string filePath)
+    private async Task AnalyzeFileAsync(string filePath)
     {
         IsBusy = true;
         Clear();
@@ -343,6 +338,12 @@ public sealed partial class SmartImportViewModel : ObservableObject
         {
             Clear();
             StatusMessage = Language["SmartImportRead" + exception.Error];
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // Typically the workbook is still open, and locked, in Excel.
+            Clear();
+            StatusMessage = string.Format(CultureInfo.CurrentCulture, Language["SmartImportReadUnavailable"], exception.Message);
         }
         finally
         {
