@@ -73,8 +73,9 @@ public sealed class SmartImportTests : IDisposable
         Assert.Equal("B", (await db.Students.SingleAsync(student => student.RegistrationNumber == "R-002")).LicenseCategory);
         Assert.Equal(1, CountStudents(import.LastResult.BackupPath));
         // The same file again is recognised and adds nothing.
-        await import.ImportCommand.ExecuteAsync(null);
         Assert.Equal(0, import.ReadyCount);
+        await import.ImportCommand.ExecuteAsync(null);
+        Assert.True(import.LastResult.WasAlreadyImported);
     }
 
     [Fact]
