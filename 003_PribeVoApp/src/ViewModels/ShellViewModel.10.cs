@@ -18,22 +18,7 @@ namespace PribeVo.App.ViewModels;
 public sealed partial class ShellViewModel : ObservableObject, INavigationService, IDisposable
 {
     [ObservableProperty]
-    private string paidExtensionsStatus;
-
-    [ObservableProperty]
     private bool communicationTemplatesOffline;
-
-    [ObservableProperty]
-    private string communicationTemplateSuggestionTitle = string.Empty;
-
-    [ObservableProperty]
-    private string communicationTemplateSuggestionText = string.Empty;
-
-    [ObservableProperty]
-    private string communicationTemplateSuggestionStatus = string.Empty;
-
-    [ObservableProperty]
-    private string selectedSuggestionSubject = string.Empty;
 
     [ObservableProperty]
     private bool hasPremiumCommunicationAccess;
@@ -42,31 +27,14 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private bool isAlertSystemPaywallPresented;
 
     [ObservableProperty]
-    private PribeVoCloudBackupItem? selectedCloudBackup;
-
-    [ObservableProperty]
-    private bool hasCloudBackupAccess;
-
-    [ObservableProperty]
-    private bool isCloudSecureReconnectRequired;
-
-    [ObservableProperty]
     private bool cloudBackupEntitlementResolved;
 
     [ObservableProperty]
     private bool autoBackupEnabled;
 
     [ObservableProperty]
-    private string? autoBackupFolder;
-
-    [ObservableProperty]
-    private int autoBackupRetentionCount = 10;
-
-    [ObservableProperty]
     private DateTime? lastAutoBackupAt;
 
-    [ObservableProperty]
-    private bool urgentAlertPopupEnabled;
     partial void OnUrgentAlertPopupEnabledChanged(bool value)
     {
         // Reverts by writing the backing field, not the property, so the handler does not run
@@ -82,8 +50,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         SaveUrgentAlertPopupEnabled(value);
     }
 
-    [ObservableProperty]
-    private int urgentAlertCheckIntervalMinutes = 15;
     partial void OnUrgentAlertCheckIntervalMinutesChanged(int value)
     {
         // Keeps the interval between 1 minute and 24 hours: 0 becomes 1, 2000 becomes 1440. The
@@ -109,8 +75,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         SaveUrgentAlertIntervalMinutes(normalized);
     }
 
-    [ObservableProperty]
-    private bool mobileReadSyncEnabled;
     partial void OnMobileReadSyncEnabledChanged(bool value)
     {
         if (_isLoadingMobileReadSyncPreference)
@@ -171,110 +135,60 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         PribeVo.App.Services.OcrProcessingModePreferenceService.Save(CurrentUser.Id, value);
     }
 
-    [ObservableProperty]
-    private string schoolName = "PribeVo";
     /// <summary>
     /// Any single school field change rewrites the whole school record.
     /// </summary>
     partial void OnSchoolNameChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolNameAr = string.Empty;
     partial void OnSchoolNameArChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolSubTitle = "Auto Ecole PribeVo";
     partial void OnSchoolSubTitleChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolSubTitleAr = string.Empty;
     partial void OnSchoolSubTitleArChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolAddressLine1 = string.Empty;
     partial void OnSchoolAddressLine1Changed(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolAddressLine2 = string.Empty;
     partial void OnSchoolAddressLine2Changed(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolAddressAr = string.Empty;
     partial void OnSchoolAddressArChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolPhone = string.Empty;
     partial void OnSchoolPhoneChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolMobile = string.Empty;
     partial void OnSchoolMobileChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolEmail = string.Empty;
     partial void OnSchoolEmailChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolAgreementNumber = string.Empty;
     partial void OnSchoolAgreementNumberChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolTaxNumber = string.Empty;
     partial void OnSchoolTaxNumberChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolRib = string.Empty;
     partial void OnSchoolRibChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolDirector = string.Empty;
     partial void OnSchoolDirectorChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string schoolLogoPath = string.Empty;
     partial void OnSchoolLogoPathChanged(string value) => SaveSchoolInfo();
 
-    [ObservableProperty]
-    private string whatsAppGeneralTemplateFr = WhatsAppService.GeneralMessageTemplate;
     /// <summary>
     /// Any single template change saves the full set of templates.
     /// </summary>
     partial void OnWhatsAppGeneralTemplateFrChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppGeneralTemplateAr = CandidateWhatsAppMessageService.DefaultGeneralArabicTemplate;
     partial void OnWhatsAppGeneralTemplateArChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppDocumentsTemplateFr = CandidateWhatsAppMessageTemplates.DocumentsFrench;
     partial void OnWhatsAppDocumentsTemplateFrChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppDocumentsTemplateAr = CandidateWhatsAppMessageTemplates.DocumentsArabic;
     partial void OnWhatsAppDocumentsTemplateArChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppPaymentTemplateFr = CandidateWhatsAppMessageTemplates.PaymentFrench;
     partial void OnWhatsAppPaymentTemplateFrChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppPaymentTemplateAr = CandidateWhatsAppMessageTemplates.PaymentArabic;
     partial void OnWhatsAppPaymentTemplateArChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppExamAppointmentTemplateFr = CandidateWhatsAppMessageTemplates.ExamAppointmentFrench;
     partial void OnWhatsAppExamAppointmentTemplateFrChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppExamAppointmentTemplateAr = CandidateWhatsAppMessageTemplates.ExamAppointmentArabic;
     partial void OnWhatsAppExamAppointmentTemplateArChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppUrgentTemplateFr = CandidateWhatsAppMessageService.DefaultUrgentFrenchTemplate;
     partial void OnWhatsAppUrgentTemplateFrChanged(string value) => SaveWhatsAppTemplates();
 
-    [ObservableProperty]
-    private string whatsAppUrgentTemplateAr = CandidateWhatsAppMessageService.DefaultUrgentArabicTemplate;
     partial void OnWhatsAppUrgentTemplateArChanged(string value) => SaveWhatsAppTemplates();
 
     [ObservableProperty]
@@ -417,8 +331,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         SaveAutoBackupSettings();
     }
 
-    [ObservableProperty]
-    private ObservableCollection<UserPermissionItem> userAccounts = [];
     /// <summary>
     /// Detaches item handlers from the old list and attaches them to the new one, so replaced items
     /// do not keep the view model alive or fire twice. This covers only the items present when the
@@ -448,8 +360,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         RebuildPhoneManagementProjection();
     }
 
-    [ObservableProperty]
-    private UserPermissionItem? selectedUserAccount;
     partial void OnSelectedUserAccountChanged(UserPermissionItem? value)
     {
         OnPropertyChanged(nameof(CanManageSelectedUserMobileAccess));
@@ -470,8 +380,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         OnPropertyChanged(nameof(AboutLicenseStatusTitle));
     }
 
-    [ObservableProperty]
-    private string licenseStatusAccent = "System";
     /// <summary>
     /// The brush and icon are derived from the accent name.
     /// </summary>
@@ -481,8 +389,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         OnPropertyChanged(nameof(AboutLicenseStatusIcon));
     }
 
-    [ObservableProperty]
-    private string licenseKeyText = "Clé non chargée.";
     partial void OnLicenseKeyTextChanged(string value)
     {
         OnPropertyChanged(nameof(LicenseKey));

@@ -76,9 +76,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private ObservableCollection<LocalBackupItemViewModel> localBackups = new();
 
     [ObservableProperty]
-    private string localBackupCatalogStatus = string.Empty;
-
-    [ObservableProperty]
     private ObservableCollection<UserPermissionItem> userAccounts = new();
 
     [ObservableProperty]
@@ -89,9 +86,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
     [ObservableProperty]
     private string userPermissionsStatus = string.Empty;
-
-    [ObservableProperty]
-    private string licenseStatusText = string.Empty;
 
     [ObservableProperty]
     private string licenseStatusBadge = string.Empty;
@@ -130,34 +124,10 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private string licenseIssuedText = string.Empty;
 
     [ObservableProperty]
-    private string licenseExpiresText = string.Empty;
-
-    [ObservableProperty]
-    private string licenseOnlinePolicyText = string.Empty;
-
-    [ObservableProperty]
-    private string licenseLastCheckedText = string.Empty;
-
-    [ObservableProperty]
-    private string trialRemainingText = string.Empty;
-
-    [ObservableProperty]
-    private string licenseUpdateStatus = string.Empty;
-
-    [ObservableProperty]
     private string licenseUpdateVersion = string.Empty;
 
     [ObservableProperty]
-    private string aboutSupportStatus = string.Empty;
-
-    [ObservableProperty]
-    private string cloudBackupStatus = string.Empty;
-
-    [ObservableProperty]
     private string cloudBackupUsageText = "-";
-
-    [ObservableProperty]
-    private string cloudBackupEntitlementText = string.Empty;
 
     [ObservableProperty]
     private ObservableCollection<PribeVoCloudBackupItem> cloudBackups = new();
@@ -177,15 +147,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
     [ObservableProperty]
     private int urgentAlertCheckIntervalMinutes = 15;
-
-    [ObservableProperty]
-    private string mobileReadSyncStatus = string.Empty;
-
-    [ObservableProperty]
-    private double effectiveDisplayScale = 1;
-
-    [ObservableProperty]
-    private string documentAiStatusText = string.Empty;
 
     /// <summary>
     /// Placeholder school details, used until LoadSchoolInfo runs in the constructor.
@@ -285,9 +246,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         "السلام عليكم {candidate}، معكم {school}. يرجى التواصل معنا في أقرب وقت بخصوص ملفكم {dossier}.";
 
     public ObservableCollection<CommunicationTemplatePreviewViewModel> CommunicationTemplates { get; } = new();
-
-    [ObservableProperty]
-    private string premiumCommunicationEntitlementText = string.Empty;
 
     [ObservableProperty]
     private string paidExtensionsStatus = string.Empty;

@@ -186,12 +186,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private bool isAboutSelected;
 
     /// <summary>
-    /// Stores is dashboard selected.
-    /// </summary>
-    [ObservableProperty]
-    private bool isDashboardSelected;
-
-    /// <summary>
     /// Stores is action center selected.
     /// </summary>
     [ObservableProperty]
@@ -209,27 +203,4 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [NotifyCanExecuteChangedFor(nameof(DeleteSelectedLocalBackupCommand))]
     private bool isDatabaseMaintenanceBusy;
 
-    /// <summary>
-    /// Stores database maintenance status.
-    /// </summary>
-    [ObservableProperty]
-    private string databaseMaintenanceStatus;
-
-    /// <summary>
-    /// Stores database health title.
-    /// </summary>
-    [ObservableProperty]
-    private string databaseHealthTitle;
-
-    /// <summary>
-    /// Stores database health detail.
-    /// </summary>
-    [ObservableProperty]
-    private string databaseHealthDetail;
-
-    /// <summary>
-    /// Stores database health accent.
-    /// </summary>
-    [ObservableProperty]
-    private string databaseHealthAccent;
 }

@@ -14,9 +14,6 @@ namespace PribeVo.App.ViewModels;
 
 public sealed partial class ShellViewModel : ObservableObject, INavigationService, IDisposable
 {
-    [ObservableProperty]
-    private ObservableCollection<LocalBackupItemViewModel> localBackups = [];
-
     /// <summary>
     /// Changing the selection re-queries CanExecute on the restore and delete commands, so their
     /// buttons enable or disable without a manual refresh.
@@ -28,12 +25,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
     [ObservableProperty]
     private string localBackupCatalogStatus = "جاري تحميل النسخ المحلية...";
-
-    [ObservableProperty]
-    private ObservableCollection<UserPermissionItem> userAccounts = [];
-
-    [ObservableProperty]
-    private ObservableCollection<PhoneDashboardDeviceItem> selectedPhoneDevicesPreview = [];
 
     /// <summary>
     /// Derived properties read this count together with the history count, so each change raises
@@ -75,9 +66,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [ObservableProperty]
     private bool isPhoneManagementEndpointAvailable;
 
-    [ObservableProperty]
-    private string phoneManagementStatusText = string.Empty;
-
     /// <summary>
     /// A new selection re-evaluates all four account commands, including adding an account.
     /// </summary>
@@ -98,47 +86,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private bool isUserPermissionsBusy;
 
     [ObservableProperty]
-    private string userPermissionsStatus = string.Empty;
-
-    [ObservableProperty]
     private bool isLicenseBusy;
 
-    [ObservableProperty]
-    private string licenseStatusText = string.Empty;
-
-    [ObservableProperty]
-    private string licenseStatusBadge = string.Empty;
-
-    [ObservableProperty]
-    private string licenseStatusDetail = string.Empty;
-
-    [ObservableProperty]
-    private string licenseStatusAccent = string.Empty;
-
-    [ObservableProperty]
-    private string licenseCustomerName = string.Empty;
-
-    [ObservableProperty]
-    private string licenseCustomerEmail = string.Empty;
-
-    [ObservableProperty]
-    private string licenseEdition = string.Empty;
-
-    [ObservableProperty]
-    private string licenseKeyText = string.Empty;
-
-    [ObservableProperty]
-    private string licenseProductCode = string.Empty;
-
-    [ObservableProperty]
-    private string licensePortalLink = string.Empty;
-
-    [ObservableProperty]
-    private string licensePortalUser = string.Empty;
-
-    [ObservableProperty]
-    private string licenseProviderName = string.Empty;
-
-    [ObservableProperty]
-    private string licenseIssuedText = string.Empty;
 }

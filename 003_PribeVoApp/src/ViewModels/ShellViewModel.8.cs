@@ -41,9 +41,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private bool isLicenseUpdateAvailable;
 
     [ObservableProperty]
-    private string licenseUpdateVersion = string.Empty;
-
-    [ObservableProperty]
     private bool isAboutBusy;
 
     [ObservableProperty]
@@ -66,13 +63,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private string cloudBackupStatus = "Sauvegardes cloud disponibles pour licence Pro ou Admin";
 
     [ObservableProperty]
-    private string cloudBackupUsageText = "0,0 / 1,0 Go";
-
-    [ObservableProperty]
     private string cloudBackupEntitlementText = "5 sauvegardes securisees par utilisateur. RGPD et securite des donnees verifies.";
-
-    [ObservableProperty]
-    private bool cloudBackupEntitlementResolved;
 
     /// <summary>
     /// Starts true, so reconnecting counts as required until something clears it. Changes refresh
@@ -105,31 +96,6 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private PribeVoCloudBackupItem? selectedCloudBackup;
 
     /// <summary>
-    /// Replacing the whole collection raises a property change. Adding or removing items notifies
-    /// through the collection itself.
-    /// </summary>
-    [ObservableProperty]
-    private ObservableCollection<PribeVoCloudBackupItem> cloudBackups = new();
-
-    [ObservableProperty]
-    private bool autoBackupEnabled;
-
-    [ObservableProperty]
-    private string autoBackupFolder = AutomaticBackupCoordinator.DefaultBackupFolder;
-
-    [ObservableProperty]
-    private int autoBackupRetentionCount = 30;
-
-    [ObservableProperty]
-    private DateTime? lastAutoBackupAt;
-
-    [ObservableProperty]
-    private bool urgentAlertPopupEnabled;
-
-    [ObservableProperty]
-    private int urgentAlertCheckIntervalMinutes = 5;
-
-    /// <summary>
     /// Toggling this refreshes the manual sync command.
     /// </summary>
     [ObservableProperty]
@@ -139,15 +105,10 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [ObservableProperty]
     private string mobileReadSyncStatus = "Application mobile en lecture seule : synchronisation manuelle";
 
-    [ObservableProperty]
-    private ChoiceOption? selectedDisplayScaleOption;
-
     /// <summary>
     /// 1.0 means no scaling.
     /// </summary>
     [ObservableProperty]
     private double effectiveDisplayScale = 1.0;
 
-    [ObservableProperty]
-    private OcrProcessingMode selectedOcrProcessingMode = OcrProcessingMode.Local;
 }
