@@ -372,7 +372,7 @@ public sealed partial class DashboardViewModel : ObservableObject
                       x.StartsAt,
                       x.LessonType,
                       x.Status,
-                      x.InstructorName,
+                      InstructorName = db.Instructors.Where(i => i.Id == x.InstructorId).Select(i => i.FullName).FirstOrDefault(),
                       StudentName = s.FullName
                   })
             .OrderBy(x => x.StartsAt)
@@ -622,7 +622,8 @@ public sealed partial class DashboardViewModel : ObservableObject
                 today.ToString("dd/MM/yyyy"),
                 Language["AlertInfo"],
                 "Planifiee",
-                "lessons"));
+                "lessons",
+                0));
         }
 
         // Administrative access can be revoked during the later queries, so vehicle alerts are

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Wellalia.Licensing;
 using Wellalia.Licensing.Wpf;
-using PribeVo.App.Dialogs;
 using PribeVo.App.Services;
 using PribeVo.Core.Models;
 using PribeVo.Core.Security;
@@ -40,7 +39,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         // Reverts by writing the backing field, not the property, so the handler does not run
         // again and repeat the permission check; the stored value is reloaded and the UI is told
         // to show it.
-        if (!TryDemandOperation(AppOperation.ModifySystemSettings))
+        if (!TryDemandOperation(AppOperation.ManageAdministration))
         {
             urgentAlertPopupEnabled = LoadUrgentAlertPopupEnabled();
             OnPropertyChanged(nameof(UrgentAlertPopupEnabled));
@@ -63,7 +62,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             return;
         }
 
-        if (!TryDemandOperation(AppOperation.ModifySystemSettings))
+        if (!TryDemandOperation(AppOperation.ManageAdministration))
         {
             // Same revert pattern as the popup setting: a field write plus a manual notification,
             // so the check is not run twice.
@@ -82,7 +81,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             return;
         }
 
-        if (!TryDemandOperation(AppOperation.ModifySystemSettings))
+        if (!TryDemandOperation(AppOperation.ManageAdministration))
         {
             // This handler reverts through the property, so the flag makes the nested call return
             // early; it is the same flag that suppresses saving while the preference is loading.
@@ -259,13 +258,10 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     private void SyncMobileReadData()
     {
         // Viewing or managing candidate tracking is enough to include it in the mobile sync.
-        var suiviMobileEligible = HasAccess(AppOperation.ViewSuiviCandidats)
-            || HasAccess(AppOperation.ManageSuiviCandidats);
-        // The read-only package is requested for every account; eligibility only decides whether
-        // candidate tracking is included.
-        PribeVo.App.Services.MobileSnapshotPublisher.RequestSyncMobilePackage(
-            Data.DataPath,
-            suiviMobileEligible);
+        var suiviMobileEligible = HasAccess(AppOperation.Export)
+            || HasAccess(AppOperation.Edit);
+        // The mobile package is the read-only snapshot the operational publisher uploads; an
+        // eligible account asks for it at once.
 
         // When there is no publisher, a completed task stands in, so the continuation still
         // reports a result.
@@ -317,7 +313,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     /// </summary>
     partial void OnAutoBackupEnabledChanged(bool value) => SaveAutoBackupSettings();
 
-    partial void OnAutoBackupFolderChanged(string? value) => SaveAutoBackupSettings();
+    partial void OnAutoBackupFolderChanged(string value) => SaveAutoBackupSettings();
 
     partial void OnAutoBackupRetentionCountChanged(int value) => SaveAutoBackupSettings();
 

@@ -74,7 +74,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             // all rely on.
             await db.SaveChangesAsync();
             await LoadUserAccountsAsync();
-            SelectedUserAccount = UserAccounts.FirstOrDefault(account => account.UserId == user.Id);
+            SelectedUserAccount = UserAccounts.FirstOrDefault(account => account.Id == user.Id);
             await AuditLogService.RecordAsync(
                 _dbContextFactory, "user_created", "system", userName, user.Id, "");
             UserPermissionsStatus = string.Format(Language["UserCreatedWithPassword"], userName);

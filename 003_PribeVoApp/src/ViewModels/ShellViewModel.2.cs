@@ -11,20 +11,13 @@ using Wellalia.Licensing;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using PribeVo.App;
-using PribeVo.App.Localization;
 using PribeVo.App.Services;
-using PribeVo.Core.Enums;
-using PribeVo.Core.FeatureCatalog;
 using PribeVo.Core.Models;
 using PribeVo.Core.Licensing;
 using PribeVo.Core.Services;
 using PribeVo.Core.Security;
 using PribeVo.Data;
-using PribeVo.Data.Entities;
 using PribeVo.Data.Mobile;
-using PribeVo.Data.Operations;
-using PribeVo.Data.Repositories;
-using PribeVo.Data.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace PribeVo.App.ViewModels;
@@ -386,13 +379,9 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         Payments = new PaymentsViewModel(dbContextFactory, languageService);
         Expenses = new ExpensesViewModel(dbContextFactory, languageService);
         Reports = new ReportsViewModel(dbContextFactory, languageService, CommunicationTemplateService);
-        // A contact from Reports demands both the WhatsApp and the phone contact operation, in
-        // that order.
-        Reports.DemandContactOperation = () =>
-        {
-            DemandOperation(AppOperation.CandidateWhatsAppContact);
-            DemandOperation(AppOperation.CandidatePhoneContact);
-        };
+        // A contact from Reports is logged against the candidate, so it needs the right to edit
+        // records.
+        Reports.DemandContactOperation = () => DemandOperation(AppOperation.Edit);
         Exams = new ExamsViewModel(dbContextFactory, languageService);
         Practice = new PracticeExamViewModel(languageService, dbContextFactory);
         PermitTypes = new PermitTypesViewModel(dbContextFactory, languageService);
@@ -419,7 +408,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             languageService,
             _authorizationGate,
             currentUser,
-            () => DemandOperation(AppOperation.RecordImportApply),
+            () => DemandOperation(AppOperation.ManageAdministration),
             RefreshAfterSmartImportAsync,
             () => NavigateTo("students"));
         // A callback is used so Students reads the current permit type list each time, not a copy
@@ -456,9 +445,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             RefreshRoleOptions();
             // Licence text is rebuilt in the new language without an update check or forced
             // evaluation.
-            _ = RefreshLicenseCoreAsync(
-                includeUpdateCheck: false,
-                forceEvaluation: false);
+            _ = RefreshLicenseCoreAsync(forceOnlineCheck: false);
             ReloadModuleIfLoaded("actioncenter", ActionCenter.LoadAsync);
             // The local backup list is reloaded only while the backups module is on screen.
             if (IsBackupsSelected)
@@ -477,7 +464,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             new ModuleItemViewModel("dashboard", "Dashboard", PackIconKind.ViewDashboardOutline),
             new ModuleItemViewModel("actioncenter", "ActionCenter", PackIconKind.AccountAlertOutline),
             new ModuleItemViewModel("students", "Students", PackIconKind.AccountGroupOutline),
-            new ModuleItemViewModel("archives", "Archives", PackIconKind.ArchiveOutline, featureKey: "archives"),
+            new ModuleItemViewModel("archives", "Archives", PackIconKind.ArchiveOutline, PermissionKey: "archives"),
             new ModuleItemViewModel("dossiers", "Dossiers", PackIconKind.FolderAccountOutline),
             new ModuleItemViewModel("contactrecords", "ContactRecords", PackIconKind.MapMarkerPathOutline, true),
             new ModuleItemViewModel("lessons", "Lessons", PackIconKind.CalendarCheckOutline),
@@ -485,16 +472,16 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             new ModuleItemViewModel("practice", "PracticeExam", PackIconKind.ClipboardCheckOutline),
             new ModuleItemViewModel("instructors", "Instructors", PackIconKind.AccountTieHatOutline, true),
             new ModuleItemViewModel("vehicles", "Vehicles", PackIconKind.CarOutline, true),
-            new ModuleItemViewModel("payments", "Payments", PackIconKind.CashMultiple, featureKey: "payments"),
-            new ModuleItemViewModel("expenses", "Expenses", PackIconKind.CashMinus, featureKey: "expenses"),
+            new ModuleItemViewModel("payments", "Payments", PackIconKind.CashMultiple, PermissionKey: "payments"),
+            new ModuleItemViewModel("expenses", "Expenses", PackIconKind.CashMinus, PermissionKey: "expenses"),
             new ModuleItemViewModel("reports", "Reports", PackIconKind.ClipboardArrowUp, true),
             new ModuleItemViewModel("administration", "AdministrationHub", PackIconKind.AccountCog, true),
             new ModuleItemViewModel("schoolinfo", "SchoolInfoSettings", PackIconKind.OfficeBuildingMarkerOutline, true),
             new ModuleItemViewModel("permits", "PermitTypes", PackIconKind.DriversLicense, true),
             new ModuleItemViewModel("permissions", "RolesAndPermissions", PackIconKind.AccountLockOutline, true),
             new ModuleItemViewModel("phones", "PhoneManagement", PackIconKind.CellphoneLink, true),
-            new ModuleItemViewModel("auditlogs", "AuditLogs", PackIconKind.ClipboardArrowUp, featureKey: "audit"),
-            new ModuleItemViewModel("backups", "Backups", PackIconKind.CloudUploadOutline, featureKey: "backups"),
+            new ModuleItemViewModel("auditlogs", "AuditLogs", PackIconKind.ClipboardArrowUp, PermissionKey: "audit"),
+            new ModuleItemViewModel("backups", "Backups", PackIconKind.CloudUploadOutline, PermissionKey: "backups"),
             new ModuleItemViewModel("smartimport", "SmartImport", PackIconKind.CreationOutline, true),
             new ModuleItemViewModel("license", "License", PackIconKind.Passport, true),
             new ModuleItemViewModel("paidextensions", "PaidExtensions", PackIconKind.NewBox),
@@ -513,9 +500,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         // Started without awaiting; the constructor does not observe these tasks. The dashboard
         // load is started first because it is the initially selected module.
         _ = EnsureModuleLoadedAsync("dashboard");
-        _ = RefreshLicenseCoreAsync(
-            includeUpdateCheck: false,
-            forceEvaluation: false);
+        _ = RefreshLicenseCoreAsync(forceOnlineCheck: false);
         _ = LoadUserAccountsAsync();
         _ = RunStartupAutoBackupAsync();
         _ = InitializeCloudBackupAsync();

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.IO;
 using System.Net.Http;
+using System.IO.Compression;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -10,7 +11,6 @@ using PribeVo.Core.Licensing;
 using PribeVo.Core.Security;
 using PribeVo.Core.Services;
 using PribeVo.Data;
-using PribeVo.Data.Repositories;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Windows;
 using Wellalia.Licensing;
@@ -329,7 +329,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             }
             else if (wasReadOnly)
             {
-                InitializeCloudBackupAsync();
+                _ = InitializeCloudBackupAsync();
             }
 
             var license = result.License;
@@ -432,7 +432,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand]
     private async Task OpenLicenseUpdateAsync()
     {
-        if (_availableLicenseUpdate is null || !TryDemandOperation(AppOperation.OpenLicensePortal))
+        if (_availableLicenseUpdate is null || !TryDemandOperation(AppOperation.ManageAdministration))
         {
             return;
         }
@@ -449,7 +449,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
         // Permission is checked again after the modal prompt, so a change while the prompt was
         // open is honoured.
-        if (!TryDemandOperation(AppOperation.OpenLicensePortal))
+        if (!TryDemandOperation(AppOperation.ManageAdministration))
         {
             LicenseUpdateStatus = Language["PermissionDenied"];
             return;
@@ -481,7 +481,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
             // The download can take a long time, so permission is checked once more before
             // anything is started.
-            if (!TryDemandOperation(AppOperation.OpenLicensePortal))
+            if (!TryDemandOperation(AppOperation.ManageAdministration))
             {
                 LicenseUpdateStatus = Language["PermissionDenied"];
                 return;
@@ -652,7 +652,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand]
     private void OpenAboutDataFolder()
     {
-        DemandOperation(AppOperation.GenerateDiagnostics);
+        DemandOperation(AppOperation.Export);
         Directory.CreateDirectory(AboutDataFolder);
         OpenExternalPath(AboutDataFolder);
     }
@@ -660,7 +660,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand]
     private void OpenAboutLogsFolder()
     {
-        DemandOperation(AppOperation.GenerateDiagnostics);
+        DemandOperation(AppOperation.Export);
         Directory.CreateDirectory(AboutLogsFolder);
         OpenExternalPath(AboutLogsFolder);
     }
@@ -668,7 +668,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand]
     private async Task ExportSupportPackageAsync()
     {
-        DemandOperation(AppOperation.OpenLicensePortal);
+        DemandOperation(AppOperation.ManageAdministration);
         var dialog = new SaveFileDialog
         {
             Title = Language["AboutExportSupportPackage"],
@@ -687,7 +687,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
         // Permission is checked again after the save dialog closes, for the same reason as before
         // installing an update.
-        if (!TryDemandOperation(AppOperation.OpenLicensePortal))
+        if (!TryDemandOperation(AppOperation.ManageAdministration))
         {
             AboutSupportStatus = Language["PermissionDenied"];
             return;

@@ -152,7 +152,7 @@ public sealed partial class ShellViewModel
             return;
         }
 
-        if (!TryDemandOperation(AppOperation.ManageBackups))
+        if (!TryDemandOperation(AppOperation.Backup))
         {
             // Without permission, the stored values are reloaded so the UI drops the edit instead
             // of showing an unsaved state.
@@ -227,7 +227,7 @@ public sealed partial class ShellViewModel
     [RelayCommand]
     private void SelectSchoolLogo()
     {
-        DemandOperation(AppOperation.AccessSettings);
+        DemandOperation(AppOperation.ManageAdministration);
 
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
@@ -245,7 +245,7 @@ public sealed partial class ShellViewModel
         {
             // Checked again after the modal dialog closes, so the file is written only if the
             // operation is still allowed at that moment.
-            DemandOperation(AppOperation.AccessSettings);
+            DemandOperation(AppOperation.ManageAdministration);
             Directory.CreateDirectory(SettingsDirectory);
             ResizeLogo(dialog.FileName, SchoolLogoFilePath, 320);
             // Setting the same path again would raise no change notification, because generated
@@ -267,7 +267,7 @@ public sealed partial class ShellViewModel
     [RelayCommand]
     private void RemoveSchoolLogo()
     {
-        DemandOperation(AppOperation.AccessSettings);
+        DemandOperation(AppOperation.ManageAdministration);
         try
         {
             // The path is cleared before the delete, so the UI stops pointing at the file even if
@@ -327,7 +327,7 @@ public sealed partial class ShellViewModel
             return;
         }
 
-        if (!TryDemandOperation(AppOperation.AccessSettings))
+        if (!TryDemandOperation(AppOperation.ManageAdministration))
         {
             return;
         }
@@ -504,7 +504,7 @@ public sealed partial class ShellViewModel
             return;
         }
 
-        if (!TryDemandOperation(AppOperation.AccessSettings))
+        if (!TryDemandOperation(AppOperation.ManageAdministration))
         {
             // Without permission, the stored templates are reloaded so unsaved edits disappear
             // from the UI.
@@ -530,7 +530,7 @@ public sealed partial class ShellViewModel
     [RelayCommand]
     private void ResetWhatsAppTemplates()
     {
-        DemandOperation(AppOperation.AccessSettings);
+        DemandOperation(AppOperation.ManageAdministration);
         // The flag stops each assignment below from saving on its own. A single save follows once
         // all ten are set. If DemandOperation throws, nothing has been changed.
         _isLoadingWhatsAppTemplates = true;
@@ -568,7 +568,7 @@ public sealed partial class ShellViewModel
             // Administrators are listed first, then everyone sorted by full name.
             var users = await db.Users
                 .AsNoTracking()
-                .OrderByDescending(user => user.Role == UserRole.Administrator)
+                .OrderByDescending(user => user.Role == Role.Admin)
                 .ThenBy(user => user.FullName)
                 .ToListAsync()
                 .ConfigureAwait(true);
@@ -664,7 +664,7 @@ public sealed partial class ShellViewModel
             // Authorized counts only active devices, while associated counts every device that is
             // not retired. A user with no matching member gets 0 for both.
             user.AuthorizedPhoneCount = member?.Devices.Count(device => MobileAccessPresentationPolicy.ResolveLifecycle(device) == MobileAccessDeviceLifecycle.Active) ?? 0;
-            user.AssociatedPhoneCount = member?.Devices.Count(device => MobileAccessPresentationPolicy.ResolveLifecycle(device) != MobileAccessDeviceLifecycle.Retired) ?? 0;
+            user.AssociatedPhoneCount = member?.Devices.Count(device => MobileAccessPresentationPolicy.ResolveLifecycle(device) != MobileAccessDeviceLifecycle.Revoked) ?? 0;
         }
 
         RebuildSelectedPhoneProjection();

@@ -75,7 +75,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand(CanExecute = nameof(CanRunDatabaseMaintenance))]
     private async Task RestoreDatabaseAsync()
     {
-        DemandOperation(AppOperation.RestoreDatabase);
+        DemandOperation(AppOperation.Restore);
         var dialog = new OpenFileDialog
         {
             Title = Language["RestoreDatabase"],
@@ -94,7 +94,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
         // Permission is checked again after both dialogs close, so the restore only runs if it
         // still holds at that point.
-        if (!TryDemandOperation(AppOperation.RestoreDatabase))
+        if (!TryDemandOperation(AppOperation.Restore))
         {
             DatabaseMaintenanceStatus = Language["PermissionDenied"];
             return;
@@ -130,7 +130,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand]
     private void ChooseAutoBackupFolder()
     {
-        DemandOperation(AppOperation.BackupDatabase);
+        DemandOperation(AppOperation.Backup);
         var dialog = new OpenFolderDialog
         {
             Title = Language["ChooseBackupFolder"],
@@ -138,7 +138,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         };
         if (dialog.ShowDialog() == true)
         {
-            if (!TryDemandOperation(AppOperation.BackupDatabase))
+            if (!TryDemandOperation(AppOperation.Backup))
             {
                 return;
             }
@@ -150,7 +150,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand]
     private void OpenAutoBackupFolder()
     {
-        DemandOperation(AppOperation.BackupDatabase);
+        DemandOperation(AppOperation.Backup);
         try
         {
             Directory.CreateDirectory(AutoBackupFolder);
@@ -317,7 +317,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
     private async Task RunStartupAutoBackupAsync()
     {
-        if (!AutoBackupEnabled || !_authorizationGate.Can(AppOperation.BackupDatabase))
+        if (!AutoBackupEnabled || !_authorizationGate.Can(AppOperation.Backup))
         {
             return;
         }
@@ -358,7 +358,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     /// </summary>
     public void RunCleanExitAutoBackup()
     {
-        if (!AutoBackupEnabled || !TryDemandOperation(AppOperation.BackupDatabase))
+        if (!AutoBackupEnabled || !TryDemandOperation(AppOperation.Backup))
         {
             return;
         }

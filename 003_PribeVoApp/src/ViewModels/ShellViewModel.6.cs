@@ -1,10 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Data.Sqlite;
-using PribeVo.App.Content;
-using PribeVo.App.Models;
 using PribeVo.App.Services;
-using PribeVo.App.Threading;
 using PribeVo.App.Views;
 using PribeVo.Core.Security;
 using PribeVo.Core.Services;

@@ -4,7 +4,6 @@ using PribeVo.App.Services;
 using PribeVo.App.Views;
 using PribeVo.Core.Services;
 using PribeVo.Data;
-using PribeVo.Domain;
 using System.Collections.ObjectModel;
 using System.Net.Mail;
 using System.Windows;

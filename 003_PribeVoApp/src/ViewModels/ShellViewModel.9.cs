@@ -3,13 +3,10 @@ using System.Security.Cryptography;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PribeVo.App.Dialogs;
-using PribeVo.App.Documents;
 using PribeVo.App.Views;
 using PribeVo.Core.Models;
 using PribeVo.Core.Services;
 using PribeVo.Data;
-using PribeVo.Data.Repositories;
 
 namespace PribeVo.App.ViewModels;
 

@@ -42,7 +42,7 @@ public sealed partial class ShellViewModel
             .ThenBy(device => MobileAccessPresentationPolicy.ResolveLifecycle(device) switch
             {
                 MobileAccessDeviceLifecycle.Active => 0,
-                MobileAccessDeviceLifecycle.Pending => 1,
+                MobileAccessDeviceLifecycle.Expired => 1,
                 _ => 2
             })
             .ThenByDescending(device => device.LastSeenAtUtc)
@@ -89,7 +89,7 @@ public sealed partial class ShellViewModel
             PreferredMobileSessionId = account.PreferredMobileSessionId
         };
         var decision = MobileAccessLifecyclePolicy.ResolveRemoteGrant(user, _phoneManagementMembers);
-        if (decision.Kind != MobileAccessRevocationDecisionKind.Matched)
+        if (decision.Kind != MobileAccessRevocationDecisionKind.Revoke)
         {
             return null;
         }
@@ -168,7 +168,7 @@ public sealed partial class ShellViewModel
     [RelayCommand(CanExecute = nameof(CanDeleteUserAccount))]
     private async Task DeleteUserAccountAsync()
     {
-        DemandOperation(AppOperation.ManageUsers);
+        DemandOperation(AppOperation.ManageAdministration);
         if (!CanDeleteUserAccount() || SelectedUserAccount is null)
         {
             return;
@@ -186,7 +186,7 @@ public sealed partial class ShellViewModel
 
         // The permission is checked again after the confirmation dialog, and again before each
         // write, so it covers the moment of the write and not only when the command started.
-        DemandOperation(AppOperation.ManageUsers);
+        DemandOperation(AppOperation.ManageAdministration);
         IsUserPermissionsBusy = true;
         try
         {
@@ -204,7 +204,7 @@ public sealed partial class ShellViewModel
                 return;
             }
 
-            DemandOperation(AppOperation.ManageUsers);
+            DemandOperation(AppOperation.ManageAdministration);
             db.Users.Remove(user);
             await db.SaveChangesAsync();
             await AuditLogService.RecordAsync(_dbContextFactory, "user_deleted", "system", account.DisplayName, account.Id, "");
@@ -221,7 +221,7 @@ public sealed partial class ShellViewModel
     [RelayCommand(CanExecute = nameof(CanSaveSelectedUserPermissions))]
     private async Task SaveSelectedUserPermissionsAsync()
     {
-        DemandOperation(AppOperation.ManageUsers);
+        DemandOperation(AppOperation.ManageAdministration);
         if (!CanSaveSelectedUserPermissions() || SelectedUserAccount is null)
         {
             return;
@@ -246,7 +246,7 @@ public sealed partial class ShellViewModel
                 CancellationToken.None);
             if (!identityResult.Succeeded)
             {
-                UserPermissionsStatus = identityResult.Error == UserAccountIdentityUpdateError.DuplicateUserName
+                UserPermissionsStatus = identityResult.Error == UserAccountIdentityUpdateError.UserNameAlreadyExists
                     ? Language["UserNameAlreadyExists"]
                     : Language["UserAccountRequired"];
                 return;
@@ -298,7 +298,7 @@ public sealed partial class ShellViewModel
 
             try
             {
-                DemandOperation(AppOperation.ManageUsers);
+                DemandOperation(AppOperation.ManageAdministration);
                 await db.SaveChangesAsync();
             }
             catch
@@ -359,7 +359,7 @@ public sealed partial class ShellViewModel
     {
         try
         {
-            DemandOperation(AppOperation.ManageUsers);
+            DemandOperation(AppOperation.ManageAdministration);
             var snapshot = await MobileTeamAccessService.ListAsync(CancellationToken.None);
             if (!snapshot.EndpointAvailable)
             {
@@ -372,7 +372,7 @@ public sealed partial class ShellViewModel
             var decision = MobileAccessLifecyclePolicy.ResolveRemoteGrant(user, snapshot.Members);
             // An ambiguous match refuses to act rather than revoking a member that may belong to
             // someone else.
-            if (decision.Kind == MobileAccessRevocationDecisionKind.Ambiguous)
+            if (decision.Kind == MobileAccessRevocationDecisionKind.Conflict)
             {
                 UserPermissionsStatus = Language.IsRightToLeft
                     ? "تعذر تحديد الوصول المرتبط بهذا المستخدم بشكل آمن. لم يتم تغيير الحساب."
@@ -380,9 +380,9 @@ public sealed partial class ShellViewModel
                 return false;
             }
 
-            if (decision.Kind == MobileAccessRevocationDecisionKind.Matched)
+            if (decision.Kind == MobileAccessRevocationDecisionKind.Revoke)
             {
-                DemandOperation(AppOperation.ManageUsers);
+                DemandOperation(AppOperation.ManageAdministration);
                 await MobileTeamAccessService.RevokeMemberAsync(decision.MemberId, CancellationToken.None);
             }
 
@@ -405,7 +405,7 @@ public sealed partial class ShellViewModel
     {
         try
         {
-            DemandOperation(AppOperation.ManageUsers);
+            DemandOperation(AppOperation.ManageAdministration);
             var snapshot = await MobileTeamAccessService.ListAsync(CancellationToken.None);
             if (!snapshot.EndpointAvailable)
             {
@@ -420,7 +420,7 @@ public sealed partial class ShellViewModel
             }
 
             var decision = MobileAccessLifecyclePolicy.ResolveRemoteGrant(identityUser, snapshot.Members);
-            if (decision.Kind == MobileAccessRevocationDecisionKind.Ambiguous)
+            if (decision.Kind == MobileAccessRevocationDecisionKind.Conflict)
             {
                 if (reportFailure)
                 {
@@ -433,12 +433,12 @@ public sealed partial class ShellViewModel
             }
 
             // No linked member means there is nothing to sync remotely, and the save may go ahead.
-            if (decision.Kind == MobileAccessRevocationDecisionKind.None)
+            if (decision.Kind == MobileAccessRevocationDecisionKind.NoActiveGrant)
             {
                 return true;
             }
 
-            DemandOperation(AppOperation.ManageUsers);
+            DemandOperation(AppOperation.ManageAdministration);
             var update = await MobileTeamAccessService.SetMemberPermissionsAsync(
                 decision.MemberId,
                 MobileAccessScopePolicy.RoleForUser(permissionSource),
@@ -542,7 +542,7 @@ public sealed partial class ShellViewModel
     [RelayCommand(CanExecute = nameof(CanRunDatabaseMaintenance))]
     private async Task BackupDatabaseAsync()
     {
-        DemandOperation(AppOperation.ManageBackups);
+        DemandOperation(AppOperation.Backup);
         var dialog = new SaveFileDialog
         {
             Title = Language["BackupDatabase"],
@@ -559,7 +559,7 @@ public sealed partial class ShellViewModel
 
         // The permission is checked again after the dialog closes. A loss of rights shows a status
         // here instead of throwing.
-        if (!TryDemandOperation(AppOperation.ManageBackups))
+        if (!TryDemandOperation(AppOperation.Backup))
         {
             DatabaseMaintenanceStatus = Language["PermissionDenied"];
             return;

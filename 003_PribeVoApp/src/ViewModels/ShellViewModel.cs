@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using PribeVo.App.Services;
 using PribeVo.Core.Models;
 using PribeVo.Core.Services;
-using PribeVo.Data.Context;
 
 namespace PribeVo.App.ViewModels;
 
