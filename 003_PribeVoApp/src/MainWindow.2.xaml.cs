@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using MaterialDesignThemes.Wpf;
 using PribeVo.App.Services;
-using PribeVo.App.Themes;
 using PribeVo.App.ViewModels;
 using PribeVo.App.Views;
 using PribeVo.Core;

@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using MaterialDesignThemes.Wpf;
 using Microsoft.EntityFrameworkCore;
 using PribeVo.App.Services;
-using PribeVo.App.Services.Intelligence;
 using PribeVo.App.Services.Ocr;
 using PribeVo.App.ViewModels;
 using PribeVo.App.Views;
@@ -17,7 +16,6 @@ using PribeVo.Core.Models;
 using PribeVo.Core.Security;
 using PribeVo.Core.Services;
 using PribeVo.Data;
-using PribeVo.Documents.Services;
 
 namespace PribeVo.App;
 
@@ -151,15 +149,15 @@ public partial class MainWindow : Window
             if (shell.CanManagePayments)
             {
                 AddMenuAction(menu, shell.Language["Payments"], PackIconKind.CashMultiple,
-                    () => OpenStudentPaymentsAsync(shell, student));
+                    () => OpenCandidatePaymentsFromContextAsync(shell, student.Id));
             }
 
             if (AppPermissionService.CanEdit)
             {
                 AddMenuAction(menu, shell.Language["NewLesson"], PackIconKind.CarInfo,
-                    () => OpenStudentLessonAsync(shell, student));
+                    () => CreateLessonFromContextAsync(shell, student.Id));
                 AddMenuAction(menu, shell.Language["NewExam"], PackIconKind.CheckDecagramOutline,
-                    () => OpenStudentExamAsync(shell, student));
+                    () => CreateExamFromContextAsync(shell, student.Id));
             }
 
             AddMenuSeparator(menu);
@@ -195,12 +193,12 @@ public partial class MainWindow : Window
         if (item is DossierItem dossier)
         {
             AddMenuAction(menu, shell.Language["OpenDossier"], PackIconKind.BriefcaseOutline,
-                () => OpenDossierFromContextAsync(dossier));
+                () => OpenDossierFromContextAsync(shell, dossier));
 
             if (AppPermissionService.CanEdit)
             {
                 AddMenuAction(menu, shell.Language["EditDossier"], PackIconKind.BriefcaseEditOutline,
-                    () => OpenStudentEditorAsync(dossier.Id));
+                    () => EditDossierFromContextAsync(shell, dossier));
             }
 
             if (shell.CanExportRecords)
@@ -213,7 +211,7 @@ public partial class MainWindow : Window
             if (shell.CanExportRecords)
             {
                 AddMenuAction(menu, shell.Language["PrintFile"], PackIconKind.FileDocumentOutline,
-                    () => PrintDossierFromContextAsync(dossier));
+                    () => PrintDossierFromContextAsync(shell, dossier));
             }
 
             return menu;
@@ -335,7 +333,7 @@ public partial class MainWindow : Window
             if (shell.CanExportRecords)
             {
                 AddMenuAction(menu, shell.Language["CopyPhoneNumbers"], PackIconKind.CellphoneMessage,
-                    () => CopyPhoneNumbersAsync([contactRecord.Phone]));
+                    () => CopyPhoneNumbersAsync([contactRecord.PhoneNumber]));
             }
 
             if (shell.ContactRecords.DeleteCommand.CanExecute(null))
@@ -398,7 +396,7 @@ public partial class MainWindow : Window
 
         try
         {
-            shell.DemandOperation(AppOperation.ExportData);
+            shell.DemandOperation(AppOperation.Export);
         }
         catch (UnauthorizedAccessException)
         {
@@ -453,19 +451,19 @@ public partial class MainWindow : Window
     {
         switch (recommendation.DraftAction.Kind)
         {
-            case AutoPilotDraftActionKind.CandidateCommunication when recommendation.StudentId is int candidateId:
+            case AutoPilotDraftActionKind.PrepareMessage when recommendation.StudentId is int candidateId:
                 await OpenCandidateCommunicationAsync(
                     shell,
                     candidateId,
                     recommendation.DraftAction.TemplateCode);
                 return;
 
-            case AutoPilotDraftActionKind.ExamPreparation when recommendation.StudentId is int studentId:
+            case AutoPilotDraftActionKind.ScheduleExam when recommendation.StudentId is int studentId:
                 shell.NavigateTo("exams");
                 await shell.Exams.NewForStudentAsync(studentId);
                 return;
 
-            case AutoPilotDraftActionKind.LessonPreparation when recommendation.LessonId is int lessonId:
+            case AutoPilotDraftActionKind.ReviewLesson when recommendation.LessonId is int lessonId:
                 shell.NavigateTo("lessons");
                 // The list is loaded before the id lookup so the search runs on current data. If
                 // the id is not found, the selection becomes null.
@@ -474,7 +472,7 @@ public partial class MainWindow : Window
                 ScrollSelectedAlertTargetIntoView(shell);
                 return;
 
-            case AutoPilotDraftActionKind.ExamReview when recommendation.ExamId is int examId:
+            case AutoPilotDraftActionKind.ReviewExam when recommendation.ExamId is int examId:
                 shell.NavigateTo("exams");
                 await shell.Exams.LoadAsync();
                 shell.Exams.SelectedExam = shell.Exams.Exams.FirstOrDefault(item => item.Id == examId);
@@ -500,7 +498,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            shell.DemandOperation(AppOperation.ManageStudents);
+            shell.DemandOperation(AppOperation.Edit);
             var imagePaths = SelectIntelligenceImages(
                 shell.Language,
                 "اختر وثائق ملف المترشح",
@@ -519,10 +517,11 @@ public partial class MainWindow : Window
                 return;
             }
 
-            await AnalyzeCandidateDocumentBatchAsync(
-                shell,
+            await ProcessMobileDocumentCaptureBatchAsync(
                 imagePaths,
-                CandidateDocumentImageSource.LocalFile);
+                shell,
+                CandidateDocumentImageSource.LocalFile,
+                null);
         }
         catch (Exception exception)
         {
@@ -537,7 +536,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            shell.DemandOperation(AppOperation.ManageStudents);
+            shell.DemandOperation(AppOperation.Edit);
             var imagePath = SelectIntelligenceImage(
                 shell.Language,
                 "اختر وثيقة ملف المترشح",
@@ -556,7 +555,7 @@ public partial class MainWindow : Window
                 shell,
                 imagePath,
                 CandidateDocumentImageSource.LocalFile,
-                saveToHistory: true,
+                showReadFailure: true,
                 owner);
             // A null result means the read produced nothing usable, and it is reported as a
             // failure in the draft.
@@ -605,7 +604,7 @@ public partial class MainWindow : Window
             shell,
             imagePath,
             source,
-            saveToHistory: source != CandidateDocumentImageSource.PhoneCapture);
+            showReadFailure: source != CandidateDocumentImageSource.PhoneCapture);
         if (result is null)
         {
             return MobileDocumentCaptureProcessingState.Failed;

@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         {
             // Inside the try, so a denied permission is logged and shown like any other failure
             // and the method returns false.
-            shell.DemandOperation(Core.Security.AppOperation.ManageStudents);
+            shell.DemandOperation(Core.Security.AppOperation.Edit);
             var discovery = await shell.MobileDocumentCaptureService.DiscoverTargetsAsync();
             // A reachable endpoint with no targets counts as unavailable too. The message goes to
             // the draft's command dock and to a dialog.
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
         }
         // This first analysis feeds the Paddle step. Every later step re-analyses so the next
         // policy decision sees the latest text.
-        var localPass = AnalyzeLocalOcrResult(ocrResult);
+        var localPass = AnalyzeCandidateDocument(ocrResult);
         DocumentAnalysisResult candidateResult;
         // Fast mode skips Paddle entirely; the last argument is true only in Advanced mode.
         if (shell.SelectedOcrProcessingMode != OcrProcessingMode.Fast)
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
             ocrResult = await Services.Ocr.PaddleLocalOcrEnhancer.TryEnhanceAsync(imagePath, ocrResult, localPass, shell.SelectedOcrProcessingMode == OcrProcessingMode.Advanced);
         }
 
-        localPass = AnalyzeLocalOcrResult(ocrResult);
+        localPass = AnalyzeCandidateDocument(ocrResult);
         // The document AI pass runs only if the policy allows it for the current mode and the
         // enhancer reports itself installed.
         if (Services.Ocr.DocumentAiInvocationPolicy.ShouldAttempt(
@@ -322,7 +322,7 @@ public partial class MainWindow : Window
                 ocrResult,
                 localPass,
                 true);
-            localPass = AnalyzeLocalOcrResult(ocrResult);
+            localPass = AnalyzeCandidateDocument(ocrResult);
         }
         // Cloud recovery needs both CloudRecovery mode and a local result that the policy judges
         // weak. Its output is merged into the local result, not substituted for it.
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
         // Spatial suggestions are merged as review-only, then geographic data is resolved from the
         // final OCR text.
         candidateResult = AlgerianDocumentIntelligence.MergeReviewOnlySpatialSuggestions(
-            AnalyzeLocalOcrResult(ocrResult), ocrResult.SpatialSuggestions);
+            AnalyzeCandidateDocument(ocrResult), ocrResult.SpatialSuggestions);
         candidateResult = new Services.AlgerianOcrGeoResolver().Enrich(candidateResult, ocrResult.Text);
 
         // Each source gets a fresh id in "N" format: 32 hex digits with no hyphens.
@@ -369,21 +369,21 @@ public partial class MainWindow : Window
         if (DataContext is not MainViewModel main) return;
         // Checked before loading data, and again after the awaits right before the dialog opens.
         // The dialog callbacks each demand their own permission when invoked.
-        shell.DemandOperation(Core.Security.AppOperation.ManageStudents);
+        shell.DemandOperation(Core.Security.AppOperation.Edit);
         var communicationContext = await GetCandidateCommunicationContextAsync(studentId);
         if (communicationContext is null) return;
         var catalog = await shell.CommunicationTemplateService.GetCatalogAsync();
-        shell.DemandOperation(Core.Security.AppOperation.ManageStudents);
+        shell.DemandOperation(Core.Security.AppOperation.Edit);
         var callDialog = new Views.CandidateCallDialog(
             communicationContext.Student,
             shell.Language,
             communicationContext.TemplateEligibility.UpcomingExam,
-            demandContactOperation: () => shell.DemandOperation(Core.Security.AppOperation.ManageStudents),
+            demandContactOperation: () => shell.DemandOperation(Core.Security.AppOperation.Edit),
             catalog: catalog,
             templateEligibility: communicationContext.TemplateEligibility,
             canManagePayments: () => shell.CanManagePayments,
             demandPaymentOperation: () => shell.DemandOperation(Core.Security.AppOperation.ManagePayments),
-            demandExportOperation: () => shell.DemandOperation(Core.Security.AppOperation.ManageSettings),
+            demandExportOperation: () => shell.DemandOperation(Core.Security.AppOperation.Export),
             mobileCompanionService: shell.MobileCompanionService,
             mobileTeamAccessService: shell.MobileTeamAccessService,
             localUser: shell.CurrentUser,

@@ -14,15 +14,11 @@ using Microsoft.Win32;
 using PribeVo.App.Controls;
 using PribeVo.App.Services;
 using PribeVo.App.Services.Ocr;
-using PribeVo.App.Services.Licensing;
-using PribeVo.App.Services.PracticalExamRoutes;
 using PribeVo.App.ViewModels;
 using PribeVo.Core.Models;
-using PribeVo.Core.Operations;
 using PribeVo.Core.Services;
 using PribeVo.Core.Security;
 using PribeVo.Data;
-using Microsoft.Extensions.DependencyInjection;
 using QRCoder;
 
 namespace PribeVo.App;
@@ -57,7 +53,7 @@ public partial class MainWindow
             return;
         }
 
-        var owner = phoneMap?.Owner ?? this;
+        Window owner = phoneMap is null ? this : phoneMap.Owner;
         // This instance only checks that local OCR is available and is disposed before any
         // staging.
         using (var localIntelligence = new TesseractLocalOcrService())
@@ -80,13 +76,13 @@ public partial class MainWindow
         var batchComplete = false;
         try
         {
-            shell.DemandOperation(AppOperation.ManageDatabase);
+            shell.DemandOperation(AppOperation.Edit);
             var applicationBatch = shell.MobileDocumentCaptureService.CreateApplicationBatch(readyItems);
             var applicationState = await shell.MobileDocumentCaptureService
                 .GetApplicationStateAsync(applicationBatch);
             // This throws before anything is staged, so the catch reports no state and there are
             // no local copies to release.
-            if (applicationState == MobileDocumentCaptureApplicationState.StoredReceiptConflict)
+            if (applicationState == MobileDocumentCaptureApplicationState.Conflict)
             {
                 throw new MobileDocumentCaptureException(
                     "application_receipt_conflict",
@@ -117,7 +113,7 @@ public partial class MainWindow
             // This is set only after the handoff, so the catch reports Failed only for batches the
             // service has accepted.
             batchComplete = true;
-            _transferActivity?.SetReading(readyItems.Select(item => item.Id), localImagesRetained: false);
+            _transferActivity?.SetReading(readyItems.Select(item => item.Id), failed: false);
             await shell.MobileDocumentCaptureService.ReportProcessingStateAsync(
                 readyItems,
                 MobileDocumentCaptureProcessingState.Processing);
@@ -126,7 +122,7 @@ public partial class MainWindow
             // through the batch reader.
             var processingState = applicationState switch
             {
-                MobileDocumentCaptureApplicationState.AlreadyApplied =>
+                MobileDocumentCaptureApplicationState.Applied =>
                     MobileDocumentCaptureProcessingState.Completed,
                 _ when phoneMap != null => await AnalyzePhoneDocumentsIntoCandidateDraftAsync(
                     shell,
@@ -138,9 +134,9 @@ public partial class MainWindow
                         stagedItems[0].LocalPath,
                         CandidateDocumentImageSource.PhoneCapture,
                         applicationBatch),
-                _ => await AnalyzeCandidateDocumentBatchAsync(
-                    shell,
+                _ => await ProcessMobileDocumentCaptureBatchAsync(
                     stagedItems.Select(item => item.LocalPath).ToArray(),
+                    shell,
                     CandidateDocumentImageSource.PhoneCapture,
                     applicationBatch)
             };
@@ -155,7 +151,7 @@ public partial class MainWindow
             }
             else if (OwnsTransferSession(shell))
             {
-                _transferActivity?.SetReading(readyItems.Select(item => item.Id), localImagesRetained: true);
+                _transferActivity?.SetReading(readyItems.Select(item => item.Id), failed: true);
                 ShowIntelligenceError(
                     shell.Language,
                     shell.Language["PhoneDocumentBatchReadFailed"],

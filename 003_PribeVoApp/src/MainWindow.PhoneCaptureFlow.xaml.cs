@@ -14,7 +14,7 @@ namespace PribeVo.App;
 
 public partial class MainWindow
 {
-    private async Task PermitTypeEdit_Click(object sender, RoutedEventArgs e)
+    private async void PermitTypeEdit_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: PermitType item } || (DataContext as MainViewModel)?.Shell?.PermitTypes is not { } viewModel) return;
 
@@ -22,7 +22,7 @@ public partial class MainWindow
         if (viewModel.EditCommand.CanExecute(null)) await viewModel.EditCommand.ExecuteAsync(null);
     }
 
-    private async Task VehicleEdit_Click(object sender, RoutedEventArgs e)
+    private async void VehicleEdit_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: PribeVo.Core.Models.Vehicle item } || (DataContext as MainViewModel)?.Shell?.Vehicles is not { } viewModel) return;
 

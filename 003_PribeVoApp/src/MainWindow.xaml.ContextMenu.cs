@@ -100,18 +100,6 @@ public partial class MainWindow : Window
 
     }
 
-    private static void AddMenuSeparator(ContextMenu menu)
-    {
-        // Skips a separator on an empty menu or right after another one, so callers can add one
-        // before any group without checking. For example, an empty menu stays empty.
-        if (menu.Items.Count == 0 || menu.Items[^1] is Separator)
-        {
-            return;
-        }
-
-        menu.Items.Add(new Separator());
-    }
-
     /// <summary>
     /// ContextSelectionSummary is formatted with the count as {0}. A placeholder index above 0 in
     /// that string makes string.Format throw FormatException.

@@ -22,51 +22,6 @@ namespace PribeVo.App;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// Holds a student loaded with its history and the message eligibility computed from it.
-    /// </summary>
-    private sealed class CandidateCommunicationContext
-    {
-        public Student? Student { get; init; }
-
-        public CandidateMessageTemplateEligibilityPolicy.CandidateMessageEligibility? TemplateEligibility { get; init; }
-    }
-
-    /// <summary>
-    /// Read-only load, so nothing is tracked. Returns null when no student has this id.
-    /// </summary>
-    private async Task<CandidateCommunicationContext?> GetCandidateCommunicationContextAsync(int studentId)
-    {
-        await using PribeVoDbContext db = CreateDbContextFactory().CreateDbContext();
-        // The time is read once, so eligibility is judged against a single moment.
-        DateTime localNow = AlgeriaBusinessTime.LocalNow;
-        Student? student = await db.Students
-            .AsNoTracking()
-            .AsSplitQuery()
-            .Include(item => item.Lessons)
-            .Include(item => item.Payments)
-            .Include(item => item.Exams)
-            .Include(item => item.CandidateCallLogs)
-                .ThenInclude(item => item.User)
-            .FirstOrDefaultAsync(item => item.Id == studentId);
-
-        if (student is null)
-        {
-            return null;
-        }
-
-        CandidateMessageTemplateEligibilityPolicy.CandidateMessageEligibility eligibility =
-            CandidateMessageTemplateEligibilityPolicy.Evaluate(
-                student, student.Payments, student.Lessons, student.Exams,
-                student.CandidateCallLogs, localNow);
-
-        return new CandidateCommunicationContext
-        {
-            Student = student,
-            TemplateEligibility = eligibility
-        };
-    }
-
     private async Task CallCandidateAsync()
     {
         shell.DemandOperation(AppOperation.ViewStudents);

@@ -45,12 +45,6 @@ namespace PribeVo.App
         private KeyboardShortcutProfile? _shortcutProfile;
 
         private readonly CandidatePhoneCaptureRoute<CandidatePhoneDraft> _candidatePhoneRoutes = new();
-        private sealed record CandidatePhoneDraft(
-            string CaptureId,
-            StudentEditDialog Owner,
-            StudentEditViewModel Model,
-            StudentEditDocumentInput Baseline)
-        { }
 
         private static bool IsActiveCandidatePhoneDraft(StudentEditDialog owner, StudentEditViewModel model)
         {
@@ -121,8 +115,8 @@ namespace PribeVo.App
                         shell,
                         item.LocalPath,
                         CandidateDocumentImageSource.PhoneCapture,
-                        updateBusyState: false,
-                        owner: draft.Owner);
+                        showReadFailure: false,
+                        messageOwner: draft.Owner);
                     if (!IsSafeCurrentTarget())
                     {
                         return MobileDocumentCaptureProcessingState.ReviewRequired;
@@ -200,7 +194,7 @@ namespace PribeVo.App
             }
             _transferActivity = new MobileTransferActivityViewModel(
                 shell.Language,
-                id => AcceptPhoneDocumentCaptureAsync(shell, id),
+                id => HandleMobileDocumentCaptureAsync(shell, id),
                 async id =>
                 {
                     // The callback keeps the shell it was built with. Clicks that arrive after the
@@ -254,7 +248,7 @@ namespace PribeVo.App
                     // touched.
                     if (shell.MobileDocumentCaptureService.ReadyItemsForTransfer(id).Count > 0)
                     {
-                        await AcceptPhoneDocumentCaptureAsync(shell, id);
+                        await HandleMobileDocumentCaptureAsync(shell, id);
                     }
                     else
                     {
@@ -322,7 +316,7 @@ namespace PribeVo.App
         {
             try
             {
-                await AcceptPhoneDocumentCaptureAsync(shell, captureId);
+                await HandleMobileDocumentCaptureAsync(shell, captureId);
             }
             catch (Exception error)
             {

@@ -236,7 +236,7 @@ public sealed partial class ShellViewModel
         }
     }
 
-    private void DemandOperation(AppOperation operation) => _authorizationGate.Demand(operation);
+    internal void DemandOperation(AppOperation operation) => _authorizationGate.Demand(operation);
 
     /// <summary>
     /// Like DemandOperation, but a refusal is shown in the status line and returned as false.
