@@ -432,7 +432,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand]
     private async Task OpenLicenseUpdateAsync()
     {
-        if (_availableLicenseUpdate is null || !TryDemandOperation(AppOperation.ManageAdministration))
+        if (_availableLicenseUpdate is null || !TryDemandOperation(AppOperation.Export))
         {
             return;
         }
@@ -449,7 +449,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
         // Permission is checked again after the modal prompt, so a change while the prompt was
         // open is honoured.
-        if (!TryDemandOperation(AppOperation.ManageAdministration))
+        if (!TryDemandOperation(AppOperation.Export))
         {
             LicenseUpdateStatus = Language["PermissionDenied"];
             return;
@@ -481,7 +481,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
             // The download can take a long time, so permission is checked once more before
             // anything is started.
-            if (!TryDemandOperation(AppOperation.ManageAdministration))
+            if (!TryDemandOperation(AppOperation.Export))
             {
                 LicenseUpdateStatus = Language["PermissionDenied"];
                 return;
@@ -668,7 +668,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     [RelayCommand]
     private async Task ExportSupportPackageAsync()
     {
-        DemandOperation(AppOperation.ManageAdministration);
+        DemandOperation(AppOperation.Export);
         var dialog = new SaveFileDialog
         {
             Title = Language["AboutExportSupportPackage"],
@@ -687,7 +687,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
         // Permission is checked again after the save dialog closes, for the same reason as before
         // installing an update.
-        if (!TryDemandOperation(AppOperation.ManageAdministration))
+        if (!TryDemandOperation(AppOperation.Export))
         {
             AboutSupportStatus = Language["PermissionDenied"];
             return;
