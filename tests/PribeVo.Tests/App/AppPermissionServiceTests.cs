@@ -3,6 +3,9 @@ using PribeVo.Core.Models;
 
 namespace PribeVo.Tests.App;
 
+/// <summary>
+/// The signed-in user is process-wide, so this runs apart from the tests that sign one in.
+/// </summary>
 [Collection("Data")]
 public sealed class AppPermissionServiceTests
 {
