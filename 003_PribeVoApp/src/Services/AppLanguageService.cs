@@ -44,6 +44,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
         AddFormDisplayScaleResources();
         AddCandidateJourneyResources();
         AddAdministrationResources();
+        AddShellResources();
         RepairMojibakeResources();
 
         try

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -26,7 +27,7 @@ public sealed partial class ShellViewModel
     /// </summary>
     private async Task LoadLocalBackupsAsync()
     {
-        LocalBackupCatalogStatus = Language["LocalBackupsLoading"];
+        LocalBackupCatalogStatus = Language["LocalBackupCatalogLoading"];
         var folder = AutoBackupFolder;
         var selected = SelectedLocalBackup?.FullPath;
         try
@@ -40,11 +41,13 @@ public sealed partial class ShellViewModel
                 : []);
             LocalBackups = new ObservableCollection<LocalBackupItemViewModel>(items);
             SelectedLocalBackup = LocalBackups.FirstOrDefault(item => item.FullPath == selected);
-            LocalBackupCatalogStatus = string.Format(Language["LocalBackupsCount"], LocalBackups.Count);
+            LocalBackupCatalogStatus = LocalBackups.Count == 0
+                ? Language["LocalBackupEmpty"]
+                : string.Format(Language["LocalBackupCatalogLoaded"], LocalBackups.Count);
         }
-        catch (Exception exception)
+        catch
         {
-            LocalBackupCatalogStatus = exception.Message;
+            LocalBackupCatalogStatus = Language["LocalBackupCatalogFailed"];
         }
     }
 
@@ -57,18 +60,18 @@ public sealed partial class ShellViewModel
         string integrity;
         if (!File.Exists(LocalBackupIntegrity.ManifestPath(file.FullName)))
         {
-            integrity = "BackupIntegrityUnknown";
+            integrity = "BackupIntegrityLegacy";
         }
         else
         {
             try
             {
                 LocalBackupIntegrity.VerifyIfPresent(file.FullName);
-                integrity = "BackupIntegrityVerified";
+                integrity = "BackupIntegrityProtected";
             }
             catch
             {
-                integrity = "BackupIntegrityFailed";
+                integrity = "BackupIntegrityDamaged";
             }
         }
 
@@ -118,8 +121,8 @@ public sealed partial class ShellViewModel
     private async Task RestoreSelectedLocalBackupAsync()
     {
         var backup = SelectedLocalBackup;
-        if (backup is null
-            || PribeVoMessageBox.Show(Language["RestoreConfirm"], Language["RestoreDatabase"], MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+        if (!IsInBackupFolder(backup)
+            || PribeVoMessageBox.Show(Language["LocalBackupRestoreConfirm"], Language["RestoreDatabase"], MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
         {
             return;
         }
@@ -155,8 +158,8 @@ public sealed partial class ShellViewModel
     private async Task DeleteSelectedLocalBackupAsync()
     {
         var backup = SelectedLocalBackup;
-        if (backup is null
-            || PribeVoMessageBox.Show(string.Format(Language["DeleteBackupConfirm"], backup.FileName), Language["Delete"], MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+        if (!IsInBackupFolder(backup)
+            || PribeVoMessageBox.Show(Language["LocalBackupDeleteConfirm"], Language["Delete"], MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
         {
             return;
         }
@@ -172,13 +175,39 @@ public sealed partial class ShellViewModel
                     File.Delete(path);
                 }
             }
+
+            DatabaseMaintenanceStatus = Language["LocalBackupDeleted"];
         }
-        catch (Exception exception)
+        catch
         {
-            DatabaseMaintenanceStatus = exception.Message;
+            DatabaseMaintenanceStatus = Language["LocalBackupDeleteFailed"];
         }
 
         await LoadLocalBackupsAsync();
+    }
+
+    /// <summary>
+    /// A listed copy is restored or deleted only while it still sits in the backup folder, so a
+    /// changed folder setting cannot aim either at another file.
+    /// </summary>
+    private bool IsInBackupFolder([NotNullWhen(true)] LocalBackupItemViewModel? backup)
+    {
+        if (backup is null)
+        {
+            return false;
+        }
+
+        if (string.Equals(
+                Path.GetDirectoryName(Path.GetFullPath(backup.FullPath)),
+                Path.GetFullPath(AutoBackupFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                StringComparison.OrdinalIgnoreCase)
+            && File.Exists(backup.FullPath))
+        {
+            return true;
+        }
+
+        DatabaseMaintenanceStatus = Language["LocalBackupPathRejected"];
+        return false;
     }
 
     /// <summary>
@@ -280,7 +309,7 @@ public sealed partial class ShellViewModel
     {
         var backup = SelectedCloudBackup;
         if (backup is null
-            || PribeVoMessageBox.Show(string.Format(Language["DeleteBackupConfirm"], backup.BackupId), Language["Delete"], MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+            || PribeVoMessageBox.Show(string.Format(Language["CloudBackupDeleteConfirm"], backup.BackupId), Language["Delete"], MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
         {
             return Task.CompletedTask;
         }
@@ -298,14 +327,16 @@ public sealed partial class ShellViewModel
         var dialog = new OpenFileDialog
         {
             Title = Language["ImportRecoveryPackage"],
-            Filter = "Recovery package (*.fkb)|*.fkb|All files (*.*)|*.*",
+            Filter = Language["RecoveryPackageFileFilter"],
             CheckFileExists = true
         };
-        if (dialog.ShowDialog() != true)
+        if (dialog.ShowDialog() != true
+            || PribeVoMessageBox.Show(string.Format(Language["RecoveryPackageImportConfirm"], Path.GetFileName(dialog.FileName)), Language["ImportRecoveryPackage"], MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
         {
             return Task.CompletedTask;
         }
 
+        CloudBackupStatus = Language["RecoveryPackageVerifying"];
         return RunCloudBackupOperationAsync(AppOperation.Restore, () => _cloudBackupService.ImportRecoveryPackageAsync(dialog.FileName, CurrentUser));
     }
 
@@ -348,10 +379,20 @@ public sealed partial class ShellViewModel
         try
         {
             var result = await run();
-            CloudBackupStatus = result.MessageKey is null ? result.Message : Language[result.MessageKey];
-            if (result.RestartRequired)
+            CloudBackupStatus = result.MessageKey is not null ? Language[result.MessageKey]
+                : result.RestartRequired ? Language["RecoveryPackageReady"]
+                : result.Message;
+            // The staged data is applied by the next sign-in, so a restart now applies it.
+            if (result.RestartRequired
+                && PribeVoMessageBox.Show(Language["RecoveryPackageRestartPrompt"], Language["Backups"], MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                PribeVoMessageBox.Show(CloudBackupStatus, Language["Backups"], MessageBoxButton.OK, MessageBoxImage.Information);
+                if (Environment.ProcessPath is { Length: > 0 } executable)
+                {
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(executable) { UseShellExecute = true });
+                }
+
+                Application.Current.Shutdown();
+                return;
             }
         }
         catch (Exception exception)

@@ -28,9 +28,13 @@ public sealed partial class ShellViewModel
     public const string DashboardModuleKey = "dashboard";
 
     /// <summary>
-    /// The fixed display sizes, smallest first; "auto" follows the screen.
+    /// The fixed display sizes, smallest first, with their label; "auto" follows the screen.
     /// </summary>
-    private static readonly string[] DisplayScaleModes = ["85", "90", "100", "110", "125"];
+    private static readonly (string Mode, string LabelKey)[] DisplayScaleModes =
+    [
+        ("85", "DisplayScaleVeryCompact"), ("90", "DisplayScaleCompact"), ("100", "DisplayScaleStandard"),
+        ("110", "DisplayScaleComfortable"), ("125", "DisplayScaleLarge")
+    ];
 
     private readonly IAuthService _authService;
     private readonly IAppDbContextFactory _dbContextFactory;
@@ -462,10 +466,10 @@ public sealed partial class ShellViewModel
         var wasLoading = _isLoadingDisplayScale;
         _isLoadingDisplayScale = true;
         DisplayScaleOptions.Clear();
-        DisplayScaleOptions.Add(new ChoiceOption(DisplayScalePreferenceService.AutomaticMode, Language["DisplayScaleAutomatic"]));
-        foreach (var mode in DisplayScaleModes)
+        DisplayScaleOptions.Add(new ChoiceOption(DisplayScalePreferenceService.AutomaticMode, Language["DisplayScaleAuto"]));
+        foreach (var (mode, labelKey) in DisplayScaleModes)
         {
-            DisplayScaleOptions.Add(new ChoiceOption(mode, mode + " %"));
+            DisplayScaleOptions.Add(new ChoiceOption(mode, Language[labelKey]));
         }
 
         SelectedDisplayScaleOption = DisplayScaleOptions.FirstOrDefault(option => option.Value == selected);
@@ -510,10 +514,10 @@ public sealed partial class ShellViewModel
     }
 
     public void IncreaseDisplayScale() =>
-        SelectDisplayScale(DisplayScaleModes.FirstOrDefault(mode => int.Parse(mode) / 100d > EffectiveDisplayScale + 0.001));
+        SelectDisplayScale(DisplayScaleModes.Select(size => size.Mode).FirstOrDefault(mode => int.Parse(mode) / 100d > EffectiveDisplayScale + 0.001));
 
     public void DecreaseDisplayScale() =>
-        SelectDisplayScale(DisplayScaleModes.LastOrDefault(mode => int.Parse(mode) / 100d < EffectiveDisplayScale - 0.001));
+        SelectDisplayScale(DisplayScaleModes.Select(size => size.Mode).LastOrDefault(mode => int.Parse(mode) / 100d < EffectiveDisplayScale - 0.001));
 
     public void ResetDisplayScale() => SelectDisplayScale(DisplayScalePreferenceService.AutomaticMode);
 
