@@ -243,7 +243,8 @@ public sealed partial class ShellViewModel
     private void DemandOperation(AppOperation operation) => _authorizationGate.Demand(operation);
 
     /// <summary>
-    /// Like DemandOperation, but a refusal is shown in the status line and returned as false.
+    /// Like DemandOperation, but a refusal is shown in the status line (the licence's reason when
+    /// only the read-only licence stands in the way) and returned as false.
     /// </summary>
     private bool TryDemandOperation(AppOperation operation)
     {
@@ -252,9 +253,14 @@ public sealed partial class ShellViewModel
             _authorizationGate.Demand(operation);
             return true;
         }
-        catch (Exception exception) when (exception is LicenseReadOnlyException or DataPermissionException)
+        catch (LicenseReadOnlyException exception)
         {
             StatusMessage = exception.Message;
+            return false;
+        }
+        catch (DataPermissionException)
+        {
+            StatusMessage = Language["PermissionDenied"];
             return false;
         }
     }
