@@ -39,6 +39,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
                 ["LastPage"] = "الصفحة الأخيرة",
             },
         };
+        AddApplicationResources();
         AddPermitEditorResources();
         AddTransferActivityResources();
         AddFormDisplayScaleResources();

@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using PribeVo.App.Services;
 
 namespace PribeVo.Tests.App;
@@ -38,6 +40,23 @@ public sealed class AppLanguageServiceTests : IDisposable
         Assert.Equal("fr", language.CurrentCulture);
         Assert.False(File.Exists(_settingsPath));
         Assert.Equal("NoSuchKey", language["NoSuchKey"]);
+    }
+
+    [Fact]
+    public void Every_text_has_an_arabic_twin_with_the_same_placeholders()
+    {
+        var tables = (Dictionary<string, Dictionary<string, string>>)typeof(AppLanguageService)
+            .GetField("_resources", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(new AppLanguageService(_settingsPath))!;
+        static string Placeholders(string text) => string.Join(",",
+            Regex.Matches(text, @"\{(\d+)").Select(match => match.Groups[1].Value).Distinct().Order());
+
+        var mismatched = tables["fr"].Keys.Union(tables["ar"].Keys)
+            .Where(key => !tables["fr"].TryGetValue(key, out var french)
+                || !tables["ar"].TryGetValue(key, out var arabic)
+                || Placeholders(french) != Placeholders(arabic));
+
+        Assert.Empty(mismatched);
     }
 
     public void Dispose()
