@@ -39,11 +39,13 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
                 ["LastPage"] = "الصفحة الأخيرة",
             },
         };
+        AddApplicationResources();
         AddPermitEditorResources();
         AddTransferActivityResources();
         AddFormDisplayScaleResources();
         AddCandidateJourneyResources();
         AddAdministrationResources();
+        AddShellResources();
         RepairMojibakeResources();
 
         try
