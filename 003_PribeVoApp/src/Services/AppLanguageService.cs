@@ -46,6 +46,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
         AddCandidateJourneyResources();
         AddAdministrationResources();
         AddShellResources();
+        AddStartResources();
         RepairMojibakeResources();
 
         try

@@ -31,13 +31,13 @@ public partial class PasswordChangeDialog : Window
     {
         if (!PasswordPolicy.IsAcceptable(PasswordBox.Password))
         {
-            ErrorText.Text = _language["PasswordTooWeak"];
+            ErrorText.Text = _language["PasswordTooShort"];
             return;
         }
 
         if (!string.Equals(PasswordBox.Password, ConfirmationBox.Password, StringComparison.Ordinal))
         {
-            ErrorText.Text = _language["PasswordsDoNotMatch"];
+            ErrorText.Text = _language["LocalRecoveryPasswordMismatch"];
             return;
         }
 
