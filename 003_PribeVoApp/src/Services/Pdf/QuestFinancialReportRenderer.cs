@@ -1,9 +1,10 @@
 using System.Globalization;
 using PribeVo.Core.Services;
-using QuestPDF.Drawing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using static PribeVo.App.Services.Pdf.QuestPaymentReceiptRenderer;
+using static PribeVo.App.Services.Pdf.QuestStudentDocumentRenderer;
 
 namespace PribeVo.App.Services.Pdf;
 
@@ -13,7 +14,6 @@ namespace PribeVo.App.Services.Pdf;
 /// </summary>
 public static class QuestFinancialReportRenderer
 {
-    private static bool _fontsRegistered;
     private static readonly CultureInfo FrCulture = new("fr-FR");
 
     /// <summary>
@@ -26,7 +26,7 @@ public static class QuestFinancialReportRenderer
         RegisterFonts();
         // QuestPDF refuses to generate documents until a license type is set.
         QuestPDF.Settings.License = LicenseType.Community;
-        var isArabic = string.Equals(culture, "ar", StringComparison.OrdinalIgnoreCase);
+        var isArabic = IsArabic(culture);
         var path = Path.Combine(outputDirectory, $"rapport-financier-{snapshot.PeriodStart:yyyy-MM-dd}-{snapshot.PeriodEnd:yyyy-MM-dd}.pdf");
 
         Document.Create(document =>
@@ -187,40 +187,5 @@ public static class QuestFinancialReportRenderer
             .Element(c => TextLine(c, isArabic ? title : title.ToUpperInvariant(), isArabic, 10, Colors.Blue.Darken4, bold: true));
     }
 
-    private static void TextLine(IContainer container, string text, bool isArabic, float size, string color, bool bold = false, bool alignRight = false)
-    {
-        // In Arabic mode, text with Arabic letters runs right-to-left from the right; other text
-        // (names, numbers, dates) stays left-to-right and is set on the right too.
-        var styled = (isArabic && IsArabicText(text)
-                ? container.ContentFromRightToLeft().AlignRight().Text(text)
-                : isArabic || alignRight ? container.AlignRight().Text(text) : container.Text(text))
-            .FontSize(size)
-            .FontColor(color);
-        if (bold)
-        {
-            styled.Bold();
-        }
-    }
-
     private static IEnumerable<T> Mirror<T>(T[] items, bool isArabic) => isArabic ? Enumerable.Reverse(items) : items;
-    private static string Label(string french, string arabic, bool isArabic) => isArabic ? arabic : french;
-    private static string OrFallback(string preferred, string fallback) => string.IsNullOrWhiteSpace(preferred) ? fallback : preferred;
-    private static string FormatDate(DateTime d) => d.ToString("dd/MM/yyyy", FrCulture);
-    private static string Money(decimal amount) => $"{amount.ToString("N0", FrCulture)} DA";
-    private static bool IsArabicText(string value) => value.Any(c => c >= 0x0600 && c <= 0x06FF);
-
-    private static void RegisterFonts()
-    {
-        if (_fontsRegistered)
-        {
-            return;
-        }
-        var fontPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Fonts", "Cairo-Variable.ttf");
-        if (File.Exists(fontPath))
-        {
-            using var stream = File.OpenRead(fontPath);
-            FontManager.RegisterFont(stream);
-        }
-        _fontsRegistered = true;
-    }
 }

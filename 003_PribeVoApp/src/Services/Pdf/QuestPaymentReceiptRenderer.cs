@@ -510,8 +510,8 @@ public static class QuestPaymentReceiptRenderer
         return qr.GetGraphic(8);
     }
 
-    private static string Label(string french, string arabic, bool isArabic) => isArabic ? arabic : french;
-    private static string OrFallback(string? preferred, string fallback)
+    internal static string Label(string french, string arabic, bool isArabic) => isArabic ? arabic : french;
+    internal static string OrFallback(string? preferred, string fallback)
     {
         return string.IsNullOrWhiteSpace(preferred) ? fallback : preferred;
     }
@@ -520,14 +520,14 @@ public static class QuestPaymentReceiptRenderer
     /// digits in their own order inside a right-to-left line, so text such as "REC-12" is not
     /// reordered.
     /// </summary>
-    private static string Ltr(string value) => "\u202A" + value + "\u202C";
+    internal static string Ltr(string value) => "\u202A" + value + "\u202C";
     /// <summary>
     /// Only the basic Arabic block U+0600–U+06FF counts, and one such character anywhere is enough.
     /// Characters from other Arabic blocks do not make a string Arabic here.
     /// </summary>
-    private static bool IsArabicText(string value) => value.Any(c => c >= 0x0600 && c <= 0x06FF);
+    internal static bool IsArabicText(string value) => value.Any(c => c >= 0x0600 && c <= 0x06FF);
 
-    private static void RegisterFonts()
+    internal static void RegisterFonts()
     {
         if (_fontsRegistered)
         {
@@ -544,8 +544,8 @@ public static class QuestPaymentReceiptRenderer
     }
 
     private static string FormatDateTime(DateTime d) => d.ToString("dd/MM/yyyy HH:mm", FrCulture);
-    private static string OrDash(string? value) => string.IsNullOrWhiteSpace(value) ? "-" : value;
-    private static string SanitizeFileName(string input)
+    internal static string OrDash(string? value) => string.IsNullOrWhiteSpace(value) ? "-" : value;
+    internal static string SanitizeFileName(string input)
     {
         var invalid = Path.GetInvalidFileNameChars();
         // GetInvalidFileNameChars depends on the operating system, so the same reference can

@@ -1,10 +1,10 @@
 using System.Globalization;
 using PribeVo.Core.Models;
 using PribeVo.Core.Services;
-using QuestPDF.Drawing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using static PribeVo.App.Services.Pdf.QuestPaymentReceiptRenderer;
 
 namespace PribeVo.App.Services.Pdf;
 
@@ -14,7 +14,6 @@ namespace PribeVo.App.Services.Pdf;
 /// </summary>
 public static class QuestStudentDocumentRenderer
 {
-    private static bool _fontsRegistered;
     private static readonly CultureInfo FrCulture = new("fr-FR");
 
     /// <summary>
@@ -333,7 +332,7 @@ public static class QuestStudentDocumentRenderer
         });
     }
 
-    private static void TextLine(IContainer container, string text, bool isArabic, float size, string color, bool bold = false, bool alignRight = false)
+    internal static void TextLine(IContainer container, string text, bool isArabic, float size, string color, bool bold = false, bool alignRight = false)
     {
         // In Arabic mode, text with Arabic letters runs right-to-left from the right; other text
         // is kept left-to-right (names, numbers, dates) and set on the right too.
@@ -359,37 +358,12 @@ public static class QuestStudentDocumentRenderer
     /// </summary>
     private static string FileKey(Student student)
     {
-        var invalid = Path.GetInvalidFileNameChars();
-        var key = new string(student.RegistrationNumber.Select(c => invalid.Contains(c) ? '-' : c).ToArray()).Trim('-');
+        var key = SanitizeFileName(student.RegistrationNumber);
         return string.IsNullOrWhiteSpace(key) ? student.Id.ToString(CultureInfo.InvariantCulture) : key;
     }
 
-    private static bool IsArabic(string culture) => string.Equals(culture, "ar", StringComparison.OrdinalIgnoreCase);
-    private static string Label(string french, string arabic, bool isArabic) => isArabic ? arabic : french;
-    private static string OrFallback(string? preferred, string fallback) => string.IsNullOrWhiteSpace(preferred) ? fallback : preferred;
-    private static string OrDash(string? value) => string.IsNullOrWhiteSpace(value) ? "-" : value;
-    private static string FormatDate(DateTime d) => d.ToString("dd/MM/yyyy", FrCulture);
-    private static string Money(decimal amount) => $"{amount.ToString("N0", FrCulture)} DA";
-    /// <summary>
-    /// U+202A and U+202C keep Latin text and digits in their own order inside a right-to-left
-    /// sentence.
-    /// </summary>
-    private static string Ltr(string value) => "\u202A" + value + "\u202C";
+    internal static bool IsArabic(string culture) => string.Equals(culture, "ar", StringComparison.OrdinalIgnoreCase);
+    internal static string FormatDate(DateTime d) => d.ToString("dd/MM/yyyy", FrCulture);
+    internal static string Money(decimal amount) => $"{amount.ToString("N0", FrCulture)} DA";
     private static string Embed(string value, bool isArabic) => isArabic && !IsArabicText(value) ? Ltr(value) : value;
-    private static bool IsArabicText(string value) => value.Any(c => c >= 0x0600 && c <= 0x06FF);
-
-    private static void RegisterFonts()
-    {
-        if (_fontsRegistered)
-        {
-            return;
-        }
-        var fontPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Fonts", "Cairo-Variable.ttf");
-        if (File.Exists(fontPath))
-        {
-            using var stream = File.OpenRead(fontPath);
-            FontManager.RegisterFont(stream);
-        }
-        _fontsRegistered = true;
-    }
 }
