@@ -92,7 +92,12 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
             return;
         }
 
-        // Permission is checked again after both dialogs close, so the restore only runs if it
+        await RestoreDatabaseFromFileAsync(dialog.FileName);
+    }
+
+    private async Task RestoreDatabaseFromFileAsync(string path)
+    {
+        // Permission is checked again after the dialogs close, so the restore only runs if it
         // still holds at that point.
         if (!TryDemandOperation(AppOperation.Restore))
         {
@@ -104,7 +109,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
         {
             IsDatabaseMaintenanceBusy = true;
             DatabaseMaintenanceStatus = Language["RestoreRunning"];
-            await Task.Run(() => RestoreDatabaseFrom(dialog.FileName));
+            await Task.Run(() => RestoreDatabaseFrom(path));
             await ReloadAllAsync();
             DatabaseMaintenanceStatus = Language["RestoreDone"];
             // Runs after the swap, so the audit entry is written into the restored database.
@@ -112,7 +117,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
                 _dbContextFactory,
                 "database_restored",
                 "backup",
-                Path.GetFileName(dialog.FileName),
+                Path.GetFileName(path),
                 null,
                 Language["RestoreDone"]);
         }

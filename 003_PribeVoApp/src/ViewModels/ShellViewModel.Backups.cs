@@ -127,31 +127,7 @@ public sealed partial class ShellViewModel
             return;
         }
 
-        // Checked after the confirmation, as for a restore from a chosen file.
-        if (!TryDemandOperation(AppOperation.Restore))
-        {
-            DatabaseMaintenanceStatus = Language["PermissionDenied"];
-            return;
-        }
-
-        try
-        {
-            IsDatabaseMaintenanceBusy = true;
-            DatabaseMaintenanceStatus = Language["RestoreRunning"];
-            await Task.Run(() => RestoreDatabaseFrom(backup.FullPath));
-            await ReloadAllAsync();
-            DatabaseMaintenanceStatus = Language["RestoreDone"];
-            await AuditLogService.RecordAsync(_dbContextFactory, "database_restored", "backup", backup.FileName, null, Language["RestoreDone"]);
-        }
-        catch (Exception)
-        {
-            DatabaseMaintenanceStatus = Language["RestoreFailedFriendly"];
-            PribeVoMessageBox.Show(DatabaseMaintenanceStatus, Language["RestoreDatabase"], MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-        finally
-        {
-            IsDatabaseMaintenanceBusy = false;
-        }
+        await RestoreDatabaseFromFileAsync(backup.FullPath);
     }
 
     [RelayCommand(CanExecute = nameof(CanUseSelectedLocalBackup))]
