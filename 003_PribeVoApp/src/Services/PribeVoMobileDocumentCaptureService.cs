@@ -298,11 +298,10 @@ class PribeVoMobileDocumentCaptureService : IDisposable
         }
     }
 
-    private async Task<MobileDocumentCaptureRequest> CreateCoreAsync(
+    private async Task EnsureTargetAuthorizedAsync(
         MobileCommunicationTarget target,
         CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(target);
         if (!CanSynchronize())
             throw new MobileDocumentCaptureException(
                 "not_authorized", "Document capture is not authorized for this user.");
@@ -314,6 +313,14 @@ class PribeVoMobileDocumentCaptureService : IDisposable
         if (!MobileAccessRoutingPolicy.ContainsExactTarget(discovery.Targets, target.MemberId, target.MobileSessionId))
             throw new MobileDocumentCaptureException(
                 "not_authorized", "The selected phone is not authorized for document capture.");
+    }
+
+    private async Task<MobileDocumentCaptureRequest> CreateCoreAsync(
+        MobileCommunicationTarget target,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(target);
+        await EnsureTargetAuthorizedAsync(target, cancellationToken).ConfigureAwait(false);
 
         var snapshotId = _identityStore.Value.CurrentSnapshotId;
         var endpoint = MobileDocumentCaptureApiContract.CollectionForRoute(
