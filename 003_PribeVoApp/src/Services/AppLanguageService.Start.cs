@@ -71,6 +71,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
             ("RegistrationNumber", "N° de dossier", "رقم الملف"),
             ("RemoveSchoolLogo", "Retirer le logo", "إزالة الشعار"),
             ("RequiredUpdateCheckUnavailable", "PribeVo doit vérifier les mises à jour obligatoires avant de démarrer, mais le serveur est injoignable. Connectez-vous à Internet puis relancez PribeVo.", "يجب على PribeVo التحقق من التحديثات الإلزامية قبل التشغيل، لكن تعذر الوصول إلى الخادم. اتصل بالإنترنت ثم أعد تشغيل PribeVo."),
+            ("ResetFilters", "Réinitialiser les filtres", "إعادة ضبط عوامل التصفية"),
             ("ResetPassword", "Réinitialiser le mot de passe", "إعادة تعيين كلمة المرور"),
             ("Restart", "Recommencer", "إعادة البدء"),
             ("Restore", "Restaurer", "استعادة"),

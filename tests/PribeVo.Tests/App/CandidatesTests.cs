@@ -159,4 +159,27 @@ public sealed class CandidatesTests : IDisposable
         Assert.Equal(1, centre.DocumentsCount);
         Assert.Contains(centre.LatestPlan!.Recommendations, item => item.Kind == AutoPilotRecommendationKind.MissingDocuments && item.StudentId == student.Id);
     }
+
+    [Fact]
+    public async Task The_action_centre_filters_by_category_and_search_as_its_toggles_ask()
+    {
+        var first = Candidate("Amine Benali", "0555123456");
+        var second = Candidate("Karim Saadi", "0661234567");
+        first.RegistrationDate = second.RegistrationDate = AlgeriaBusinessTime.Today.AddDays(-20);
+        _db.Add(first, second);
+        var centre = new CandidateActionCenterViewModel(_db.Factory, _language);
+        await centre.LoadAsync();
+
+        centre.SetFilterCommand.Execute("exams");
+        Assert.Empty(centre.Items);
+        centre.SetFilterCommand.Execute("documents");
+        Assert.True(centre.IsDocumentsFilter);
+        Assert.Equal(2, centre.Items.Count);
+        centre.SearchText = "karim";
+        Assert.Equal(second.Id, Assert.Single(centre.Items).Student.Id);
+        centre.SearchText = string.Empty;
+        centre.SetFilterCommand.Execute(null);
+        Assert.True(centre.IsAllFilter);
+        Assert.Equal(2, centre.Items.Count);
+    }
 }
