@@ -45,9 +45,10 @@ public static class StartupGates
 
     /// <summary>
     /// Validates the installed licence and applies it to the access state as the shell's licence
-    /// refresh does: a valid licence is writable, any other is read-only. Returns false when the
-    /// licence is missing or invalid (not merely expired), so activation is needed to go on; an
-    /// expired licence goes on read-only.
+    /// refresh does: a valid licence is writable, any other is read-only. Returns false unless the
+    /// licence is valid or its validation failed only because it expired, so a missing licence, or
+    /// one for another machine even once expired, needs activation to go on; an expired licence
+    /// goes on read-only.
     /// </summary>
     public static async Task<bool> ApplyLicenseAsync(
         WellaliaLocalLicenseService licenseService,
@@ -55,11 +56,7 @@ public static class StartupGates
         ILanguageService language)
     {
         var result = await licenseService.ValidateCurrentLicenseAsync();
-        var isExpired = !result.IsValid
-            && result.License is not null
-            && (result.Message.Contains("expired", StringComparison.OrdinalIgnoreCase)
-                || result.License.ExpiresOnUtc is { } expiresOnUtc
-                && expiresOnUtc.ToUniversalTime() <= DateTime.UtcNow);
+        var isExpired = result.FailureReason == WellaliaOnlineLicenseFailureReason.Expired;
         licenseAccessState.Apply(
             !result.IsValid,
             result.IsValid || isExpired ? language["LicenseReadOnlyReason"] : language["LicenseActivationRequired"],

@@ -14,20 +14,7 @@ public sealed partial class InstructorEditViewModel : ObservableObject
     /// <summary>
     /// This order sets both the display order and the split into primary and secondary groups.
     /// </summary>
-    private static readonly string[] OfficialLicenseCategories =
-    {
-        "A1",
-        "A",
-        "B",
-        "B(E)",
-        "C1",
-        "C1(E)",
-        "C",
-        "C(E)",
-        "D",
-        "D(E)",
-        "F"
-    };
+    private static readonly string[] OfficialLicenseCategories = PermitType.OfficialCategories;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsNew), nameof(Title), nameof(PrimaryActionText))]

@@ -14,4 +14,22 @@ public sealed class PermitType
     public string CircuitMapUrl { get; set; } = string.Empty;
     public string Notes { get; set; } = string.Empty;
     public bool IsActive { get; set; } = true;
+
+    /// <summary>
+    /// The official licence categories, in their display order; a new database gets one permit type each.
+    /// </summary>
+    public static readonly string[] OfficialCategories =
+    {
+        "A1",
+        "A",
+        "B",
+        "B(E)",
+        "C1",
+        "C1(E)",
+        "C",
+        "C(E)",
+        "D",
+        "D(E)",
+        "F"
+    };
 }

@@ -1,11 +1,14 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
 using PribeVo.App.Services;
 using PribeVo.Core.Licensing;
 using PribeVo.Data;
 using PribeVo.Tests.Data;
 using PribeVo.Tests.Licensing;
+using Wellalia.Licensing;
 
 namespace PribeVo.Tests.App;
 
@@ -64,6 +67,8 @@ public sealed class FirstLaunchTests : IDisposable
 [Collection(nameof(LicenceServerFixture))]
 public sealed class StartGateTests(LicenceServerFixture server) : IClassFixture<LicenceServerFixture>
 {
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
     [Fact]
     public async Task UpdateGate_BlocksUntilTheServerHasAnsweredOnce_ThenAllowsOfflineWithinTheGracePeriod()
     {
@@ -91,6 +96,29 @@ public sealed class StartGateTests(LicenceServerFixture server) : IClassFixture<
         var state = new LicenseAccessState();
 
         Assert.False(await StartupGates.ApplyLicenseAsync(license, state, new AppLanguageService(Path.Combine(server.NewFolder(), "language.txt"))));
+        Assert.True(state.IsReadOnly);
+    }
+
+    /// <summary>
+    /// An expired licence signed for this machine goes on read-only; signed for another machine,
+    /// its expiry does not count, and activation is required.
+    /// </summary>
+    [Theory]
+    [InlineData(true, true)]
+    [InlineData(false, false)]
+    public async Task LicenceGate_GoesOnReadOnlyOnlyWhenTheLicenceFailedBecauseItExpired(bool thisMachine, bool goesOn)
+    {
+        using var root = RSA.Create(3072);
+        var license = server.CreateService(testLicenceRoot: root);
+        var payload = JsonSerializer.SerializeToUtf8Bytes(new WellaliaLicensePayload(
+            "LIC-1", "PRIBEVO", "PRIBEVO-TEST-0001", thisMachine ? license.MachineCode : "0000-0000-0000-0000-0000",
+            "Auto-école Test", "test@example.org", "Annual", DateTime.UtcNow.AddDays(-40), DateTime.UtcNow.AddDays(-1)), Json);
+        var file = new WellaliaSignedLicenseFile(LicenceServerFixture.TestLicenceRootKeyId, Convert.ToBase64String(payload),
+            Convert.ToBase64String(root.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)));
+        await File.WriteAllTextAsync(license.LicensePath, JsonSerializer.Serialize(new { activationKey = "PRIBEVO-TEST-0001", licenseFile = file }, Json));
+        var state = new LicenseAccessState();
+
+        Assert.Equal(goesOn, await StartupGates.ApplyLicenseAsync(license, state, new AppLanguageService(Path.Combine(server.NewFolder(), "language.txt"))));
         Assert.True(state.IsReadOnly);
     }
 }

@@ -16,6 +16,17 @@ public sealed class DataJobTests : IDisposable
     public void Dispose() => _data.Dispose();
 
     [Fact]
+    public async Task NewDatabaseListsOnePermitTypePerOfficialCategoryOnce()
+    {
+        // The database was made as at start-up: the schema is created, then created again when
+        // initialization is sealed, so a second creation adds no row.
+        await using var db = _data.Factory.CreateDbContext();
+        var permits = await db.PermitTypes.OrderBy(permit => permit.Id).ToListAsync();
+        Assert.Equal(PermitType.OfficialCategories, permits.Select(permit => permit.Category));
+        Assert.All(permits, permit => Assert.True(permit.IsActive));
+    }
+
+    [Fact]
     public async Task SignInForcesPasswordChangeThenAcceptsNewPassword()
     {
         _data.Add(new User { UserName = "nadia", FullName = "Nadia", MustChangePassword = true, PasswordHash = BCrypt.Net.BCrypt.HashPassword("temp-123") });

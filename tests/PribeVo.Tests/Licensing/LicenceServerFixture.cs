@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using PribeVo.App.Services;
 using Wellalia.Licensing;
 
@@ -11,6 +12,7 @@ namespace PribeVo.Tests.Licensing;
 public sealed class LicenceServerFixture : IDisposable
 {
     public const string BannedKey = "PRIBEVO-BANNED-0001";
+    public const string TestLicenceRootKeyId = "test-licence-root";
     private readonly Process _server;
     private readonly List<string> _folders = [];
 
@@ -46,16 +48,17 @@ public sealed class LicenceServerFixture : IDisposable
 
     /// <summary>
     /// The service as the App builds it: its product, its trust roots, the stand-in's endpoint
-    /// (or the one given).
+    /// (or the one given). A test licence root, when given, takes the place of the licence trust
+    /// root, so the test can sign licences.
     /// </summary>
-    public WellaliaLocalLicenseService CreateService(Uri? endpoint = null) => new(new WellaliaLicenseServiceOptions
+    public WellaliaLocalLicenseService CreateService(Uri? endpoint = null, RSA? testLicenceRoot = null) => new(new WellaliaLicenseServiceOptions
     {
         ProductCode = "PRIBEVO",
         ProductName = "PribeVo",
         AppVersion = "1.2.0",
         Endpoint = endpoint ?? Endpoint,
-        LicenseKeyId = PribeVoTrustRoots.GetLicenseSigningKeyId(),
-        LicensePublicKeyPem = PribeVoTrustRoots.GetLicensePublicKeyPem(),
+        LicenseKeyId = testLicenceRoot is null ? PribeVoTrustRoots.GetLicenseSigningKeyId() : TestLicenceRootKeyId,
+        LicensePublicKeyPem = testLicenceRoot?.ExportSubjectPublicKeyInfoPem() ?? PribeVoTrustRoots.GetLicensePublicKeyPem(),
         ReleaseKeyId = PribeVoTrustRoots.GetReleaseSigningKeyId(),
         ReleasePublicKeyPem = PribeVoTrustRoots.GetReleasePublicKeyPem(),
         DataDirectory = NewFolder()
