@@ -189,6 +189,16 @@ public partial class MainWindow
         _shortcutProfile = null;
     }
 
+    private void FormDisplayScaleSettings_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MainViewModel { Shell: { } shell })
+        {
+            return;
+        }
+
+        new FormDisplayScaleSettingsWindow(shell.Language, shell.CurrentUser.Id) { Owner = this }.ShowDialog();
+    }
+
     private async void OpenGlobalSearch()
     {
         if (DataContext is not MainViewModel { Shell: { } shell })

@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using PribeVo.Core.Models;
 using PribeVo.App.ViewModels;
+using PribeVo.App.Views;
 
 namespace PribeVo.App;
 
@@ -199,6 +200,21 @@ public partial class MainWindow : Window
         {
             shell.NavigateTo("administration");
         }
+    }
+
+    private void ArabicKeyboard_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: string targetName }
+            || FindName(targetName) is not TextBox target
+            || (DataContext as MainViewModel)?.Shell is not { } shell)
+        {
+            return;
+        }
+
+        new ArabicKeyboardWindow(target, shell.Language.IsRightToLeft) { Owner = this }.ShowDialog();
+        // The field's binding writes back when the field loses focus, which typing through the
+        // keyboard window does not cause, so the typed text is written back here.
+        target.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
     }
 
     private void MainWindow_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)

@@ -64,6 +64,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
             ("Password", "Mot de passe", "كلمة المرور"),
             ("PaymentAging", "Soldes en attente", "الأرصدة المعلقة"),
             ("PendingPayments", "Paiements en attente", "المدفوعات المعلقة"),
+            ("PracticeStudyMode", "Mode entraînement", "وضع التدريب"),
             ("PrintDailyAgenda", "Imprimer l’agenda du jour", "طباعة جدول اليوم"),
             ("RecentPayments", "Derniers paiements", "آخر المدفوعات"),
             ("RecentStudents", "Derniers inscrits", "آخر المسجلين"),

@@ -243,6 +243,11 @@ public partial class PermitTypeEditDialog
         return false;
     }
 
+    private void ArabicKeyboard_Click(object sender, RoutedEventArgs e) =>
+        new ArabicKeyboardWindow(
+            ArabicNameTextBox,
+            ((PermitTypeEditViewModel)DataContext).Language.IsRightToLeft) { Owner = this }.ShowDialog();
+
     private void Cancel_Click(object sender, RoutedEventArgs e) => CloseWithResult(false);
 
     private void CloseWithResult(bool result)
