@@ -69,6 +69,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
             ("Password", "Mot de passe", "كلمة المرور"),
             ("PaymentAging", "Soldes en attente", "الأرصدة المعلقة"),
             ("PendingPayments", "Paiements en attente", "المدفوعات المعلقة"),
+            ("PracticeStudyMode", "Mode entraînement", "وضع التدريب"),
             ("PrintContract", "Imprimer le contrat", "طباعة العقد"),
             ("PrintDailyAgenda", "Imprimer l’agenda du jour", "طباعة جدول اليوم"),
             ("RecentPayments", "Derniers paiements", "آخر المدفوعات"),
