@@ -6,7 +6,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using PribeVo.Core.Models;
+using PribeVo.Core.Security;
 using PribeVo.App.ViewModels;
+using PribeVo.App.Views;
 
 namespace PribeVo.App;
 
@@ -198,6 +200,18 @@ public partial class MainWindow : Window
         if ((DataContext as MainViewModel)?.Shell is { IsAdministrationChildSelected: true } shell)
         {
             shell.NavigateTo("administration");
+        }
+    }
+
+    /// <summary>
+    /// The Phones page opens the mobile access window of the account chosen in its list.
+    /// </summary>
+    private void PhoneManagementMobileAccess_Click(object sender, RoutedEventArgs e)
+    {
+        if ((DataContext as MainViewModel)?.Shell is { SelectedUserAccount: { } account } shell)
+        {
+            new MobileAccessWindow(account.Id, shell.DbContextFactory, shell.MobileTeamAccessService, shell.Language,
+                () => shell.DemandOperation(AppOperation.ManageAdministration)) { Owner = this }.ShowDialog();
         }
     }
 
