@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using PribeVo.Core.Models;
+using PribeVo.Core.Security;
 using PribeVo.App.ViewModels;
 using PribeVo.App.Views;
 
@@ -215,6 +216,20 @@ public partial class MainWindow : Window
         // The field's binding writes back when the field loses focus, which typing through the
         // keyboard window does not cause, so the typed text is written back here.
         target.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+    }
+
+    /// <summary>
+    /// The Phones page opens the mobile access window of the account chosen in its list, and
+    /// lists the account's devices again once it closes.
+    /// </summary>
+    private void PhoneManagementMobileAccess_Click(object sender, RoutedEventArgs e)
+    {
+        if ((DataContext as MainViewModel)?.Shell is { SelectedUserAccount: { } account } shell)
+        {
+            new MobileAccessWindow(account.Id, shell.DbContextFactory, shell.MobileTeamAccessService, shell.Language,
+                () => shell.DemandOperation(AppOperation.ManageAdministration)) { Owner = this }.ShowDialog();
+            shell.RefreshPhoneManagementCommand.Execute(null);
+        }
     }
 
     private void MainWindow_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
