@@ -58,9 +58,6 @@ public sealed class AdministrationTests : IDisposable
         Assert.Throws<DataPermissionException>(() => gate.Demand(AppOperation.Delete));
 
         // Smart import stays an administrator's operation: refused before any backup or write.
-        _data.Session.Apply(_data.Admin);
-        _data.Add(new PermitType { Category = "B" });
-        _data.Session.Apply(signIn.User);
         var folder = Directory.CreateTempSubdirectory("pribevo-import-").FullName;
         var import = SmartImportTests.CreateViewModel(_data, signIn.User, () => Task.CompletedTask);
         await import.HandleDroppedFileAsync(SmartImportTests.WriteCsv(folder, [["Nom et prénom", "Catégorie", "N° dossier"], ["Karim Benali", "B", "R-1"]]));

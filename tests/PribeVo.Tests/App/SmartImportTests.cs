@@ -34,7 +34,11 @@ public sealed class SmartImportTests : IDisposable
 
     public SmartImportTests()
     {
-        _data.Add(new PermitType { Category = "B", BasePrice = 30000 });
+        using (var db = _data.Factory.CreateDbContext())
+        {
+            db.PermitTypes.Single(permit => permit.Category == "B").BasePrice = 30000;
+            db.SaveChanges();
+        }
         _data.Add(new Student { RegistrationNumber = "R-900", FullName = "Déjà Inscrit", Phone = "0770000000" });
     }
 
@@ -99,7 +103,7 @@ public sealed class SmartImportTests : IDisposable
         using var restored = RestoredDatabase(backup);
         await using var db = restored.Factory.CreateDbContext();
         Assert.Equal(["Déjà Inscrit"], await db.Students.Select(student => student.FullName).ToListAsync());
-        Assert.Equal("B", (await db.PermitTypes.SingleAsync()).Category);
+        Assert.Equal(30000m, (await db.PermitTypes.SingleAsync(permit => permit.Category == "B")).BasePrice);
     }
 
     [Theory]

@@ -236,7 +236,12 @@ public sealed class TrainingTests : IDisposable
     [Fact]
     public async Task A_permit_type_tariff_is_edited_then_priced_into_a_new_candidate()
     {
-        _data.Add(new PermitType { Category = "B", DisplayName = "Permis B", BasePrice = 30000m, TrainingPeriodMonths = 4, CodeHoursRequired = 20, DrivingHoursRequired = 25 });
+        await using (var seeded = _data.Factory.CreateDbContext())
+        {
+            var permitB = await seeded.PermitTypes.SingleAsync(permit => permit.Category == "B");
+            (permitB.BasePrice, permitB.TrainingPeriodMonths, permitB.CodeHoursRequired, permitB.DrivingHoursRequired) = (30000m, 4, 20, 25);
+            await seeded.SaveChangesAsync();
+        }
         var permits = new PermitTypesViewModel(_data.Factory, _language)
         {
             EditDialogHost = editor =>
@@ -247,7 +252,7 @@ public sealed class TrainingTests : IDisposable
             }
         };
         await permits.LoadAsync();
-        permits.SelectedPermitType = permits.PermitTypes[0];
+        permits.SelectedPermitType = permits.PermitTypes.Single(permit => permit.Category == "B");
         await permits.EditCommand.ExecuteAsync(null);
 
         // The candidate list reads the permit types the permits module holds, as the shell wires it.
@@ -265,8 +270,8 @@ public sealed class TrainingTests : IDisposable
         await using var db = _data.Factory.CreateDbContext();
         var lina = await db.Students.SingleAsync(student => student.FullName == "Lina Kaci");
         Assert.Equal(("B", 34000m, 34000m), (lina.LicenseCategory, lina.BasePrice, lina.FinalPrice));
-        Assert.Equal(("رخصة ب", 45), (permits.PermitTypes[0].DisplayNameAr, permits.TotalRequiredHours));
-        Assert.True(await db.AuditLogs.AnyAsync(log => log.ActionKey == "permit_type_updated" && log.EntityId == permits.PermitTypes[0].Id));
+        Assert.Equal(("رخصة ب", 45), (permits.SelectedPermitType!.DisplayNameAr, permits.TotalRequiredHours));
+        Assert.True(await db.AuditLogs.AnyAsync(log => log.ActionKey == "permit_type_updated" && log.EntityId == permits.SelectedPermitType.Id));
     }
 
     [Fact]
