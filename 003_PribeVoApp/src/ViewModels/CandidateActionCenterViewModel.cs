@@ -206,6 +206,7 @@ public sealed partial class CandidateActionCenterViewModel : ObservableObject
             return priority == 0 ? right.WaitingDays.CompareTo(left.WaitingDays) : priority;
         });
         ApplyFilter();
+        NotifySummaryChanged();
         // Set only on success, so after a failure the last good timestamp stays.
         LastUpdatedAt = AlgeriaBusinessTime.LocalNow;
         LoadErrorMessage = string.Empty;

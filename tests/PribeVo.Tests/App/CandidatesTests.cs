@@ -151,12 +151,20 @@ public sealed class CandidatesTests : IDisposable
         student.RegistrationDate = AlgeriaBusinessTime.Today.AddDays(-20);
         _db.Add(student);
         var centre = new CandidateActionCenterViewModel(_db.Factory, _language);
+        var announcedDocumentsCount = -1;
+        centre.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(centre.DocumentsCount))
+            {
+                announcedDocumentsCount = centre.DocumentsCount;
+            }
+        };
 
         await centre.LoadAsync();
 
         Assert.False(centre.HasLoadError);
         Assert.Equal(student.Id, Assert.Single(centre.Items).Student.Id);
-        Assert.Equal(1, centre.DocumentsCount);
+        Assert.Equal(1, announcedDocumentsCount);
         Assert.Contains(centre.LatestPlan!.Recommendations, item => item.Kind == AutoPilotRecommendationKind.MissingDocuments && item.StudentId == student.Id);
     }
 
