@@ -315,22 +315,24 @@ class PribeVoMobileDocumentCaptureService : IDisposable
                 "not_authorized", "The selected phone is not authorized for document capture.");
     }
 
-    private async Task<MobileDocumentCaptureRequest> CreateCoreAsync(
+    /// <summary>
+    /// Posts the create request for itemCount captures on the target's route and reads the reply.
+    /// The caller checks the reply before it completes the returned key.
+    /// </summary>
+    private async Task<(T? Reply, string IdempotencyKey)> PostCreateAsync<T>(
         MobileCommunicationTarget target,
+        string routeKey,
+        int itemCount,
         CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(target);
-        await EnsureTargetAuthorizedAsync(target, cancellationToken).ConfigureAwait(false);
-
         var snapshotId = _identityStore.Value.CurrentSnapshotId;
         var endpoint = MobileDocumentCaptureApiContract.CollectionForRoute(
             snapshotId, target.MemberId, target.MobileSessionId);
-        var routeKey = RouteKey(target.MemberId, target.MobileSessionId);
         // The key is reused for this route until Complete is called, so a retry after a timeout or
         // transient error resends the same key and the server can recognise the duplicate instead
         // of creating a second request.
         var idempotencyKey = _createIdempotency.GetOrCreate(routeKey, AdjustedUtcNow());
-        var payload = new DocumentCaptureCreateDto(idempotencyKey, string.Empty, 1);
+        var payload = new DocumentCaptureCreateDto(idempotencyKey, string.Empty, itemCount);
         using var response = await SendAuthenticatedAsync(
             session => MobileDocumentCaptureApiContract.CreateJsonRequest(
                 HttpMethod.Post, endpoint, session, payload, JsonOptions),
@@ -344,8 +346,21 @@ class PribeVoMobileDocumentCaptureService : IDisposable
                 _createIdempotency.Complete(routeKey, idempotencyKey);
             throw await CreateFailureAsync(response, cancellationToken).ConfigureAwait(false);
         }
-        var item = await response.Content.ReadFromJsonAsync<DocumentCaptureItemDto>(
+        var reply = await response.Content.ReadFromJsonAsync<T>(
             JsonOptions, cancellationToken).ConfigureAwait(false);
+        return (reply, idempotencyKey);
+    }
+
+    private async Task<MobileDocumentCaptureRequest> CreateCoreAsync(
+        MobileCommunicationTarget target,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(target);
+        await EnsureTargetAuthorizedAsync(target, cancellationToken).ConfigureAwait(false);
+
+        var routeKey = RouteKey(target.MemberId, target.MobileSessionId);
+        var (item, idempotencyKey) = await PostCreateAsync<DocumentCaptureItemDto>(
+            target, routeKey, 1, cancellationToken).ConfigureAwait(false);
         // The reply must name the same member and mobile session that were targeted and expire
         // after it was created; anything else is rejected before the key is completed or the
         // capture is tracked.
