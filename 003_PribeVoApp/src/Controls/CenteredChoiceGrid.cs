@@ -22,11 +22,13 @@ public sealed class CenteredChoiceGrid : UniformGrid
             .ToArray();
         if (children.Length == 0) return arrangeSize;
 
-        // Without explicit Columns the grid aims for a square. Example: 5 items give ceil(√5) = 3
+        // Without explicit Columns or Rows the grid aims for a square. Example: 5 items give ceil(√5) = 3
         // columns and 2 rows.
         var columns = Columns > 0
             ? Columns
-            : Math.Max(1, (int)Math.Ceiling(Math.Sqrt(children.Length)));
+            : Rows > 0
+                ? Math.Max(1, (int)Math.Ceiling(children.Length / (double)Rows))
+                : Math.Max(1, (int)Math.Ceiling(Math.Sqrt(children.Length)));
         var rows = Rows > 0
             ? Rows
             : (int)Math.Ceiling(children.Length / (double)columns);
