@@ -157,9 +157,10 @@ public sealed class AlgerianOcrGeoResolver
         var communeLines = lines.Where(line => ContainsAnyLabel(line,
             "commune", "municipalite", "municipality", "locality", "بلدية")).ToArray();
         // With no labelled lines, every line is searched except daira lines, so a daira name is
-        // not mistaken for a wilaya or commune.
+        // not mistaken for a wilaya or commune. Wilaya lines are also left out of the commune
+        // search, so a wilaya name is not read as a same-named commune.
         var wilayaSearchText = wilayaLines.Length > 0 ? string.Join(' ', wilayaLines) : string.Join(' ', lines.Where(line => !ContainsAnyLabel(line, "daira", "district", "دائرة")));
-        var communeSearchText = communeLines.Length > 0 ? string.Join(' ', communeLines) : string.Join(' ', lines.Where(line => !ContainsAnyLabel(line, "daira", "district", "دائرة")));
+        var communeSearchText = communeLines.Length > 0 ? string.Join(' ', communeLines) : string.Join(' ', lines.Where(line => !ContainsAnyLabel(line, "daira", "district", "دائرة") && !wilayaLines.Contains(line)));
 
         var wilayaHits = catalog.Wilayas
             .Where(item => item.Aliases.Any(alias => ContainsPhrase(wilayaSearchText, alias)))

@@ -81,6 +81,8 @@ public sealed class AlgeriaGeoDataTests
     [InlineData("Adresse: Cité 200 logements\nCommune: Bab Ezzouar", "Alger", "Bab Ezzouar", false)]
     [InlineData("Commune: El Marsa", "", "", true)]
     [InlineData("Wilaya: Oran\nCommune: Bab Ezzouar", "Oran", "", true)]
+    // The wilaya's name is not read as its same-named chief commune.
+    [InlineData("Wilaya: Oran", "Oran", "", false)]
     public void Ocr_text_is_placed_on_the_official_geography(string text, string wilaya, string commune, bool conflict)
     {
         var resolution = new AlgerianOcrGeoResolver().Resolve(text);
