@@ -73,7 +73,7 @@ public sealed partial class AppLanguageService : ILanguageService, INotifyProper
         {
             var bytes = System.Text.Encoding.GetEncoding(1252).GetBytes(value);
             var repaired = System.Text.Encoding.UTF8.GetString(bytes);
-            return repaired;
+            return repaired.Contains('\uFFFD') ? value : repaired;
         }
         catch
         {
