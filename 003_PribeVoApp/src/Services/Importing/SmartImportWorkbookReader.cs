@@ -450,8 +450,8 @@ public sealed class SmartImportWorkbookReader
 
     /// <summary>
     /// Uses invariant culture throughout so the text does not depend on the machine's locale. Dates
-    /// at exactly midnight drop the time part. G17 keeps every double digit, so 0.1 becomes
-    /// "0.10000000000000001".
+    /// at exactly midnight drop the time part. Doubles use the shortest text that round-trips, so
+    /// 0.1 becomes "0.1".
     /// </summary>
     private static string FormatExcelValue(object? value) => value switch
     {
@@ -460,7 +460,7 @@ public sealed class SmartImportWorkbookReader
             ? date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
             : date.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
         DateTimeOffset dateTimeOffset => dateTimeOffset.ToString("yyyy-MM-dd HH:mm:ss zzz", System.Globalization.CultureInfo.InvariantCulture),
-        double number => number.ToString("G17", System.Globalization.CultureInfo.InvariantCulture),
+        double number => number.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
         float number => number.ToString("G9", System.Globalization.CultureInfo.InvariantCulture),
         decimal number => number.ToString(System.Globalization.CultureInfo.InvariantCulture),
         bool boolean => boolean ? "true" : "false",
