@@ -147,7 +147,7 @@ internal sealed class MobileDocumentTransferTracker
             {
                 // Keeps the pre-pause status so ResumeWaiting can restore the original Queued or
                 // Retrying stage.
-                _retryStates[transfer.Id] = transfer;
+                _retryStates.TryAdd(transfer.Id, transfer);
                 _states[transfer.Id] = transfer with
                 {
                     Stage = MobileDocumentTransferStage.Retrying,
