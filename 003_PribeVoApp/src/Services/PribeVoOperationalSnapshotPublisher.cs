@@ -181,6 +181,14 @@ public sealed class PribeVoOperationalSnapshotPublisher : IDisposable
         }
         finally
         {
+            lock (_scheduleLock)
+            {
+                if (ReferenceEquals(_scheduled, scheduled))
+                {
+                    _scheduled = null;
+                }
+            }
+
             scheduled.Dispose();
         }
     }
