@@ -52,6 +52,14 @@ public sealed partial class CandidateDocumentBatchReviewViewModel : ObservableOb
         // The candidate list is copied once here. Every rebuild reuses this fixed set for
         // duplicate checks and choices.
         _candidates = candidates.ToArray();
+        // Every field row added by a rebuild refreshes CanConfirm when the operator edits it.
+        Fields.CollectionChanged += (_, args) =>
+        {
+            foreach (var field in args.NewItems?.OfType<CandidateDocumentBatchFieldViewModel>() ?? Enumerable.Empty<CandidateDocumentBatchFieldViewModel>())
+            {
+                field.PropertyChanged += (_, _) => OnPropertyChanged(nameof(CanConfirm));
+            }
+        };
 
         foreach (var source in sources)
         {
