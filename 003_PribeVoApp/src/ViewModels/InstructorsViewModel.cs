@@ -31,6 +31,7 @@ public sealed partial class InstructorsViewModel : ObservableObject, IWorkspaceP
 {
     private readonly IAppDbContextFactory _dbContextFactory;
     private readonly ILanguageService _language;
+    private int _loadVersion;
 
     public WorkspacePager<Instructor> Pager { get; } = new();
     [ObservableProperty] private ObservableCollection<Instructor> instructors = new();
@@ -102,6 +103,7 @@ public sealed partial class InstructorsViewModel : ObservableObject, IWorkspaceP
         {
             await using var db = _dbContextFactory.CreateDbContext();
 
+            var loadVersion = ++_loadVersion;
             var query = db.Instructors.AsNoTracking();
 
             if (!string.IsNullOrWhiteSpace(SearchText))
@@ -126,6 +128,10 @@ public sealed partial class InstructorsViewModel : ObservableObject, IWorkspaceP
             // Admin rights are checked again after the query because they can change while it
             // runs; without this, a non-admin could still be shown the loaded list.
             if (!EnsureCanRead())
+                return;
+
+            // A newer load has started since this query began; its results take precedence.
+            if (loadVersion != _loadVersion)
                 return;
 
             // A new collection is assigned instead of refilling the old one so
