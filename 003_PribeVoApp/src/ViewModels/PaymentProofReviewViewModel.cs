@@ -377,11 +377,12 @@ public sealed partial class PaymentProofReviewViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Tries three readings in turn and keeps the first that succeeds. The current culture goes
-    /// first, then a comma read as the decimal point, then dots dropped as thousand separators with
-    /// the comma as the decimal point. For example, "12.500,00" fails the second reading
-    /// ("12.500.00") and parses on the third as 12500.00. When all three fail, ParsedAmount falls
-    /// back to 0 and confirmation stays blocked.
+    /// Tries four readings in turn and keeps the first that succeeds. A plain invariant number with
+    /// a dot as the decimal point and no group separators goes first, then the current culture, then
+    /// a comma read as the decimal point, then dots dropped as thousand separators with the comma as
+    /// the decimal point. For example, "12.500,00" fails the third reading ("12.500.00") and parses
+    /// on the fourth as 12500.00. When all four fail, ParsedAmount falls back to 0 and confirmation
+    /// stays blocked.
     /// </summary>
     private static bool TryParseAmount(string? text, out decimal amount)
     {
@@ -393,7 +394,8 @@ public sealed partial class PaymentProofReviewViewModel : ObservableObject
             .Replace('،', ',')
             .Replace('٫', '.');
 
-        return decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
+        return decimal.TryParse(normalized, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out amount)
+            || decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
             || decimal.TryParse(normalized.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
             || decimal.TryParse(
                 normalized.Replace(".", string.Empty).Replace(',', '.'),

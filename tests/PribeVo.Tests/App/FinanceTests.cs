@@ -137,6 +137,12 @@ public sealed class FinanceTests : IDisposable
         var payment = await db.Payments.SingleAsync();
         Assert.Equal((15000m, new DateTime(2025, 3, 12), "CCP", "TX98765432"), (payment.Amount, payment.PaidAt.Date, payment.Method, payment.Reference));
         Assert.Equal(15000m, (await db.Students.SingleAsync()).PaidAmount);
+
+        // In Arabic the process runs in ar-DZ, where a dot groups thousands: the amount the review
+        // writes out is still read back as written.
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("ar-DZ");
+        Assert.Equal(15000.5m, new PaymentProofReviewViewModel(_language, "recu.png", facts with { Amount = 15000.5m },
+            first.MatchResult, first.DuplicateAssessment, profiles).ParsedAmount);
     }
 
     [Fact]
