@@ -13,6 +13,7 @@ public sealed partial class PermitTypesViewModel : ObservableObject
 {
     private readonly IAppDbContextFactory _dbContextFactory;
     private readonly ILanguageService _language;
+    private int _loadVersion;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasPermitTypes))]
@@ -66,13 +67,14 @@ public sealed partial class PermitTypesViewModel : ObservableObject
 
     /// <summary>
     /// Each change starts a new load without awaiting it, so fast typing can run several loads at
-    /// once, and whichever finishes last sets the list.
+    /// once; only the most recently started load sets the list.
     /// </summary>
     partial void OnSearchTextChanged(string value) => _ = LoadAsync();
 
     [RelayCommand]
     public async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
@@ -91,6 +93,11 @@ public sealed partial class PermitTypesViewModel : ObservableObject
                 .OrderByDescending(p => p.IsActive)
                 .ThenBy(p => p.Category)
                 .ToListAsync();
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             // Replacing the collection, rather than clearing it, raises PermitTypes' change, which
             // also notifies HasPermitTypes.
             PermitTypes = new ObservableCollection<PermitType>(permits);
@@ -104,7 +111,10 @@ public sealed partial class PermitTypesViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 
