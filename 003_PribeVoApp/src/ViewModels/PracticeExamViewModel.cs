@@ -458,7 +458,7 @@ public sealed partial class PracticeExamViewModel : ObservableObject
             // reassigned.
             filtered = filtered
                 .Concat(extraLevelQuestions.Where(question => filtered.All(existing => existing.Id != question.Id)).OrderBy(_ => _random.Next()))
-                .Concat(_allQuestions.Where(question => filtered.All(existing => existing.Id != question.Id)).OrderBy(_ => _random.Next()))
+                .Concat(_allQuestions.Where(question => filtered.All(existing => existing.Id != question.Id) && extraLevelQuestions.All(existing => existing.Id != question.Id)).OrderBy(_ => _random.Next()))
                 .ToList();
         }
 

@@ -304,6 +304,23 @@ public sealed class TrainingTests : IDisposable
         Assert.Equal((true, 8, 2), (practice.IsExamFinished, practice.CorrectAnswers, practice.WrongAnswers.Count));
     }
 
+    [Fact]
+    public async Task A_practice_draw_short_of_questions_for_its_permit_repeats_none()
+    {
+        _data.Add(new[] { "signs", "signs", "safety", "safety" }.Select((topic, i) => new DrivingQuestion
+        {
+            SourceKey = $"a-{i}", CategoryKey = topic, PermitCategories = "A", QuestionFr = $"Question {i}",
+            Answer1Fr = "a", Answer2Fr = "b", Answer3Fr = "c", IsActive = true
+        }).ToArray());
+        var practice = new PracticeExamViewModel(_language, _data.Factory);
+        await practice.LoadAsync();
+
+        practice.SelectedPermitType = practice.PermitTypeOptions.Single(option => option.Value == "A");
+        practice.SelectedCategory = practice.CategoryOptions.Single(option => option.Value == "signs");
+
+        Assert.Equal(["a-0", "a-1", "a-2", "a-3"], practice.Questions.Select(question => question.Id).Order());
+    }
+
     /// <summary>
     /// Study mode shows the answer at once and lets it change without counting twice; the pass
     /// mark is seven right answers; the wrong ones make up the review round.
