@@ -160,10 +160,13 @@ public sealed partial class DossiersViewModel : ObservableObject, IWorkspacePage
     partial void OnSearchTextChanged(string value)        => _ = LoadAsync();
     partial void OnSelectedStateFilterChanged(string value) => _ = LoadAsync();
 
+    private int _loadVersion;
+
     [RelayCommand]
     public async Task LoadAsync()
     {
         IsBusy = true;
+        var version = ++_loadVersion;
         try
         {
             await using var db = _dbContextFactory.CreateDbContext();
@@ -203,13 +206,14 @@ public sealed partial class DossiersViewModel : ObservableObject, IWorkspacePage
 
             // Assigning a new collection, rather than editing the old one, is what fires
             // OnDossiersChanged. That call re-feeds the pager and refreshes the stat counts.
+            if (version != _loadVersion) return;
             Dossiers = new ObservableCollection<DossierItem>(items);
             StatusMessage = string.Format(Language["DossiersCount"], Dossiers.Count);
         }
         finally
         {
-            // Runs even when the query throws, so the busy flag is never left set.
-            IsBusy = false;
+            // Runs even when the query throws; only the latest load clears the busy flag.
+            if (version == _loadVersion) IsBusy = false;
         }
     }
 
