@@ -158,6 +158,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
 
     private async Task LoadModuleSafelyAsync(string moduleKey)
     {
+        await Task.Yield();
         try
         {
             await LoadModuleCoreAsync(moduleKey);
