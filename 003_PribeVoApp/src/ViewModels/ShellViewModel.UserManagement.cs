@@ -227,11 +227,12 @@ public sealed partial class ShellViewModel
             return;
         }
 
+        var account = SelectedUserAccount;
         IsUserPermissionsBusy = true;
         try
         {
             await using var db = _dbContextFactory.CreateDbContext();
-            var user = await db.Users.FirstOrDefaultAsync(candidate => candidate.Id == SelectedUserAccount.Id);
+            var user = await db.Users.FirstOrDefaultAsync(candidate => candidate.Id == account.Id);
             if (user is null)
             {
                 return;
@@ -241,8 +242,8 @@ public sealed partial class ShellViewModel
                 db,
                 user,
                 CurrentUser.Id,
-                SelectedUserAccount.FullName,
-                SelectedUserAccount.UserName,
+                account.FullName,
+                account.UserName,
                 CancellationToken.None);
             if (!identityResult.Succeeded)
             {
@@ -256,10 +257,10 @@ public sealed partial class ShellViewModel
             // user can be deactivated. Admins and the current user are never view-only, and admins
             // always manage payments. For example, the current user unticking IsActive still saves
             // IsActive = true.
-            var nextRole = identityResult.IsProtectedAdmin ? Role.Admin : SelectedUserAccount.Role;
-            var nextIsActive = identityResult.IsProtectedAdmin || identityResult.IsCurrentUser || SelectedUserAccount.IsActive;
-            var nextIsViewOnly = nextRole != Role.Admin && !identityResult.IsCurrentUser && SelectedUserAccount.IsViewOnly;
-            var nextCanManagePayments = nextRole == Role.Admin || SelectedUserAccount.CanManagePayments;
+            var nextRole = identityResult.IsProtectedAdmin ? Role.Admin : account.Role;
+            var nextIsActive = identityResult.IsProtectedAdmin || identityResult.IsCurrentUser || account.IsActive;
+            var nextIsViewOnly = nextRole != Role.Admin && !identityResult.IsCurrentUser && account.IsViewOnly;
+            var nextCanManagePayments = nextRole == Role.Admin || account.CanManagePayments;
             var mustRevokeMobileAccess = MobileAccessLifecyclePolicy.RequiresRevocation(
                 user, nextIsActive, nextRole, nextIsViewOnly, nextCanManagePayments);
             var mustSyncMobilePermissions = MobileAccessLifecyclePolicy.RequiresPermissionSync(
@@ -291,10 +292,10 @@ public sealed partial class ShellViewModel
             user.CanManagePayments = nextCanManagePayments;
             // These use user.Role, which was set to nextRole just above, so an admin gets all four
             // rights whatever the row's checkboxes say. Keep this after the role assignment.
-            user.CanManageExpenses = user.Role == Role.Admin || SelectedUserAccount.CanManageExpenses;
-            user.CanDeleteRecords = user.Role == Role.Admin || SelectedUserAccount.CanDeleteRecords;
-            user.CanManageBackups = user.Role == Role.Admin || SelectedUserAccount.CanManageBackups;
-            user.CanViewAuditLog = user.Role == Role.Admin || SelectedUserAccount.CanViewAuditLog;
+            user.CanManageExpenses = user.Role == Role.Admin || account.CanManageExpenses;
+            user.CanDeleteRecords = user.Role == Role.Admin || account.CanDeleteRecords;
+            user.CanManageBackups = user.Role == Role.Admin || account.CanManageBackups;
+            user.CanViewAuditLog = user.Role == Role.Admin || account.CanViewAuditLog;
 
             try
             {
@@ -485,18 +486,20 @@ public sealed partial class ShellViewModel
     [RelayCommand(CanExecute = nameof(CanResetSelectedUserPassword))]
     private async Task ResetSelectedUserPasswordAsync()
     {
+        DemandOperation(AppOperation.ManageAdministration);
         if (SelectedUserAccount is null)
         {
             return;
         }
 
-        var password = SelectedUserAccount.NewPassword.Trim();
+        var account = SelectedUserAccount;
+        var password = account.NewPassword.Trim();
         // A blank entry gets a generated 16-character temporary password. It is written back into
         // the field so the admin can see it.
         if (string.IsNullOrWhiteSpace(password))
         {
             password = GenerateTemporaryPassword();
-            SelectedUserAccount.NewPassword = password;
+            account.NewPassword = password;
         }
 
         if (!PasswordPolicy.IsAcceptable(password))
@@ -509,7 +512,7 @@ public sealed partial class ShellViewModel
         try
         {
             await using var db = _dbContextFactory.CreateDbContext();
-            var user = await db.Users.FirstOrDefaultAsync(candidate => candidate.Id == SelectedUserAccount.Id);
+            var user = await db.Users.FirstOrDefaultAsync(candidate => candidate.Id == account.Id);
             if (user is null)
             {
                 return;
@@ -518,14 +521,15 @@ public sealed partial class ShellViewModel
             user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(password);
             // The user must choose a new password at next sign-in.
             user.MustChangePassword = true;
+            DemandOperation(AppOperation.ManageAdministration);
             await db.SaveChangesAsync();
 
             // The names are captured before the field is cleared. The plain password is handed out
             // only through the event, never to the audit log or the status text.
-            var credentialDisplayName = SelectedUserAccount.DisplayName;
-            var credentialUserName = SelectedUserAccount.UserName;
-            SelectedUserAccount.NewPassword = string.Empty;
-            await AuditLogService.RecordAsync(_dbContextFactory, "password_reset", "system", credentialDisplayName, SelectedUserAccount.Id, "");
+            var credentialDisplayName = account.DisplayName;
+            var credentialUserName = account.UserName;
+            account.NewPassword = string.Empty;
+            await AuditLogService.RecordAsync(_dbContextFactory, "password_reset", "system", credentialDisplayName, account.Id, "");
             UserPermissionsStatus = string.Format(Language["PasswordResetDone"], credentialUserName);
             TemporaryCredentialIssued?.Invoke(
                 this,
