@@ -19,6 +19,7 @@ public sealed partial class StudentsViewModel : ObservableObject
     private const string AllFilterValue = "__all";
     private readonly IAppDbContextFactory _dbContextFactory;
     private readonly ILanguageService _language;
+    private int _loadVersion;
 
     public StudentsViewModel(IAppDbContextFactory dbContextFactory, ILanguageService language)
     {
@@ -198,6 +199,7 @@ public sealed partial class StudentsViewModel : ObservableObject
     [RelayCommand]
     public async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
@@ -279,12 +281,15 @@ public sealed partial class StudentsViewModel : ObservableObject
             if (!canSeeFinance)
                 results = results.Select(StudentFinancialReadScope.WithoutFinancialDetails).ToList();
 
+            // A newer load has started since this one began; its results take precedence.
+            if (version != _loadVersion) return;
             Students = new ObservableCollection<Student>(results);
             StatusMessage = $"{results.Count} {Language["Students"].ToLowerInvariant()}";
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+                IsBusy = false;
         }
     }
 
