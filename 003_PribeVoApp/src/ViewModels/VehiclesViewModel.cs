@@ -13,6 +13,7 @@ public sealed partial class VehiclesViewModel : ObservableObject, IWorkspacePage
 {
     private readonly IAppDbContextFactory _dbContextFactory;
     private readonly ILanguageService _language;
+    private int _loadVersion;
 
     public WorkspacePager<Vehicle> Pager { get; } = new();
 
@@ -79,6 +80,7 @@ public sealed partial class VehiclesViewModel : ObservableObject, IWorkspacePage
             return;
         }
 
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
@@ -105,6 +107,10 @@ public sealed partial class VehiclesViewModel : ObservableObject, IWorkspacePage
                 .ThenBy(vehicle => vehicle.Brand)
                 .ThenBy(vehicle => vehicle.Model)
                 .ToListAsync();
+            if (version != _loadVersion)
+            {
+                return;
+            }
             // Permissions can change while the query is awaited, so they are checked again and the
             // results are dropped if read access was lost.
             if (!EnsureCanRead())
@@ -117,7 +123,10 @@ public sealed partial class VehiclesViewModel : ObservableObject, IWorkspacePage
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 
