@@ -235,7 +235,10 @@ public partial class AlertPopupWindow : Window
         // The row leaves the list only after both the callback and the slide have finished.
         await removeAnimation;
         Alerts.Remove(item);
-        BeginCloseAnimation();
+        if (Alerts.Count == 0)
+        {
+            BeginCloseAnimation();
+        }
         e.Handled = true;
     }
 
