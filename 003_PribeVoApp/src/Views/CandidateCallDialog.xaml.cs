@@ -929,7 +929,16 @@ public partial class CandidateCallDialog : Window
         // Changing the radio raises Checked, which refreshes the status, the action label and
         // button availability before the route runs.
         SelectDestinationForRoute(selectedRoute);
-        await ExecuteRouteAsync(selectedRoute);
+        SetDestinationBusy(true);
+        try
+        {
+            await ExecuteRouteAsync(selectedRoute);
+        }
+        finally
+        {
+            if (_destinationBusy)
+                SetDestinationBusy(false);
+        }
     }
 
     private static bool IsWhatsAppMessageRoute(CandidateCommunicationRoute route)
