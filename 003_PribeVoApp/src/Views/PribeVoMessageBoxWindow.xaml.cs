@@ -152,7 +152,7 @@ public partial class PribeVoMessageBoxWindow : Window
     /// </summary>
     private static bool IsDestructiveCaption(string caption)
     {
-        var normalized = caption.Trim();
+        var normalized = (caption ?? string.Empty).Trim();
         return normalized.Equals("حذف", StringComparison.OrdinalIgnoreCase)
             || normalized.Equals("Supprimer", StringComparison.OrdinalIgnoreCase)
             || normalized.Equals("Delete", StringComparison.OrdinalIgnoreCase);
