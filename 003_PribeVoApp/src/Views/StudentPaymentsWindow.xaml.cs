@@ -49,7 +49,10 @@ public partial class StudentPaymentsWindow : Window
 
         // With no actions, the event stays unhandled and normal right-click behaviour goes on.
         if (menu.Items.Count == 0)
+        {
+            item.ClearValue(FrameworkElement.ContextMenuProperty);
             return;
+        }
 
         e.Handled = true;
         // A new menu is built on each right-click and attached to the clicked row.
