@@ -176,9 +176,9 @@ public sealed class MobileContactActionImporter
             || action.CandidateId.Length > 80
             || !Channels.Contains(action.Channel)
             || !Outcomes.Contains(action.Outcome)
-            || action.Note.Length > 1000
-            || action.Note.Contains('<')
-            || action.Note.Contains('>'))
+            || action.Note?.Length > 1000
+            || action.Note?.Contains('<') == true
+            || action.Note?.Contains('>') == true)
         {
             return "invalid_payload";
         }

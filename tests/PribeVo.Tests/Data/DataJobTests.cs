@@ -118,6 +118,8 @@ public sealed class DataJobTests : IDisposable
         Assert.True(again.IsApplied && !again.CreatedVisibleRecord);
         await using var db = _data.Factory.CreateDbContext();
         Assert.Equal("0555123456", (await db.CandidateCallLogs.SingleAsync()).PhoneNumber);
+        // A phone action may come without a note.
+        Assert.True((await importer.ApplyAsync(action with { ActionId = "act-2", Note = null }, "snap-1", id => $"c-{id}", actor)).IsApplied);
     }
 
     [Fact]
