@@ -14,6 +14,7 @@ public sealed partial class ArchivesViewModel : ObservableObject, IWorkspacePage
 {
     private readonly IAppDbContextFactory _dbContextFactory;
     private readonly ILanguageService _language;
+    private int _loadVersion;
 
     [ObservableProperty]
     private ObservableCollection<ArchivedCandidateItem> candidates = new();
@@ -70,6 +71,7 @@ public sealed partial class ArchivesViewModel : ObservableObject, IWorkspacePage
     [RelayCommand]
     public async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
@@ -124,6 +126,8 @@ public sealed partial class ArchivesViewModel : ObservableObject, IWorkspacePage
                     .ToDictionaryAsync(item => item.StudentId, item => item.Count)
                 : [];
 
+            // A newer load has started since this one began; its results take precedence.
+            if (version != _loadVersion) return;
             Candidates = new ObservableCollection<ArchivedCandidateItem>(archivedRows.Select(candidate => new ArchivedCandidateItem(
                 candidate.Id,
                 candidate.RegistrationNumber,
@@ -143,7 +147,7 @@ public sealed partial class ArchivesViewModel : ObservableObject, IWorkspacePage
             Candidates.Clear();
             StatusMessage = string.Format(Language["StatusOperationFailed"], ex.Message);
         }
-        finally { IsBusy = false; }
+        finally { if (version == _loadVersion) IsBusy = false; }
     }
 
     /// <summary>

@@ -19,6 +19,7 @@ public sealed partial class ExamsViewModel : ObservableObject
 {
     private const string AllTypes = "__all";
     private readonly IAppDbContextFactory _dbContextFactory;
+    private int _loadVersion;
 
     [ObservableProperty] private ObservableCollection<ExamListItem> exams = [];
     [ObservableProperty] private ExamListItem? selectedExam;
@@ -70,6 +71,7 @@ public sealed partial class ExamsViewModel : ObservableObject
     [RelayCommand]
     public async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
@@ -102,6 +104,8 @@ public sealed partial class ExamsViewModel : ObservableObject
             }
 
             var rows = await query.OrderByDescending(row => row.Exam.ScheduledAt).ToListAsync();
+            // A newer load has started since this one began; its results take precedence.
+            if (version != _loadVersion) return;
             Exams = new ObservableCollection<ExamListItem>(rows.Select(row => new ExamListItem
             {
                 Exam = row.Exam,
@@ -112,7 +116,8 @@ public sealed partial class ExamsViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+                IsBusy = false;
         }
     }
 

@@ -17,6 +17,7 @@ public sealed partial class ExpensesViewModel : ObservableObject, IWorkspacePage
 {
     private readonly IAppDbContextFactory _dbContextFactory;
     private readonly ILanguageService _language;
+    private int _loadVersion;
 
     public WorkspacePager<ExpenseListItem> Pager { get; } = new();
 
@@ -97,6 +98,7 @@ public sealed partial class ExpensesViewModel : ObservableObject, IWorkspacePage
         if (!EnsureCanRead())
             return;
 
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
@@ -111,6 +113,8 @@ public sealed partial class ExpensesViewModel : ObservableObject, IWorkspacePage
             if (!EnsureCanRead())
                 return;
 
+            // A newer load has started since this one began; its results take precedence.
+            if (version != _loadVersion) return;
             var categories = BuildCategoryOptions(Language, false);
             Expenses = new ObservableCollection<ExpenseListItem>(list.Select(expense => new ExpenseListItem
             {
@@ -123,7 +127,8 @@ public sealed partial class ExpensesViewModel : ObservableObject, IWorkspacePage
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+                IsBusy = false;
         }
     }
 

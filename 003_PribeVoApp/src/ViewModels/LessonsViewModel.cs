@@ -19,6 +19,7 @@ namespace PribeVo.App.ViewModels;
 public sealed partial class LessonsViewModel : ObservableObject
 {
     private readonly IAppDbContextFactory _dbContextFactory;
+    private int _loadVersion;
 
     [ObservableProperty] private ObservableCollection<LessonListItem> lessons = [];
     [ObservableProperty] private LessonListItem? selectedLesson;
@@ -60,6 +61,7 @@ public sealed partial class LessonsViewModel : ObservableObject
     [RelayCommand]
     public async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
@@ -94,6 +96,8 @@ public sealed partial class LessonsViewModel : ObservableObject
             }
 
             var rows = await query.OrderByDescending(row => row.Lesson.StartsAt).ToListAsync();
+            // A newer load has started since this one began; its results take precedence.
+            if (version != _loadVersion) return;
             Lessons = new ObservableCollection<LessonListItem>(rows.Select(row => new LessonListItem
             {
                 Lesson = row.Lesson,
@@ -105,7 +109,8 @@ public sealed partial class LessonsViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+                IsBusy = false;
         }
     }
 

@@ -18,6 +18,7 @@ public sealed partial class PaymentsViewModel : ObservableObject, IWorkspacePage
 {
     private readonly IAppDbContextFactory _dbContextFactory;
     private readonly ILanguageService _language;
+    private int _loadVersion;
 
     public WorkspacePager<PaymentProfileItem> Pager { get; } = new();
 
@@ -75,6 +76,7 @@ public sealed partial class PaymentsViewModel : ObservableObject, IWorkspacePage
         if (!EnsureCanRead())
             return;
 
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
@@ -99,6 +101,8 @@ public sealed partial class PaymentsViewModel : ObservableObject, IWorkspacePage
             if (!EnsureCanRead())
                 return;
 
+            // A newer load has started since this one began; its results take precedence.
+            if (version != _loadVersion) return;
             var byStudent = payments.ToLookup(payment => payment.StudentId);
             var today = AlgeriaBusinessTime.Today;
             var list = students.Select(student =>
@@ -125,7 +129,8 @@ public sealed partial class PaymentsViewModel : ObservableObject, IWorkspacePage
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+                IsBusy = false;
         }
     }
 
