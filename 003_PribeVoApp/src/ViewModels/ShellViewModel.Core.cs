@@ -542,6 +542,6 @@ public sealed partial class ShellViewModel
     private Task AddUserAccountAsync()
     {
         DemandOperation(AppOperation.ManageAdministration);
-        return LoadUserPermissionsAsync();
+        return CreateStaffAccountAsync();
     }
 }

@@ -31,7 +31,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigationServic
     /// Creates a staff account named employeeN with a one-time password and selects it. Only
     /// administrators get past the first check.
     /// </summary>
-    public async Task LoadUserPermissionsAsync()
+    public async Task CreateStaffAccountAsync()
     {
         if (!IsAdmin) return;
         IsUserPermissionsBusy = true;
