@@ -76,7 +76,7 @@ public sealed record CandidateJourneyStage(
         ILanguageService language)
     {
         // Any state not listed gets the upcoming colours and label.
-        var (background, foreground, border, state_str) = state switch
+        var (background, foreground, border, stateLabel) = state switch
         {
             JourneyStageState.Completed => ("#E8F7EF", "#15803D", "#86D9A7", language["JourneyStateCompleted"]),
             JourneyStageState.Current => ("#FFF4D8", "#A16207", "#D49A28", language["JourneyStateCurrent"]),
@@ -101,7 +101,7 @@ public sealed record CandidateJourneyStage(
             icon,
             title,
             detail,
-            state_str,
+            stateLabel,
             state,
             when,
             canvasLeft,

@@ -347,8 +347,8 @@ public sealed partial class MobileTransferActivityViewModel : ObservableObject, 
         else _rows.Insert(0, row);
         while (_rows.Count > 100)
         {
-            var remove = _rows.FindLastIndex(item => !item.IsActive && item.Id != _selectedId);
-            _rows.RemoveAt(remove >= 0 ? remove : _rows.Count - 1);
+            var removeIndex = _rows.FindLastIndex(item => !item.IsActive && item.Id != _selectedId);
+            _rows.RemoveAt(removeIndex >= 0 ? removeIndex : _rows.Count - 1);
         }
         EnsureSelection();
     }

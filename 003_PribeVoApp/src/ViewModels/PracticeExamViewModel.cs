@@ -161,19 +161,19 @@ public sealed partial class PracticeExamViewModel : ObservableObject
         // used because rows are only read.
         await using AppDbContext db = _dbContextFactory.CreateDbContext();
         // Ordered by Id so that an unshuffled topic draw has a stable order.
-        List<PribeVo.Core.Models.DrivingQuestion> deQuestions = await db.DrivingQuestions
+        List<PribeVo.Core.Models.DrivingQuestion> storedQuestions = await db.DrivingQuestions
             .AsNoTracking()
             .Where(question => question.IsActive)
             .OrderBy(question => question.Id)
             .ToListAsync();
 
         // With no active rows, the built-in set stays in use.
-        if (deQuestions.Count == 0)
+        if (storedQuestions.Count == 0)
         {
             return;
         }
 
-        _allQuestions = deQuestions.Select(FromEntity).ToList();
+        _allQuestions = storedQuestions.Select(FromEntity).ToList();
         // Replaces any draw in progress with a reshuffled one.
         RefreshQuestions(shuffle: true);
     }
