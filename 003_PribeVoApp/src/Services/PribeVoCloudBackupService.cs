@@ -472,7 +472,7 @@ public sealed partial class PribeVoCloudBackupService
         if (!File.Exists(manifestPath) || new FileInfo(manifestPath).Length > MaximumRecoveryManifestBytes) throw new InvalidDataException("Backup manifest is missing or too large.");
         var manifest = JsonSerializer.Deserialize<BackupManifest>(await File.ReadAllTextAsync(manifestPath, token), JsonOptions);
         // Format versions 1 and 2 are accepted, and the database entry name must match exactly.
-        if (manifest is null || manifest.FormatVersion is < 1 or > 2 || !string.Equals(manifest.ProductCode, "PRIBEVO", StringComparison.OrdinalIgnoreCase) || manifest.DatabaseEntry != "pribevo.db") throw new InvalidDataException("Backup does not belong to PribeVo.");
+        if (manifest is null || manifest.FormatVersion is < 1 or > PackageVersion || !string.Equals(manifest.ProductCode, "PRIBEVO", StringComparison.OrdinalIgnoreCase) || manifest.DatabaseEntry != "pribevo.db") throw new InvalidDataException("Backup does not belong to PribeVo.");
         var allowedSettings = PortableSettingFiles.Select(fileName => "settings/" + fileName).ToHashSet(StringComparer.Ordinal);
         var declared = manifest.SettingsEntries?.ToArray() ?? [];
         // Settings entries must be distinct and allow-listed, compared ordinally with forward

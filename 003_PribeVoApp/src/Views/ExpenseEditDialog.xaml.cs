@@ -66,7 +66,6 @@ public partial class ExpenseEditDialog : Window
 
         if (!viewModel.IsValid)
         {
-            var validationMessage = viewModel.ValidationMessage;
             viewModel.ClearInputValidationError();
             FocusFirstInvalidField(viewModel);
             return;

@@ -170,8 +170,6 @@ public sealed class TesseractLocalOcrService : ILocalOcrService, IDisposable
             var mergedText = MergeUniqueLines(primaryPass.Text, paperPhotoPass.Text, visualPass.Text, arabicHandwrittenPass.Text, mrzPass.Text);
             var confidence = CombinedConfidence(primaryPass, paperPhotoPass, visualPass, arabicHandwrittenPass, mrzPass);
 
-            var analysisInput = mergedText;
-            var analysisConfidence = confidence;
             // The analysis receives the unfiltered Arabic pass text. The merged text and the
             // confidence use only the deduplicated Arabic lines.
             var analysisTextBlocks = new[]
@@ -191,7 +189,7 @@ public sealed class TesseractLocalOcrService : ILocalOcrService, IDisposable
             // The focused region passes depend on an analysis of the first-round results, so they
             // must run after the merge above.
             var focusPlan = CivilDocumentFocusedOcrPolicy.CreatePlan(
-                AlgerianDocumentIntelligence.Analyze(analysisInput, analysisConfidence, analysisTextBlocks, machineReadableBlocks));
+                AlgerianDocumentIntelligence.Analyze(mergedText, confidence, analysisTextBlocks, machineReadableBlocks));
             var focusedCivilPasses = ReadFocusedCivilPasses(image, focusPlan);
             var fullMergedText = MergeUniqueLines(
                 mergedText,
