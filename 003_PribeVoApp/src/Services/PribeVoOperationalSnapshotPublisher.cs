@@ -157,13 +157,7 @@ public sealed class PribeVoOperationalSnapshotPublisher : IDisposable
             await Task.Delay(delay, scheduled.Token).ConfigureAwait(false);
             // Clear the slot only if it still holds this run, so a newer Schedule call is not
             // dropped. From here on, a later Schedule no longer cancels this upload.
-            lock (_scheduleLock)
-            {
-                if (ReferenceEquals(_scheduled, scheduled))
-                {
-                    _scheduled = null;
-                }
-            }
+            ReleaseScheduledSlot(scheduled);
             // A cancelled delay or upload means this run was superseded, disabled or disposed, so
             // it exits quietly. Any other failure is retried after a minute.
             await UploadAsync(scheduled.Token).ConfigureAwait(false);
@@ -181,15 +175,20 @@ public sealed class PribeVoOperationalSnapshotPublisher : IDisposable
         }
         finally
         {
-            lock (_scheduleLock)
-            {
-                if (ReferenceEquals(_scheduled, scheduled))
-                {
-                    _scheduled = null;
-                }
-            }
-
+            // Also on cancellation, so the slot never holds a source this run has disposed.
+            ReleaseScheduledSlot(scheduled);
             scheduled.Dispose();
+        }
+    }
+
+    private void ReleaseScheduledSlot(CancellationTokenSource scheduled)
+    {
+        lock (_scheduleLock)
+        {
+            if (ReferenceEquals(_scheduled, scheduled))
+            {
+                _scheduled = null;
+            }
         }
     }
 
