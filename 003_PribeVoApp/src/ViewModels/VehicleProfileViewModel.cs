@@ -498,7 +498,7 @@ public sealed partial class VehicleProfileViewModel : ObservableObject
             }
             // Both demands must pass before a record is written.
             DemandOperation(AppOperation.Edit);
-            DemandOperation(AppOperation.Backup);
+            DemandOperation(AppOperation.ManageAdministration);
             return true;
         }
         catch (UnauthorizedAccessException)

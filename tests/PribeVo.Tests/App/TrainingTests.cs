@@ -205,6 +205,7 @@ public sealed class TrainingTests : IDisposable
             new Lesson { StudentId = _amine.Id, InstructorId = _yacine.Id, VehicleId = _clio.Id, StartsAt = AlgeriaBusinessTime.Today.AddDays(-2).AddHours(9), Status = "Terminee" },
             new Lesson { StudentId = _amine.Id, InstructorId = _yacine.Id, VehicleId = _clio.Id, StartsAt = Tomorrow.AddHours(9) });
         var entries = new Queue<Action<VehicleOperationEditViewModel>>([
+            editor => editor.OdometerKm = 500,
             editor => editor.OdometerKm = 10000,
             editor => (editor.RecordType, editor.Cost, editor.NextDueKm) = ("Vidange", 6000m, 10500),
             editor => (editor.Liters, editor.Cost, editor.OdometerKm) = (40m, 4000m, 10000),
@@ -218,6 +219,12 @@ public sealed class TrainingTests : IDisposable
             },
             DemandOperation = new OperationAuthorizationGate(_data.License, _data.Session).Demand
         };
+
+        // A clerk with backup rights, not an administrator, is refused the vehicle's records.
+        _data.Session.Apply(_data.Add(new User { UserName = "clerk", CanManageBackups = true })[0]);
+        await profile.AddMileageCommand.ExecuteAsync(null);
+        Assert.Empty(profile.MileageEntries);
+        _data.Session.Apply(_data.Admin);
 
         await profile.AddMileageCommand.ExecuteAsync(null);
         await profile.AddMaintenanceCommand.ExecuteAsync(null);
