@@ -60,16 +60,20 @@ namespace System.Windows.Media.Imaging
         public ReadOnlyCollection<BitmapFrame> Frames { get; }
 
         /// <summary>
-        /// Reads the stream's header; pixels are decoded when first copied. Throws
-        /// NotSupportedException, as WPF does, when no codec knows the data.
+        /// Reads the stream's header; pixels are decoded when first copied. Throws, as WPF does,
+        /// NotSupportedException when no codec knows the data, and a FormatException (WPF's
+        /// FileFormatException) when a codec knows it but cannot read its header.
         /// </summary>
         public static BitmapDecoder Create(Stream bitmapStream, BitmapCreateOptions createOptions, BitmapCacheOption cacheOption)
         {
             ArgumentNullException.ThrowIfNull(bitmapStream);
             var data = SKData.Create(bitmapStream);
-            using var codec = data is null ? null : SKCodec.Create(data);
+            var result = SKCodecResult.Unimplemented;
+            using var codec = data is null ? null : SKCodec.Create(new SKMemoryStream(data), out result);
             if (data is null || codec is null)
-                throw new NotSupportedException("No imaging component suitable to complete this operation was found.");
+                throw result == SKCodecResult.Unimplemented
+                    ? new NotSupportedException("No imaging component suitable to complete this operation was found.")
+                    : new FormatException("The image cannot be decoded.");
 
             var count = Math.Max(1, codec.FrameCount);
             var frames = Enumerable.Range(0, count)

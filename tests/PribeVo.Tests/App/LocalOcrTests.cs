@@ -116,6 +116,7 @@ public sealed class LocalOcrTests : IDisposable
     [Theory]
     [InlineData("scan.pdf", "%PDF-1.7", nameof(LocalOcrReadStatus.UnsupportedFormat))]
     [InlineData("scan.png", "not an image", nameof(LocalOcrReadStatus.InvalidImage))]
+    [InlineData("scan.bmp", "BM, then no bitmap header", nameof(LocalOcrReadStatus.InvalidImage))]
     [InlineData("scan.png", null, nameof(LocalOcrReadStatus.Failed))]
     public async Task FilesOcrCannotReadAreRefused(string name, string? content, string expected)
     {

@@ -764,7 +764,7 @@ public sealed class TesseractLocalOcrService : ILocalOcrService, IDisposable
                 return Failure(LocalOcrReadStatus.FileTooLarge, "The image dimensions are too large for safe local processing. Use an image under 30 megapixels.");
             }
         }
-        catch (Exception exception) when (exception is IOException or NotSupportedException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or NotSupportedException or InvalidOperationException or System.FormatException)
         {
             return Failure(LocalOcrReadStatus.InvalidImage, "The selected file is not a readable image.");
         }
